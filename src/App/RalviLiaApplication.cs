@@ -110,6 +110,7 @@ public class RalviLiaApplication : IExtensionApplication
         "Microsoft.Data.SqlClient", "Microsoft.Data.Sqlite",
         "SQLitePCLRaw.core", "SQLitePCLRaw.batteries_v2", "SQLitePCLRaw.provider.e_sqlite3",
         "System.Data.SQLite", "System.Data.SQLite.Core", "System.Management",
+        "BouncyCastle.Cryptography",
     };
 
     private static Assembly? ResolveAssembly(AssemblyLoadContext context, AssemblyName name)

@@ -141,10 +141,13 @@ namespace RalviLia.Commands
                 if (window.UseSelection)
                 {
                     ed.WriteMessage("\n" + LocalizationManager.Get("Cmd_SelectObjectsPrompt"));
-                    // The selection does not come from the cache, so records picked here carry
-                    // none of the drawing tags set above.
+                    // The selection does not come from the cache, so records picked here get
+                    // the same drawing tags as above.
+                    var picked = ModelDataService.CollectFromAsSelection(); // ← agora retorna List<ElementRecord>
+                    if (drawingsTab) { TagSpDrawingNumbers(picked, drawings); TagMpDrawingNumbers(picked, drawings); }
+                    if (geralDrawingsSingle) TagDrawingNumbersAllSheets(picked, drawings);
                     base_ = BomAggregator.ApplyNegativeFilter(
-            ModelDataService.CollectFromAsSelection(), // ← agora retorna List<ElementRecord>
+            picked,
             window.FilterNegComposite, window.FilterNegGeneral);
 
                     if (base_.Count == 0)

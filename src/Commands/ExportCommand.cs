@@ -23,7 +23,7 @@ namespace RalviLia.Commands
             if (ed == null) return;
             // Licença: Futuro, Pro ou Teste.
             if (!RalviLia.Licensing.LicenseGuard.Check(ed)) return;
-            TelemetryService.TrackCommand("STEELXEXPORTEXCEL");
+            TelemetryService.TrackCommand("STEELXEXPORTEXCEL", true, 0);
             ed.WriteMessage("\n" + LocalizationManager.Get("Cmd_ExportStarting"));
 
             try
@@ -49,11 +49,11 @@ namespace RalviLia.Commands
                 outputPath = saveRes.StringResult;
 
                 // Exporta So as negativas; positivas ligado somente pelo wizard.
-                var elements = ModelDataService.CollectElements(exportPositivesToo: false);
+                var elements = ModelDataService.CollectElements(includeNegatives: false);
                 DrawingListService.EnrichWithDrawingData(elements, steelDbPath);
 
                 // Conta positivas descartadas (para informar ao usuario) sem gerar path.
-                var allCount   = ModelDataService.CollectElements(exportPositivesToo: true).Count;
+                var allCount   = ModelDataService.CollectElements(includeNegatives: true).Count;
                 var keptCount  = elements.Count;
                 var positivesHidden = allCount - keptCount;
 

@@ -28,7 +28,7 @@ namespace RalviLia.Commands
             {
                 // Positives are included here, unlike the direct export, though the wizard is told
                 // none are available.
-                elements = ModelDataService.CollectElements(exportPositivesToo: true);
+                elements = ModelDataService.CollectElements(includeNegatives: true);
                 DrawingListService.EnrichWithDrawingData(elements, doc?.Database.Filename);
             }
             catch (Exception ex)

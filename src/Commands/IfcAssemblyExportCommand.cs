@@ -30,7 +30,7 @@ namespace RalviLia.Commands
                 // Licença: assembly/subconjuntos exigem plano Pro.
                 if (!RalviLia.Licensing.LicenseGuard.CheckAssemblyExport(editor)) return;
 
-                TelemetryService.TrackCommand("STEELXIFCASSEMBLY");
+                TelemetryService.TrackCommand("STEELXIFCASSEMBLY", true);
 
                 // Reusa a mesma janela modeless se já estiver aberta
                 // (singleton via OpenInstance).
@@ -40,8 +40,9 @@ namespace RalviLia.Commands
                     return;
                 }
 
-                // Assembly mode is forced on, unlike STEELXIFC, which takes it from the licence.
-                var ifcExportView = new IfcExportWindow(editor, modeAssembly: true);
+                // Assembly mode is always allowed here (CheckAssemblyExport passed), unlike
+                // STEELXIFC, which takes it from the licence; the saved prefs pick the mode.
+                var ifcExportView = new IfcExportWindow(editor, allowAssembly: true);
                 Application.ShowModelessWindow(ifcExportView);
             }
             catch (System.Exception ex)

@@ -28,7 +28,7 @@ namespace RalviLia.Commands
                 // Licença: Futuro, Pro ou Teste.
                 if (!RalviLia.Licensing.LicenseGuard.Check(editor)) return;
 
-                TelemetryService.TrackCommand("STEELXIFC");
+                TelemetryService.TrackCommand("STEELXIFC", true);
 
                 // Reusa a mesma janela modeless se já estiver aberta. Ver
                 // comentário equivalente em IfcAssemblyExportCommand.

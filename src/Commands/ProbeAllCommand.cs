@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 
 namespace RalviLia.Commands
 {
@@ -12,6 +13,38 @@ namespace RalviLia.Commands
         [CommandMethod("STEELXPROBEALL", CommandFlags.Modal)]
         public void Run()
         {
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Database db = doc.Database;
+            Editor ed = doc.Editor;
+
+            ed.WriteMessage("\n=== RalviLia: Probe All (todas as propriedades) ===\n");
+
+            PromptEntityOptions peo = new PromptEntityOptions("\nSeleciona uma peça: ");
+            PromptEntityResult per = ed.GetEntity(peo);
+            if (per.Status != PromptStatus.OK) return;
+
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                Entity entity = tr.GetObject(per.ObjectId, OpenMode.ForRead) as Entity;
+                if (entity == null) { ed.WriteMessage("\nInválida."); return; }
+
+                var fo = Autodesk.AdvanceSteel.CADAccess.AcadEntityLink.GetFiler(entity);
+                if (fo == null) { ed.WriteMessage("\nSem FilerObject."); return; }
+                ed.WriteMessage($"\nClasse: {fo.GetType().Name}  Handle={fo.Handle}");
+
+                foreach (var p in fo.GetType().GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
+                                      .OrderBy(x => x.Name))
+                {
+                    if (!p.CanRead || p.GetIndexParameters().Length > 0) continue;
+                    try { ed.WriteMessage($"\n  {p.Name} = {FormatValue(p.GetValue(fo))}"); }
+                    catch (System.Exception ex)
+                    {
+                        ed.WriteMessage($"\n  {p.Name} → ERRO: {ex.InnerException?.Message ?? ex.Message}");
+                    }
+                }
+
+                tr.Commit();
+            }
         }
 
         /// <summary>

@@ -17,6 +17,33 @@ public class ProbeConnCommand
     [CommandMethod("STEELXPROBECONN")]
     public void Run()
     {
+        Document doc = Application.DocumentManager.MdiActiveDocument;
+        Editor ed = doc.Editor;
+
+        ed.WriteMessage("\n=== RalviLia: Probe Connection ===\n");
+        ed.WriteMessage("\nSeleciona os objetos da conexão: ");
+        var ids = UserInteraction.SelectObjects();
+        if (ids == null || ids.Count == 0) return;
+
+        string dumpPath = Path.Combine(Path.GetTempPath(), "ralvilia_conn.txt");
+
+        using (StreamWriter sw = new StreamWriter(dumpPath, false, System.Text.Encoding.UTF8))
+        {
+            foreach (ObjectId id in ids)
+            {
+                FilerObject fo = DatabaseManager.Open(id);
+                if (fo == null) continue;
+                sw.WriteLine($"===== {fo.GetType().Name} Handle={fo.Handle} =====");
+                DumpObject(sw, fo, "", 1);
+                sw.WriteLine();
+            }
+        }
+
+        ed.WriteMessage($"\nDump: {dumpPath}");
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        {
+            FileName = dumpPath, UseShellExecute = true
+        });
     }
 
     /// <summary>

@@ -17,6 +17,57 @@ namespace RalviLia.Commands
         [CommandMethod("STEELXPROBEFASTENERS", CommandFlags.Modal)]
         public void Run()
         {
+            var ed = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
+
+            ed.WriteMessage("\n=== RalviLia: Probe Fasteners ===\n");
+
+            // Estruturais do modelo inteiro, para marcar as peças ligadas por cada fastener
+            var structuralHandles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            ClassTypeFilter filter = new ClassTypeFilter();
+            filter.AcceptAllFirst();
+            DatabaseManager.GetModelObjectIds(out Autodesk.AdvanceSteel.CADLink.Database.ObjectId[] allIds, filter);
+            foreach (var id in allIds ?? new Autodesk.AdvanceSteel.CADLink.Database.ObjectId[0])
+            {
+                try
+                {
+                    FilerObject fo = DatabaseManager.Open(id);
+                    if (fo != null && IsStructuralFO(fo))
+                        structuralHandles.Add(fo.Handle.ToString());
+                }
+                catch { }
+            }
+
+            ed.WriteMessage("\nSeleciona os fasteners: ");
+            var ids = UserInteraction.SelectObjects();
+            if (ids == null || ids.Count == 0) return;
+
+            string dumpPath = Path.Combine(Path.GetTempPath(), "ralvilia_fasteners.txt");
+
+            using (StreamWriter sw = new StreamWriter(dumpPath, false, System.Text.Encoding.UTF8))
+            {
+                sw.WriteLine($"Estruturais no modelo: {structuralHandles.Count}");
+                foreach (var id in ids)
+                {
+                    FilerObject fo = DatabaseManager.Open(id);
+                    if (fo == null) continue;
+                    Type t = fo.GetType();
+                    sw.WriteLine();
+                    sw.WriteLine($"===== {t.Name} Handle={fo.Handle} =====");
+                    var alp = FindProp(t, "AssemblyLocation");
+                    sw.WriteLine($"  AssemblyLocation = {(alp != null ? FormatVal(alp.GetValue(fo)) : "(não existe)")}");
+
+                    var connectedStructural = new List<string>();
+                    TryAlternativeConnectionMethod(sw, fo, t, "GetConnectedParts", structuralHandles, connectedStructural);
+                    TryAlternativeConnectionMethod(sw, fo, t, "GetBackingParts", structuralHandles, connectedStructural);
+                    sw.WriteLine($"  Estruturais conectados: {connectedStructural.Count} [{string.Join(", ", connectedStructural)}]");
+                }
+            }
+
+            ed.WriteMessage($"\nDump: {dumpPath}");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = dumpPath, UseShellExecute = true
+            });
         }
 
         /// <summary>

@@ -24,6 +24,40 @@ namespace RalviLia.Commands
         [CommandMethod("STEELXPROBEGEOMETRY", CommandFlags.Modal)]
         public void Run()
         {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+            AcadDatabase acadDb = doc.Database;
+            var ed = doc.Editor;
+
+            ed.WriteMessage("\n=== RalviLia: Probe Geometry ===\n");
+            ed.WriteMessage("\nSeleciona as peças: ");
+            var ids = UserInteraction.SelectObjects();
+            if (ids == null || ids.Count == 0) return;
+
+            string dumpPath = Path.Combine(Path.GetTempPath(), "ralvilia_geometry.txt");
+
+            using (StreamWriter sw = new StreamWriter(dumpPath, false, System.Text.Encoding.UTF8))
+            {
+                foreach (var id in ids)
+                {
+                    FilerObject fo = DatabaseManager.Open(id);
+                    if (fo == null) continue;
+                    sw.WriteLine($"===== {fo.GetType().Name} Handle={fo.Handle} =====");
+
+                    if (fo is Beam beam) ProbeBeam(beam, sw);
+                    else if (fo is PlateBase plate) ProbePlate(plate, sw);
+                    else if (fo is ScrewBoltPattern bolt) ProbeBolt(bolt, sw);
+
+                    ProbeAcadRepr(fo, acadDb, sw);
+                    ProbeGeometryMethods(fo, sw);
+                    sw.WriteLine();
+                }
+            }
+
+            ed.WriteMessage($"\nDump: {dumpPath}");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = dumpPath, UseShellExecute = true
+            });
         }
 
         // ─────────────────────────────────────────────────────────────────────────

@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.Modelling;
 using Autodesk.AdvanceSteel.ConstructionTypes;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 namespace RalviLia.Commands
 {

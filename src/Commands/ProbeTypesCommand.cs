@@ -13,6 +13,8 @@ using Autodesk.AdvanceSteel.Modelling;
 using Autodesk.AdvanceSteel.ConstructionTypes;
 using Autodesk.AdvanceSteel.DocumentManagement;
 using Autodesk.AdvanceSteel.Connection;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 namespace RalviLia.Commands
 {
@@ -160,8 +162,8 @@ namespace RalviLia.Commands
                 sw.WriteLine($"Total: {total}");
 
                 ed.WriteMessage($"\nDump: {dumpPath}");
-                // The file opens while the writer is still open and unflushed, so the viewer may
-                // show incomplete text.
+                // The writer is closed first, so the viewer sees the full text.
+                sw.Close();
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = dumpPath, UseShellExecute = true });
                 tr.Commit();
             }

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using RalviLia.Licensing;
 using RalviLia.Models;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace RalviLia.Commands;
 
@@ -28,6 +29,41 @@ public class ProbeXrecordCommand
     [CommandMethod("STEELXPROBEXRECORD")]
     public void Run()
     {
+        Document doc = Application.DocumentManager.MdiActiveDocument;
+        Database db = doc.Database;
+        Editor ed = doc.Editor;
+
+        ed.WriteMessage("\n=== RalviLia: Probe Xrecord / XData ===\n");
+
+        PromptEntityOptions peo = new PromptEntityOptions("\nSeleciona a entidade: ");
+        PromptEntityResult per = ed.GetEntity(peo);
+        if (per.Status != PromptStatus.OK) return;
+
+        string dumpPath = Path.Combine(Path.GetTempPath(), "ralvilia_xrecord.txt");
+
+        using (Transaction tr = db.TransactionManager.StartTransaction())
+        using (StreamWriter sw = new StreamWriter(dumpPath, false, System.Text.Encoding.UTF8))
+        {
+            Entity ent = (Entity)tr.GetObject(per.ObjectId, OpenMode.ForWrite);
+            sw.WriteLine($"Entidade: {ent.GetType().Name}  Handle={ent.Handle}");
+
+            sw.WriteLine("\n=== Leitura (antes) ===");
+            ReadXrecord(tr, ent, sw);
+            ReadXData(ent, sw);
+
+            sw.WriteLine("\n=== Gravação ===");
+            WriteXrecord(tr, ent, sw);
+            WriteXData(ent, sw);
+
+            sw.WriteLine("\n=== Leitura (depois) ===");
+            ReadXrecord(tr, ent, sw);
+            ReadXData(ent, sw);
+
+            tr.Commit();
+        }
+
+        ed.WriteMessage($"\nDump: {dumpPath}");
+        Process.Start(new ProcessStartInfo { FileName = dumpPath, UseShellExecute = true });
     }
 
     /// <summary>

@@ -7,6 +7,9 @@ namespace RalviLia.Models
     {
         EntireModel,
 
-        Selection
+        Selection,
+
+        /// <summary>Other name of <see cref="EntireModel"/>, used by the export window.</summary>
+        Model = EntireModel
     }
 }

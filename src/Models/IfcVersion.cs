@@ -7,6 +7,9 @@ namespace RalviLia.Models
     {
         IFC4,
 
-        IFC2x3
+        IFC2x3,
+
+        /// <summary>Other name of <see cref="IFC2x3"/>, used by the IFC services.</summary>
+        IFC2X3 = IFC2x3
     }
 }

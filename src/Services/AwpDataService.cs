@@ -207,6 +207,8 @@ public static class AwpDataService
 
             tr.Commit();
             asTr.Commit();
+            // The tags changed without a new handle, so the cached model is dropped.
+            ModelCache.Invalidate();
         }
         catch
         {
@@ -230,8 +232,7 @@ public static class AwpDataService
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return 0;
 
-        // The count is returned even if the commit failed, so it can report removals that did not
-        // persist.
+        // A failed commit resets the count, so only removals that persisted are reported.
         int count = 0;
         DocumentManager.LockCurrentDocument();
         var asTr = TransactionManager.StartTransaction();
@@ -266,9 +267,11 @@ public static class AwpDataService
             }
             tr.Commit();
             asTr.Commit();
+            ModelCache.Invalidate();
         }
         catch
         {
+            count = 0;
             try { asTr.Abort(); } catch { }
         }
         finally
@@ -326,9 +329,11 @@ public static class AwpDataService
                 tr.Commit();
             }
             asTr.Commit();
+            ModelCache.Invalidate();
         }
         catch
         {
+            count = 0;
             try { asTr.Abort(); } catch { }
         }
         finally

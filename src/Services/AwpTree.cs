@@ -33,9 +33,9 @@ public sealed class AwpTree
         // An empty IWP still creates its CWP node, but it adds no IWP entry.
         if (iwp.Length > 0) iwps.Add(iwp);
 
-        // The key is built from the trimmed values joined by "|". Filter splits on "|", so a value
-        // that contains "|" will shift the parts.
-        var key = $"{cwa}|{cwp}|{iwp}";
+        // The key is built from the trimmed values joined by the unit separator (U+001F), which
+        // typed values do not contain, so Filter's split gives back the three parts.
+        var key = $"{cwa}\u001F{cwp}\u001F{iwp}";
         if (!_byTriple.TryGetValue(key, out var list))
             _byTriple[key] = list = new List<ElementRecord>();
         list.Add(rec);
@@ -67,7 +67,7 @@ public sealed class AwpTree
 
         foreach (var kvp in _byTriple)
         {
-            var parts = kvp.Key.Split('|');
+            var parts = kvp.Key.Split('\u001F');
             var rK = parts[0]; var pK = parts[1]; var iK = parts[2];
             if (!string.Equals(rK, cwa, StringComparison.OrdinalIgnoreCase)) continue;
             if (filterCwp && !string.Equals(pK, cwp, StringComparison.OrdinalIgnoreCase)) continue;

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using System.IO;
 using RalviLia.UI.Localization;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -421,7 +422,7 @@ internal static class BomTableService
             // The footnote uses the data text colour and never gets a background fill.
             if (hasFootnote) { SetRowContentColor(tb, fnRowIdx, cols, p.DataFg); } // footnote
             // Grid: all sides of all cells.
-            SetAllGridColors(tb, Color.FromRgb(p.BorderColor.R, p.BorderColor.G, p.BorderColor.B));
+            SetAllGridColors(tb, Color.FromRgb(p.BorderColor.r, p.BorderColor.g, p.BorderColor.b));
             // Vertical borders are hidden after the colours are set, so only horizontal lines keep
             // the border colour.
             if (p.HorizontalLinesOnly) { HideVerticalGrid(tb); }

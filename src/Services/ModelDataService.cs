@@ -75,8 +75,8 @@ namespace RalviLia.Services
             catch
             {
                 // On any failure the Advance Steel transaction is aborted but the records gathered
-                // so far are kept and still grouped below.
-                tr.Abort();
+                // so far are kept and still grouped below, even if the abort itself fails.
+                try { tr.Abort(); } catch { }
             }
             finally
             {
@@ -386,8 +386,10 @@ namespace RalviLia.Services
             try { r.Profile        = beam.ProfSectionName ?? ""; } catch { }
             try { r.LengthNet      = Math.Round(beam.GetLength(), 1); } catch { }
             // GetWeight(0) is divided by 1000 and kept to 3 decimals; for example 125430 becomes
-            // 125.43. For beams it is stored as the gross weight, unlike plates.
+            // 125.43. For beams it is stored as the gross weight and also as WeightKg, which the
+            // weight columns and assembly totals read.
             try { r.WeightKgGross  = Math.Round(beam.GetWeight(0) / 1000.0, 3); } catch { }
+            try { r.WeightKg       = Math.Round(beam.GetWeight(0) / 1000.0, 3); } catch { }
             try { r.WeightPerMeter = Math.Round(beam.GetWeightPerMeter(), 3); } catch { }
             // The area is divided by 1e6 and kept to 4 decimals; for example 2500000 becomes 2.5.
             try { r.PaintArea      = Math.Round(beam.GetPaintArea() / 1e6, 4); } catch { }

@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using RalviLia.Models;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace RalviLia.Services
 {

@@ -89,7 +89,7 @@ public partial class AboutWindow : System.Windows.Window
         BtnUpdate.IsEnabled = false;
         BtnUpdate.Content = LocalizationManager.Get("About_Checking");
 
-        var info = await RalviLia.Services.UpdateChecker.CheckAsync(false);
+        var info = await RalviLia.Services.UpdateChecker.CheckAsync(true);
 
         BtnUpdate.IsEnabled = true;
         BtnUpdate.Content = LocalizationManager.Get("About_CheckDone");

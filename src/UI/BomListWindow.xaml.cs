@@ -36,6 +36,9 @@ public partial class BomListWindow : Window
   private readonly List<DrawingDbEntry> _drawings;
   private readonly bool[] _sheetChecked;
   private readonly List<ElementRecord> _sample;
+  // true while the constructor fills the style controls: their change events must not copy
+  // half-filled controls back into Style
+  private bool _initializing = true;
 
   // foco no combo que o usuário está editando (prévia mostra só ele);
   // padrão: Geral
@@ -78,6 +81,7 @@ public partial class BomListWindow : Window
     InitColorCombo  (CmbDataFg,   Style.DataFg);
     ChkHorizontalOnly.IsChecked = Style.HorizontalLinesOnly;
     TxtLayer.Text = Style.LayerName;
+    _initializing = false;
 
     PresetSourceText.Text = File.Exists(TableStylePreset.PresetPath)
       ? "Preset carregado do arquivo salvo."
@@ -546,6 +550,7 @@ public partial class BomListWindow : Window
 
   private void SyncStyleFromUI()
   {
+    if (_initializing) return;
     var (tEnabled, tColor) = BgFromCombo(CmbTitleBg, Style.TitleBg);
     Style.TitleBgEnabled = tEnabled;
     // The colour is only written when the background is enabled, which keeps the last real colour

@@ -34,7 +34,7 @@ namespace RalviLia.UI
         private readonly Dictionary<string, DataGridTextColumn>  _gridCols = [];
         private readonly Dictionary<string, CheckBox>           _colChks  = [];
 
-        public ExportWizardWindow(List<ElementRecord> records, bool isSelection = false)
+        public ExportWizardWindow(List<ElementRecord> records, bool isSelection = false, bool hasPositivesAvailable = false)
         {
             InitializeComponent();
             _allRecords  = records;
@@ -671,6 +671,18 @@ namespace RalviLia.UI
         private void OnChromeClose(object sender, RoutedEventArgs e) => Close();
 
         // ── Utilities ─────────────────────────────────────────────────────────────
+
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T found) return found;
+                var deeper = FindVisualChild<T>(child);
+                if (deeper != null) return deeper;
+            }
+            return null;
+        }
 
         private TextBlock MixedLabel(string name, int count)
         {

@@ -29,7 +29,7 @@ namespace RalviLia.UI
             BtnCheckUpdate.IsEnabled = false;
             TxtStatus.Text = LocalizationManager.Get("UpdateSettings_Checking");
 
-            var info = await UpdateChecker.CheckAsync(forceCheck: true);
+            var info = await UpdateChecker.CheckAsync(force: true);
 
             BtnCheckUpdate.IsEnabled = true;
 

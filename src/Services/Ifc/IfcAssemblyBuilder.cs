@@ -15,9 +15,9 @@ internal class IfcAssemblyBuilder
     private readonly int _ownerHistoryId;
     private readonly int _storeyId;
 
-    public IfcAssemblyBuilder(IfcStepWriter w, int ownerHistoryId, int storeyId)
+    public IfcAssemblyBuilder(IfcStepWriter writer, int ownerHistoryId, int storeyId)
     {
-        _w = w;
+        _w = writer;
         _ownerHistoryId = ownerHistoryId;
         _storeyId = storeyId;
     }
@@ -107,7 +107,7 @@ internal class IfcAssemblyBuilder
                 $"$,$,$," +
                 $"{IfcStepWriter.Str(assemblyMark)}," +
                 $"{IfcStepWriter.Enum("NOTDEFINED")}," +
-                $"{IfcStepWriter.Enum("STEEL")}");
+                $"{IfcStepWriter.Enum("NOTDEFINED")}");   // PredefinedType: IfcElementAssemblyTypeEnum
 
             // IfcRelAggregates: assembly → members
             int aggregatesId = _w.NextId();

@@ -84,12 +84,21 @@ internal class IfcElementMapper
         // Write entity
         int elemId = _w.NextId();
 
-        // PredefinedType is appended after Tag for IFC2X3.
         string predefType = GetPredefinedType(rec);
-        // IFC2X3 entity definitions here take one more attribute, PredefinedType, after Tag; the
-        // IFC4 branch stops at Tag.
+        // IFC4 IfcBeam, IfcColumn, IfcMember, IfcPlate, IfcSlab, IfcFooting, IfcWallStandardCase,
+        // IfcFastener and IfcBuildingElementProxy all take 9 attributes, PredefinedType after Tag.
+        // In IFC2X3 IfcBeam, IfcColumn, IfcMember, IfcPlate and IfcWall stop at Tag (8); IfcSlab
+        // and IfcFooting add PredefinedType, IfcBuildingElementProxy CompositionType ($), and
+        // IfcMechanicalFastener NominalDiameter and NominalLength ($,$).
         if (_version == IfcVersion.IFC2X3)
         {
+            string extra = ifcType switch
+            {
+                "IFCSLAB" or "IFCFOOTING" => $",{predefType}",
+                "IFCBUILDINGELEMENTPROXY" => ",$",
+                "IFCMECHANICALFASTENER" => ",$,$",
+                _ => ""
+            };
             _w.AddEntity(elemId, ifcType,
                 $"{gid},{IfcStepWriter.Ref(_hier.OwnerHistoryId)}," +
                 $"{IfcStepWriter.Str(elemName)}," +
@@ -97,8 +106,8 @@ internal class IfcElementMapper
                 $"$," +
                 $"{IfcStepWriter.Ref(localPlacementId)}," +
                 $"{IfcStepWriter.Ref(shapeRepId)}," +
-                $"{IfcStepWriter.Str(rec.SinglePartMark)}," +
-                $"{predefType}");
+                $"{IfcStepWriter.Str(rec.SinglePartMark)}" +
+                extra);
         }
         else
         {
@@ -109,7 +118,8 @@ internal class IfcElementMapper
                 $"$," +
                 $"{IfcStepWriter.Ref(localPlacementId)}," +
                 $"{IfcStepWriter.Ref(shapeRepId)}," +
-                $"{IfcStepWriter.Str(rec.SinglePartMark)}");
+                $"{IfcStepWriter.Str(rec.SinglePartMark)}," +
+                $"{predefType}");
         }
 
         ElementIds.Add(elemId);
@@ -189,7 +199,7 @@ internal class IfcElementMapper
             case "Parafuso":           return IfcStepWriter.Enum("USERDEFINED");
             case "Chumbador":          return IfcStepWriter.Enum("USERDEFINED");
 
-            // IfcPlateTypeEnum (IFC4): CURTAIN_PANEL, GUSSET_PLATE, DECK, BASE_PLATE, etc.
+            // IfcPlateTypeEnum (IFC4): CURTAIN_PANEL, SHEET, USERDEFINED, NOTDEFINED.
             case "Chapa":
                 return GetPlateSubtype(rec);                  // CURTAIN_PANEL (else branch)
             case "Grelha":
@@ -218,12 +228,11 @@ internal class IfcElementMapper
     private string GetPlateSubtype(ElementRecord rec)
     {
         // PureRole is preferred, with ModelRole as fallback; the match is case-insensitive
-        // substring, checked in order, so a role containing both "BASE" and "GUSSET" becomes
-        // BASE_PLATE.
+        // substring. BASE_PLATE, GUSSET_PLATE and STIFFENER_PLATE are IFC4X3 values, not in the
+        // IFC4 IfcPlateTypeEnum, so base plates, gussets and stiffeners are written NOTDEFINED.
         string role = (rec.PureRole ?? rec.ModelRole ?? "").ToUpperInvariant();
-        if (role.Contains("BASE"))      return IfcStepWriter.Enum("BASE_PLATE") ;       // IFC4 only
-        if (role.Contains("GUSSET"))    return IfcStepWriter.Enum("GUSSET_PLATE");      // IFC4 only
-        if (role.Contains("STIFFENER")) return IfcStepWriter.Enum("STIFFENER_PLATE");   // IFC4 only
+        if (role.Contains("BASE") || role.Contains("GUSSET") || role.Contains("STIFFENER"))
+            return IfcStepWriter.Enum("NOTDEFINED");
         // Anything unmatched becomes CURTAIN_PANEL.
         return IfcStepWriter.Enum("CURTAIN_PANEL");                                     // valid IFC4 + IFC2X3
     }

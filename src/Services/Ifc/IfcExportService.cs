@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using RalviLia.Helpers;
 using RalviLia.Models;
 
 namespace RalviLia.Services.Ifc
@@ -45,7 +44,7 @@ namespace RalviLia.Services.Ifc
             // -- Mapear elementos
             var mapper = new IfcElementMapper(writer, hierarchy, options.Version, options.IncludeColors, options);
             var propBuilder = new IfcPropertySetBuilder(writer, hierarchy.OwnerHistoryId, options);
-            var matBuilder = new IfcMaterialBuilder(writer, hierarchy.OwnerHistoryId);
+            var matBuilder = new IfcMaterialBuilder(writer, hierarchy.OwnerHistoryId, options.Version == IfcVersion.IFC4);
 
             // Rastreamento das peças de concreto para o grupo "Elementos Concreto".
             // Inclui categoria "Concreto*" E também chapas cujo material contém "concret".
@@ -124,13 +123,12 @@ namespace RalviLia.Services.Ifc
                 WriteNamedContainment(writer, hierarchy, "Fixadores de Montagem", looseFixIds);
 
             // 2. Grupos explícitos (IfcGroup)
-            bool isIfc4 = options.Version == IfcVersion.IFC4;
-            // IFC4 and IFC2X3 use a different attribute count for IFCRELASSIGNSTOGROUP, so the
-            // schema flag is passed down instead of being worked out from the entity text.
-            WriteGroup(writer, hierarchy.OwnerHistoryId, "Conjunto", structElements, isIfc4);
-            WriteGroup(writer, hierarchy.OwnerHistoryId, "Elementos Concreto", concreteIds, isIfc4);
+            // IFCRELASSIGNSTOGROUP has the same seven attributes in IFC4 and IFC2X3, so the groups
+            // are written the same way for both schemas.
+            WriteGroup(writer, hierarchy.OwnerHistoryId, "Conjunto", structElements);
+            WriteGroup(writer, hierarchy.OwnerHistoryId, "Elementos Concreto", concreteIds);
             if (looseFixIds != null)
-                WriteGroup(writer, hierarchy.OwnerHistoryId, "Fixadores de Montagem", looseFixIds, isIfc4);
+                WriteGroup(writer, hierarchy.OwnerHistoryId, "Fixadores de Montagem", looseFixIds);
 
             // -- Escrever arquivo via IfcHeaderBuilder
             var content = IfcHeaderBuilder.Build(options);
@@ -486,7 +484,7 @@ namespace RalviLia.Services.Ifc
         }
 
         /// <summary>Cria um IfcGroup nomeado e relaciona os membros a ele (IFC4 e IFC2X3).</summary>
-        private static void WriteGroup(IfcStepWriter w, int ownerHistoryId, string name, List<int> memberIds, bool isIfc4)
+        private static void WriteGroup(IfcStepWriter w, int ownerHistoryId, string name, List<int> memberIds)
         {
             if (memberIds == null || memberIds.Count == 0) return;
             int groupId = w.NextId();
@@ -497,33 +495,17 @@ namespace RalviLia.Services.Ifc
                 "$,$");
 
             // Relacao de atribuicao ao grupo
-            if (isIfc4)
-            {
-                // IFC4: IFCRELASSIGNSTOGROUP(guid, hist, name, desc, (objs), grp)
-                int relId = w.NextId();
-                // Six attributes: GlobalId, OwnerHistory, Name and Description left as $, the
-                // member list, then the group.
-                w.AddEntity(relId, "IFCRELASSIGNSTOGROUP",
-                    $"{IfcStepWriter.Str(IfcStepWriter.GlobalIdRandom())}," +
-                    $"{IfcStepWriter.Ref(ownerHistoryId)}," +
-                    "$,$," +
-                    $"{IfcStepWriter.RefList(memberIds)}," +
-                    $"{IfcStepWriter.Ref(groupId)}");
-            }
-            else
-            {
-                // IFC2X3: IFCRELASSIGNSTOGROUP(guid, hist, name, desc, (objs), $, grp)
-                int relId = w.NextId();
-                // The IFC2X3 form carries an extra $ between the members and the group, so this
-                // variant has seven attributes.
-                w.AddEntity(relId, "IFCRELASSIGNSTOGROUP",
-                    $"{IfcStepWriter.Str(IfcStepWriter.GlobalIdRandom())}," +
-                    $"{IfcStepWriter.Ref(ownerHistoryId)}," +
-                    "$,$," +
-                    $"{IfcStepWriter.RefList(memberIds)}," +
-                    "$," +
-                    $"{IfcStepWriter.Ref(groupId)}");
-            }
+            // IFC4 e IFC2X3: IFCRELASSIGNSTOGROUP(guid, hist, name, desc, (objs), $, grp)
+            int relId = w.NextId();
+            // Seven attributes in both schemas: RelatedObjectsType ($) stands between the members
+            // and the group.
+            w.AddEntity(relId, "IFCRELASSIGNSTOGROUP",
+                $"{IfcStepWriter.Str(IfcStepWriter.GlobalIdRandom())}," +
+                $"{IfcStepWriter.Ref(ownerHistoryId)}," +
+                "$,$," +
+                $"{IfcStepWriter.RefList(memberIds)}," +
+                "$," +
+                $"{IfcStepWriter.Ref(groupId)}");
         }
 
         // -- Filtro -----------------------------------------------------------

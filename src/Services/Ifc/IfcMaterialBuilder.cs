@@ -5,15 +5,18 @@ internal class IfcMaterialBuilder
 {
     private readonly IfcStepWriter _w;
     private readonly int _ownerHistoryId;
+    /// <summary>IFC4 IFCMATERIAL has Name, Description and Category; IFC2X3 only Name.</summary>
+    private readonly bool _isIfc4;
     /// <summary>
     /// Maps a material name to its IFCMATERIAL ID, so each name is written once per builder.
     /// </summary>
     private readonly Dictionary<string, int> _materialCache = new();
 
-    public IfcMaterialBuilder(IfcStepWriter w, int ownerHistoryId)
+    public IfcMaterialBuilder(IfcStepWriter w, int ownerHistoryId, bool isIfc4 = false)
     {
         _w = w;
         _ownerHistoryId = ownerHistoryId;
+        _isIfc4 = isIfc4;
     }
 
     /// <summary>Get or create an IFC material, then optionally associate it with an element.</summary>
@@ -25,7 +28,7 @@ internal class IfcMaterialBuilder
         if (!_materialCache.TryGetValue(materialName, out int matId))
         {
             matId = _w.NextId();
-            _w.AddEntity(matId, "IFCMATERIAL", IfcStepWriter.Str(materialName));
+            _w.AddEntity(matId, "IFCMATERIAL", IfcStepWriter.Str(materialName) + (_isIfc4 ? ",$,$" : ""));
             _materialCache[materialName] = matId;
         }
 
