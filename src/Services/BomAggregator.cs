@@ -347,7 +347,7 @@ public static class BomAggregator
     /// <summary>Parafusos contam BoltCount; as demais peças, uma por registro.</summary>
     private static int Qty(IEnumerable<ElementRecord> g) => g.Sum(x => x.Category == "Parafuso" ? x.BoltCount : 1);
 
-    /// <summary>Vigas só têm o peso em WeightKgGross; parafusos e chumbadores só em WeightKg.</summary>
+    /// <summary>Peso unitário: WeightKg; um registro sem ele usa WeightKgGross.</summary>
     private static double Weight(ElementRecord r) => r.WeightKg > 0 ? r.WeightKg : r.WeightKgGross;
 
     private static string DescOf(ElementRecord r, DrawingListDescKind desc) =>

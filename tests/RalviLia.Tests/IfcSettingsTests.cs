@@ -105,6 +105,7 @@ public class IfcSettingsTests
             prefs.Save();
 
             const string preset = "Cliente A/B: \"aço\"";
+            bool hadPresetDir = Directory.Exists(IfcExportPrefs.PresetDir);
             try
             {
                 prefs.Version = IfcVersion.IFC4;
@@ -116,7 +117,11 @@ public class IfcSettingsTests
                 Assert.DoesNotContain(preset, IfcExportPrefs.ListPresets());
                 Assert.Null(IfcExportPrefs.LoadPreset(preset));
             }
-            finally { IfcExportPrefs.DeletePreset(preset); }
+            finally
+            {
+                IfcExportPrefs.DeletePreset(preset);
+                if (!hadPresetDir && Directory.Exists(IfcExportPrefs.PresetDir)) Directory.Delete(IfcExportPrefs.PresetDir);
+            }
 
             var back = IfcExportPrefs.Load()!;
             Assert.Equal((IfcVersion.IFC2x3, IfcScope.Selection, true, false, true, false, false, IfcCoordinateUnit.Millimeter),

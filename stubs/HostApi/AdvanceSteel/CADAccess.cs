@@ -1,7 +1,6 @@
 // Stand-in for the CAD host's API: the steel add-on's access layer (Autodesk.AdvanceSteel.CADAccess):
 // DatabaseManager, its transactions, the class filter, object selection and the entity-to-object link.
 using Autodesk.AutoCAD.ApplicationServices;
-using AcadDatabase = Autodesk.AutoCAD.DatabaseServices.Database;
 using AcadEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using ObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 

@@ -22,13 +22,13 @@ public sealed class ConnectionObject : FilerObject
     {
         var driven = Driven();
         if (index < 0 || index >= driven.Count) throw new ArgumentOutOfRangeException(nameof(index));
-        return new DrivenConnectionObject(driven[index].Id, driven[index].ConnectedParts());
+        return new DrivenConnectionObject(driven[index].ConnectedParts());
     }
 }
 
 public sealed class DrivenConnectionObject
 {
-    internal DrivenConnectionObject(ObjectId obj, List<ObjectId> drivers) { Object = obj; Drivers = drivers; }
-    internal ObjectId Object { get; }
+    internal DrivenConnectionObject(List<ObjectId> drivers) { Drivers = drivers; }
+    /// <summary>The parts the driven object joins.</summary>
     public List<ObjectId> Drivers { get; }
 }

@@ -14,7 +14,7 @@ public sealed class Point3d
 }
 
 /// <summary>A coordinate system: origin and axes.</summary>
-public sealed class Matrix3d
+internal sealed class Matrix3d
 {
     internal Matrix3d(AcadPoint3d origin) { Origin = new Point3d(origin); }
     internal Point3d Origin { get; }

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's API: the steel add-on's modelled parts (Autodesk.AdvanceSteel.Modelling): beams and
 // their kinds, plates, gratings, bolt and anchor patterns, connection parts, special parts, concrete parts and a
-// part that is not an AtomicElement. Values are set by tests through internal setters (see SteelModel).
+// part that is not an AtomicElement. Values are set by tests through internal setters (see SteelModel). The kinds the
+// callers only know by their type name are internal.
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.ConstructionTypes;
 using Autodesk.AdvanceSteel.Connection;
@@ -37,14 +38,14 @@ public abstract class Beam : AtomicElement
     public AsPoint3d GetPointAtEnd(int index) => new(End ?? Max);
 }
 
-public sealed class StraightBeam : Beam { }
-public sealed class CompoundStraightBeam : Beam { }
-public sealed class BentBeam : Beam { }
-public sealed class PolyBeam : Beam { }
-public sealed class BeamTapered : Beam { }
-public sealed class TimberBeam : Beam { }
-public sealed class ConcreteBeam : Beam { }
-public sealed class ConcreteBentBeam : Beam { }
+internal sealed class StraightBeam : Beam { }
+internal sealed class CompoundStraightBeam : Beam { }
+internal sealed class BentBeam : Beam { }
+internal sealed class PolyBeam : Beam { }
+internal sealed class BeamTapered : Beam { }
+internal sealed class TimberBeam : Beam { }
+internal sealed class ConcreteBeam : Beam { }
+internal sealed class ConcreteBentBeam : Beam { }
 
 public abstract class PlateBase : AtomicElement
 {
@@ -58,7 +59,7 @@ public abstract class PlateBase : AtomicElement
     public double GetPaintArea() => PaintArea;
 }
 
-public sealed class Plate : PlateBase { }
+internal sealed class Plate : PlateBase { }
 
 public sealed class Grating : PlateBase
 {
@@ -102,7 +103,7 @@ public sealed class AnchorPattern : ScrewBoltPattern
 }
 
 /// <summary>A part a connection creates (a weld, a shear stud...): it holds no values the callers list.</summary>
-public sealed class ConnectionElement : AtomicElement
+internal sealed class ConnectionElement : AtomicElement
 {
     public eAssemblyLocation AssemblyLocation { get; internal set; }
     public ConnectionObject GetConnection() => Connection!;
@@ -121,14 +122,14 @@ public sealed class SpecialPart : AtomicElement
     public double GetPaintArea() => PaintArea;
 }
 
-public sealed class Slab : AtomicElement
+internal sealed class Slab : AtomicElement
 {
     public double Thickness { get; internal set; }
     public double GetWeight(int index) => WeightAt(index);
     public double GetPaintArea() => PaintArea;
 }
 
-public sealed class Wall : AtomicElement
+internal sealed class Wall : AtomicElement
 {
     public double Thickness { get; internal set; }
     public double Width { get; internal set; }
@@ -138,7 +139,7 @@ public sealed class Wall : AtomicElement
     public double GetPaintArea() => PaintArea;
 }
 
-public sealed class FootingIsolated : AtomicElement
+internal sealed class FootingIsolated : AtomicElement
 {
     public double Thickness { get; internal set; }
     public double Width { get; internal set; }
@@ -149,7 +150,7 @@ public sealed class FootingIsolated : AtomicElement
 }
 
 /// <summary>A modelled part that is not an AtomicElement (read by the callers through reflection only).</summary>
-public sealed class GenericPart : FilerObject
+internal sealed class GenericPart : FilerObject
 {
     public string Material { get; internal set; } = "";
     public string RoleDescription { get; internal set; } = "";

@@ -15,7 +15,7 @@ public struct ObjectId : IEquatable<ObjectId>
     /// <summary>The drawing-side id value of the representing entity, for the drawing ObjectId(IntPtr) constructor.</summary>
     public IntPtr AsOldId() => Repr.OldIdPtr;
 
-    public bool Equals(ObjectId other) => Repr == other.Repr;
+    public bool Equals(ObjectId other) => Repr.Equals(other.Repr);
     public override bool Equals(object? obj) => obj is ObjectId o && Equals(o);
     public override int GetHashCode() => Repr.GetHashCode();
     public override string ToString() => Repr.ToString();

@@ -17,9 +17,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             add => Core.Application.SysVarHandlers += value;
             remove => Core.Application.SysVarHandlers -= value;
         }
-        public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
-        public static bool? ShowModalWindow(System.Windows.Window window) => Core.Application.ShowModalWindow(window);
-        public static void ShowModelessWindow(System.Windows.Window window) => Core.Application.ShowModelessWindow(window);
     }
 
     public class SystemVariableChangedEventArgs : EventArgs
@@ -114,13 +111,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         internal static EventHandler<SystemVariableChangedEventArgs>? SysVarHandlers;
 
         public static DocumentCollection DocumentManager => DocumentCollection.Instance;
-
-        public static event EventHandler? Idle { add => IdleHandlers += value; remove => IdleHandlers -= value; }
-        public static event EventHandler<SystemVariableChangedEventArgs>? SystemVariableChanged
-        {
-            add => SysVarHandlers += value;
-            remove => SysVarHandlers -= value;
-        }
 
         /// <summary>Answers from the active document's state: DBMOD, CVPORT, TILEMODE (shorts), CTAB, DWGNAME, DWGPREFIX.</summary>
         public static object GetSystemVariable(string name)

@@ -19,7 +19,7 @@ public abstract class DBObject : IDisposable
     // XData by application name, in the order the applications were added
     internal readonly List<(string App, List<TypedValue> Values)> XDataApps = new();
 
-    public ObjectId ObjectId => Id;
+    internal ObjectId ObjectId => Id;
     public Handle Handle => new(HandleValue);
     public Database Database => Db!;
     public ObjectId OwnerId => Owner;

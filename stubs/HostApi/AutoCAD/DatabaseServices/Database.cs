@@ -187,7 +187,7 @@ public class Transaction : IDisposable
         for (var t = this; t != null; t = t._parent) if (t.Added.Contains(obj)) return;
         var o = new JsonObject();
         obj.Write(o, new JsonCtx(obj.Db));
-        Snapshots[obj] = o;
+        Snapshots[obj] = (JsonObject)JsonNode.Parse(o.ToJsonString())!;  // parsed form, as when read from a file
     }
 
     public void Commit()

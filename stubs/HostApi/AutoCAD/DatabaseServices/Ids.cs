@@ -22,6 +22,8 @@ public struct ObjectId : IEquatable<ObjectId>
     public bool Equals(ObjectId other) => _id == other._id;
     public override bool Equals(object? obj) => obj is ObjectId o && o._id == _id;
     public override int GetHashCode() => _id.GetHashCode();
+    public static bool operator ==(ObjectId a, ObjectId b) => a._id == b._id;
+    public static bool operator !=(ObjectId a, ObjectId b) => a._id != b._id;
     public override string ToString() => $"({_id})";
 }
 
