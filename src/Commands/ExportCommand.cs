@@ -23,7 +23,7 @@ namespace RalviLia.Commands
             if (ed == null) return;
             // Licença: Futuro, Pro ou Teste.
             if (!RalviLia.Licensing.LicenseGuard.Check(ed)) return;
-            TelemetryService.TrackCommand("STEELXEXPORTEXCEL", true, 0);
+            TelemetryService.TrackCommand("STEELXEXPORTEXCEL", true);
             ed.WriteMessage("\n" + LocalizationManager.Get("Cmd_ExportStarting"));
 
             try

@@ -45,7 +45,7 @@ namespace RalviLia.Commands
             try
             {
                 // Owner is set to the host main window so the modal wizard stays on top of it.
-                wizard = new ExportWizardWindow(elements, hasPositivesAvailable: false);
+                wizard = new ExportWizardWindow(elements, isSelection: false);
                 var helper = new WindowInteropHelper(wizard);
                 helper.Owner = Process.GetCurrentProcess().MainWindowHandle;
                 wizard.ShowDialog();

@@ -40,8 +40,7 @@ namespace RalviLia.Commands
                     return;
                 }
 
-                // Assembly mode is always allowed here (CheckAssemblyExport passed), unlike
-                // STEELXIFC, which takes it from the licence; the saved prefs pick the mode.
+                // Assembly mode is forced on, unlike STEELXIFC, which takes it from the licence.
                 var ifcExportView = new IfcExportWindow(editor, allowAssembly: true);
                 Application.ShowModelessWindow(ifcExportView);
             }

@@ -16,8 +16,6 @@ public static class LicenseGuard
 {
     internal enum Requirement { Any, Awp, AssemblyExport }
 
-    private const string SiteUrl = "https://product-site.example";
-
     /// <summary>An active paid plan or a running trial.</summary>
     public static bool Check(Editor? ed) => Gate(ed, Requirement.Any);
 
@@ -49,7 +47,7 @@ public static class LicenseGuard
                 LicenseSessionStatus.Error =>
                     "RalviLia: não foi possível validar sua licença com o servidor.",
                 LicenseSessionStatus.Trial when s.ServerConfirmed =>
-                    $"RalviLia: seu trial encerrou. Acesse {SiteUrl} para escolher seu plano.",
+                    "RalviLia: seu trial encerrou.",
                 _ =>
                     "RalviLia: licença ainda não validada pelo servidor.",
             };

@@ -42,10 +42,7 @@ public static class LicenseService
         set => _current = value ?? LicenseSession.NotLoggedIn;
     }
 
-    /// <summary>
-    /// Backend address: the first line of %APPDATA%\RalviLia\backend_url.txt when it holds an
-    /// absolute http(s) URL, else the default.
-    /// </summary>
+    /// <summary>Backend address: the text of %APPDATA%\RalviLia\backend_url.txt, else the default.</summary>
     private static string BackendUrl
     {
         get
@@ -55,9 +52,7 @@ public static class LicenseService
                 if (File.Exists(BackendFile))
                 {
                     var v = File.ReadAllText(BackendFile).Trim().TrimEnd('/');
-                    if (Uri.TryCreate(v, UriKind.Absolute, out var uri) &&
-                        (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
-                        return v;
+                    if (v.Length > 0) return v;
                 }
             }
             catch { /* default */ }
@@ -145,7 +140,6 @@ public static class LicenseService
                     Tier = cached.Tier,
                     Email = cached.Email,
                     TrialEndsAt = cached.TrialEndsAt,
-                    ServerConfirmed = true,
                 };
             }
             SaveCache(session);

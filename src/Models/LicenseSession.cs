@@ -28,7 +28,7 @@ public sealed class LicenseSession
     internal LicenseSession() { }
 
     /// <summary>A trial counts only with an end date still ahead of now.</summary>
-    public bool IsTrialRunning =>
+    private bool IsTrialRunning =>
         Status == LicenseSessionStatus.Trial && TrialEndsAt.HasValue && TrialEndsAt.Value > DateTime.UtcNow;
 
     /// <summary>An active paid plan (Active, GracePeriod) or a running trial, confirmed by the server.</summary>

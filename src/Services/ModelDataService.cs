@@ -75,8 +75,8 @@ namespace RalviLia.Services
             catch
             {
                 // On any failure the Advance Steel transaction is aborted but the records gathered
-                // so far are kept and still grouped below, even if the abort itself fails.
-                try { tr.Abort(); } catch { }
+                // so far are kept and still grouped below.
+                tr.Abort();
             }
             finally
             {

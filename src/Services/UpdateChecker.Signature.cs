@@ -15,8 +15,7 @@ public static partial class UpdateChecker
         try
         {
             var sig = Convert.FromBase64String(signature.Trim());
-            if (sig.Length != Ed25519.SignatureSize || Ed25519PublicKey.Length != Ed25519.PublicKeySize)
-                return false;
+            if (sig.Length != Ed25519.SignatureSize) return false;
             var msg = Encoding.UTF8.GetBytes(version + "\n" + downloadUrl + "\n" + sha256);
             return Ed25519.Verify(sig, 0, Ed25519PublicKey, 0, msg, 0, msg.Length);
         }

@@ -34,7 +34,7 @@ namespace RalviLia.UI
         private readonly Dictionary<string, DataGridTextColumn>  _gridCols = [];
         private readonly Dictionary<string, CheckBox>           _colChks  = [];
 
-        public ExportWizardWindow(List<ElementRecord> records, bool isSelection = false, bool hasPositivesAvailable = false)
+        public ExportWizardWindow(List<ElementRecord> records, bool isSelection = false)
         {
             InitializeComponent();
             _allRecords  = records;

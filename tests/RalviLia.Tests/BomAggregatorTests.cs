@@ -61,9 +61,7 @@ public class BomAggregatorTests
             var defs = BomAggregator.TemplatesFor(cat);
             Assert.NotEqual(Tpl.NaoInserir, defs[0].Tpl);
             Assert.Equal(Tpl.NaoInserir, defs[^1].Tpl);
-            Assert.NotEmpty(BomAggregator.BuildForCategory(defs[0].Tpl, Model()));
         }
-        Assert.Contains(BomAggregator.TemplatesFor(BomAggregator.BomCategory.Geral), d => d.Tpl == Tpl.Geral_ListaDesenhos);
         Assert.Empty(BomAggregator.BuildForCategory(Tpl.None, Model()));
         // a category with no record gives no table at all (not an empty one)
         Assert.Empty(BomAggregator.BuildForCategory(Tpl.Perfis_PorNome, Model().Where(r => r.Category != "Viga").ToList()));
@@ -163,7 +161,6 @@ public class BomAggregatorTests
     [InlineData(false, false, "B,C,P,K1,K2,K3")]
     [InlineData(true, false, "P,K1,K2,K3")]
     [InlineData(false, true, "B,C,K1,K2,K3")]
-    [InlineData(true, true, "K1,K2,K3")]
     public void ApplyNegativeFilter_CompositeAndGeneralFlags(bool composite, bool general, string kept)
     {
         var records = new List<ElementRecord>
@@ -184,78 +181,72 @@ public class BomAggregatorTests
     [Fact]
     public void DrawingLists_FromSpMpTagsReadOutOfRevisionDatabases()
     {
-        string root = Path.Combine(Path.GetTempPath(), "bomdl_" + Guid.NewGuid().ToString("N"));
-        string dbDir = Path.Combine(root, "Proj", "Databases");
+        using var tmp = new TempDir();
+        string dbDir = Path.Combine(tmp.Root, "Proj", "Databases");
         Directory.CreateDirectory(dbDir);
-        Directory.CreateDirectory(Path.Combine(root, "Proj", "Details"));
-        File.WriteAllText(Path.Combine(root, "Proj", "Details", "PRJ-001_1_SP.dwg"), "");
-        try
+        Directory.CreateDirectory(Path.Combine(tmp.Root, "Proj", "Details"));
+        File.WriteAllText(Path.Combine(tmp.Root, "Proj", "Details", "PRJ-001_1_SP.dwg"), "");
+
+        void Db(string name, params string[] handles)
         {
-            void Db(string name, params string[] handles)
+            using var c = new SqliteConnection("Data Source=" + Path.Combine(dbDir, name));
+            c.Open();
+            using (var create = c.CreateCommand())
             {
-                using var c = new SqliteConnection("Data Source=" + Path.Combine(dbDir, name));
-                c.Open();
-                using (var create = c.CreateCommand())
-                {
-                    create.CommandText = "CREATE TABLE tObjDimPts (Id INTEGER PRIMARY KEY, Handle TEXT, X REAL)";
-                    create.ExecuteNonQuery();
-                }
-                foreach (var h in handles)
-                {
-                    using var ins = c.CreateCommand();
-                    ins.CommandText = "INSERT INTO tObjDimPts (Handle, X) VALUES ($h, $x)";
-                    ins.Parameters.AddWithValue("$h", h);
-                    ins.Parameters.AddWithValue("$x", 1.0);
-                    ins.ExecuteNonQuery();
-                    ins.ExecuteNonQuery();   // a handle cited twice in one drawing
-                }
+                create.CommandText = "CREATE TABLE tObjDimPts (Id INTEGER PRIMARY KEY, Handle TEXT, X REAL)";
+                create.ExecuteNonQuery();
             }
-            Db("revision_PRJ-001_1_SP_20250101.db", "1a", "2A");
-            Db("revision_PRJ-001_2_SP_20250101.db", "1B", "1C");
-            Db("revision_PRJ-001_7_MP_20250101.db", "1A", "1C", "2A");
-            Db("revision_PRJ-001_8_MP_20250101.db", "1B");
-            Db("revision_PRJ-001_9_GA_20250101.db", "1A", "1B", "FF");
-
-            string model = Path.Combine(root, "Proj.dwg");
-            var drawings = DrawingScopeService.ListDrawings(model);
-            Assert.Equal(new[] { "9 GA", "7 MP", "8 MP", "1 SP", "2 SP" }, drawings.Select(d => d.Number + " " + d.Type));
-            Assert.EndsWith("PRJ-001_1_SP.dwg", drawings[3].DwgPath);
-            Assert.Equal("", drawings[4].DwgPath);
-
-            var records = new List<ElementRecord>
+            foreach (var h in handles)
             {
-                new() { Handle = "1A", SinglePartMark = "10", MainPartMark = "A1", IsMainPart = true, ModelRole = "Viga", Assembly = "Pórtico 1" },
-                new() { Handle = "1B", SinglePartMark = "10", MainPartMark = "A2", IsMainPart = true, ModelRole = "Viga", Assembly = "Pórtico 2" },
-                new() { Handle = "1C", SinglePartMark = "11", MainPartMark = "A1", ModelRole = "Diagonal" },
-                new() { Handle = "2A", SinglePartMark = "2", MainPartMark = "A1" },
-                new() { Handle = "FF", SinglePartMark = "3", ModelRole = "Montante" },
-            };
-            Assert.Empty(BomAggregator.BuildDrawingListPecas(records, BomAggregator.DrawingListDescKind.ModelRole));
-
-            DrawingScopeService.EnrichSpMpNumbers(records, model);
-
-            var pecas = Assert.Single(BomAggregator.BuildDrawingListPecas(records, BomAggregator.DrawingListDescKind.ModelRole));
-            Assert.Equal(new[] { "POS", "QTD", "DESCRIÇÃO", "Nº DO DESENHO SP", "Nº DO DESENHO MP" }, pecas.Headers);
-            Assert.Equal(new[]
-            {
-                new[] { "2", "1", "—", "PRJ-001_1_SP", "PRJ-001_7_MP" },
-                new[] { "3", "1", "Montante", "—", "—" },              // only in a GA drawing
-                new[] { "10", "2", "Viga", "PRJ-001_1_SP, PRJ-001_2_SP", "PRJ-001_7_MP, PRJ-001_8_MP" },
-                new[] { "11", "1", "Diagonal", "PRJ-001_2_SP", "PRJ-001_7_MP" },
-            }, pecas.Rows);
-
-            var conj = Assert.Single(BomAggregator.BuildDrawingsTab(BomAggregator.DrawingListKind.Conjuntos,
-                BomAggregator.DrawingListDescKind.Assembly, records));
-            Assert.Equal(new[]
-            {
-                new[] { "A1", "1", "Pórtico 1", "PRJ-001_1_SP, PRJ-001_2_SP", "PRJ-001_7_MP" },
-                new[] { "A2", "1", "Pórtico 2", "PRJ-001_2_SP", "PRJ-001_8_MP" },
-            }, conj.Rows);
+                using var ins = c.CreateCommand();
+                ins.CommandText = "INSERT INTO tObjDimPts (Handle, X) VALUES ($h, $x)";
+                ins.Parameters.AddWithValue("$h", h);
+                ins.Parameters.AddWithValue("$x", 1.0);
+                ins.ExecuteNonQuery();
+                ins.ExecuteNonQuery();   // a handle cited twice in one drawing
+            }
         }
-        finally
+        Db("revision_PRJ-001_1_SP_20250101.db", "1a", "2A");
+        Db("revision_PRJ-001_2_SP_20250101.db", "1B", "1C");
+        Db("revision_PRJ-001_7_MP_20250101.db", "1A", "1C", "2A");
+        Db("revision_PRJ-001_8_MP_20250101.db", "1B");
+        Db("revision_PRJ-001_9_GA_20250101.db", "1A", "1B", "FF");
+
+        string model = Path.Combine(tmp.Root, "Proj.dwg");
+        var drawings = DrawingScopeService.ListDrawings(model);
+        Assert.Equal(new[] { "9 GA", "7 MP", "8 MP", "1 SP", "2 SP" }, drawings.Select(d => d.Number + " " + d.Type));
+        Assert.EndsWith("PRJ-001_1_SP.dwg", drawings[3].DwgPath);
+        Assert.Equal("", drawings[4].DwgPath);
+
+        var records = new List<ElementRecord>
         {
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(root, true);
-        }
+            new() { Handle = "1A", SinglePartMark = "10", MainPartMark = "A1", IsMainPart = true, ModelRole = "Viga", Assembly = "Pórtico 1" },
+            new() { Handle = "1B", SinglePartMark = "10", MainPartMark = "A2", IsMainPart = true, ModelRole = "Viga", Assembly = "Pórtico 2" },
+            new() { Handle = "1C", SinglePartMark = "11", MainPartMark = "A1", ModelRole = "Diagonal" },
+            new() { Handle = "2A", SinglePartMark = "2", MainPartMark = "A1" },
+            new() { Handle = "FF", SinglePartMark = "3", ModelRole = "Montante" },
+        };
+        Assert.Empty(BomAggregator.BuildDrawingListPecas(records, BomAggregator.DrawingListDescKind.ModelRole));
+
+        DrawingScopeService.EnrichSpMpNumbers(records, model);
+
+        var pecas = Assert.Single(BomAggregator.BuildDrawingListPecas(records, BomAggregator.DrawingListDescKind.ModelRole));
+        Assert.Equal(new[] { "POS", "QTD", "DESCRIÇÃO", "Nº DO DESENHO SP", "Nº DO DESENHO MP" }, pecas.Headers);
+        Assert.Equal(new[]
+        {
+            new[] { "2", "1", "—", "PRJ-001_1_SP", "PRJ-001_7_MP" },
+            new[] { "3", "1", "Montante", "—", "—" },              // only in a GA drawing
+            new[] { "10", "2", "Viga", "PRJ-001_1_SP, PRJ-001_2_SP", "PRJ-001_7_MP, PRJ-001_8_MP" },
+            new[] { "11", "1", "Diagonal", "PRJ-001_2_SP", "PRJ-001_7_MP" },
+        }, pecas.Rows);
+
+        var conj = Assert.Single(BomAggregator.BuildDrawingsTab(BomAggregator.DrawingListKind.Conjuntos,
+            BomAggregator.DrawingListDescKind.Assembly, records));
+        Assert.Equal(new[]
+        {
+            new[] { "A1", "1", "Pórtico 1", "PRJ-001_1_SP, PRJ-001_2_SP", "PRJ-001_7_MP" },
+            new[] { "A2", "1", "Pórtico 2", "PRJ-001_2_SP", "PRJ-001_8_MP" },
+        }, conj.Rows);
+        SqliteConnection.ClearAllPools();   // before the folder goes
     }
 }

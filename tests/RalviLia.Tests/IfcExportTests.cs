@@ -21,6 +21,7 @@ public class IfcExportTests
     /// </summary>
     private static (string Text, Dictionary<int, Ent> Ents) ExportModel(IfcExportOptions options)
     {
+        using var roles = new SettingsFilesAside(IfcRoleMapping.ConfigPath);   // the default role mapping
         var dir = Directory.CreateTempSubdirectory("ralvilia-ifc");
         var doc = AcApp.DocumentManager.New(Path.Combine(dir.FullName, "model.dwg"));
         try
@@ -189,7 +190,7 @@ public class IfcExportTests
     }
 
     [Theory]
-    [InlineData(true, false, true, "-7,B2,C1,P1,Parafuso")]      // composite filter: negative beams only
+    // the composite filter alone (the default) is the export test's case
     [InlineData(false, true, true, "-5,B2,C1,P1,Parafuso")]      // general filter: other negative parts only
     [InlineData(false, false, false, "-5,B2,P1,Parafuso")]       // no mark filter; plates unticked
     public void ExportModel_AppliesNegativeMarkAndCategoryFilters(bool composite, bool general, bool plates, string expected)

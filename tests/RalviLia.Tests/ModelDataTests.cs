@@ -156,6 +156,8 @@ public class ModelDataTests
         SteelModel.Add(db, new ConnectionElement { AssemblyLocation = Loc.kInShop, Connection = SteelModel.Connect(db, a, link) });
         SteelModel.Add(db, new ConnectionElement { AssemblyLocation = Loc.kInShop, Connection = SteelModel.Connect(db, link, b) });
 
+        var logDir = Path.Combine(Path.GetTempPath(), "RalviLia");
+        bool hadLogDir = Directory.Exists(logDir);
         var recs = ModelDataService.CollectElements();
 
         var log = ModelDataService.LastConflictLogPath;
@@ -168,7 +170,11 @@ public class ModelDataTests
             Assert.Contains("conexão indireta", text);
             Assert.Single(recs.Select(r => r.MainPartHandle).Distinct());
         }
-        finally { File.Delete(log!); }
+        finally
+        {
+            File.Delete(log!);
+            if (!hadLogDir) Directory.Delete(logDir);
+        }
     }
 
     [Fact]
@@ -207,8 +213,8 @@ public class ModelDataTests
         db.Dbmod = 1;                                    // an edit
         Assert.NotSame(first, ModelCache.GetOrCollect(doc, out hit, out _));
         Assert.False(hit);
-        var second = ModelCache.GetOrCollect(doc, out hit, out _);
-        Assert.True(hit);
+        ModelCache.GetOrCollect(doc, out hit, out _);
+        Assert.True(hit);                                // the new key is kept
 
         SteelModel.Add(db, new Plate());                 // a new handle, DBMOD still 1
         var third = ModelCache.GetOrCollect(doc, out hit, out _);

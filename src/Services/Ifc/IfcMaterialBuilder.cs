@@ -12,7 +12,7 @@ internal class IfcMaterialBuilder
     /// </summary>
     private readonly Dictionary<string, int> _materialCache = new();
 
-    public IfcMaterialBuilder(IfcStepWriter w, int ownerHistoryId, bool isIfc4 = false)
+    public IfcMaterialBuilder(IfcStepWriter w, int ownerHistoryId, bool isIfc4)
     {
         _w = w;
         _ownerHistoryId = ownerHistoryId;

@@ -40,7 +40,7 @@ public sealed class IfcPropDef
 /// </summary>
 public sealed class IfcPropertyMapping
 {
-    public const string PsetRalviLia = "RalviLiaData";
+    private const string PsetRalviLia = "RalviLiaData";
 
     private const string Label = "IFCLABEL", Length = "IFCLENGTHMEASURE", Mass = "IFCMASSMEASURE", AreaM = "IFCAREAMEASURE";
 

@@ -31,7 +31,7 @@ internal class IfcPropertySetBuilder
             var propIds = new List<int>();
             foreach (var def in pset)
             {
-                if (!Included(def) || !_mapping.IsEnabled(def.PsetId, def.PropId)) continue;
+                if (!_mapping.IsEnabled(def.PsetId, def.PropId)) continue;
                 string? value = FormatValue(def, def.Read(elem, _options.ProjectData));
                 if (value == null) continue;
 
@@ -52,18 +52,6 @@ internal class IfcPropertySetBuilder
                 $"{IfcStepWriter.Str(IfcStepWriter.GlobalIdRandom())},{IfcStepWriter.Ref(_ownerHistoryId)},$,$," +
                 $"({IfcStepWriter.Ref(productId)}),{IfcStepWriter.Ref(psetId)}");
         }
-    }
-
-    /// <summary>
-    /// IncludePsetRalviLia covers the RalviLiaData set, IncludePsetAwp its AWP and INFO groups,
-    /// IncludePsetMaterial its MATERIAL group.
-    /// </summary>
-    private bool Included(IfcPropDef def)
-    {
-        if (def.PsetId == IfcPropertyMapping.PsetRalviLia && !_options.IncludePsetRalviLia) return false;
-        if ((def.Group == "AWP" || def.Group == "INFO") && !_options.IncludePsetAwp) return false;
-        if (def.Group == "MATERIAL" && !_options.IncludePsetMaterial) return false;
-        return true;
     }
 
     /// <summary>Typed STEP value such as IFCLABEL('S355') or IFCMASSMEASURE(254.4); null when empty.</summary>

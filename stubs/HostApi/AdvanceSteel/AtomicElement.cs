@@ -8,7 +8,7 @@ namespace Autodesk.AdvanceSteel.ConstructionTypes;
 public abstract class AtomicElement : FilerObject
 {
     /// <summary>Where a fastener or connection part is assembled; "InShop" in the name means shop assembly.</summary>
-    public enum eAssemblyLocation { kOnSite, kInShop, kSiteDrill, kUnknown }
+    public enum eAssemblyLocation { kOnSite, kInShop }
 
     public string Material { get; internal set; } = "";
     public string Note { get; internal set; } = "";

@@ -26,35 +26,15 @@ public static class DatabaseManager
 
 public static class TransactionManager
 {
-    internal static readonly List<Transaction> Open = new();
-
-    public static Transaction StartTransaction()
-    {
-        var tr = new Transaction();
-        Open.Add(tr);
-        return tr;
-    }
+    public static Transaction StartTransaction() => new();
 }
 
-/// <summary>A steel transaction. The callers only read steel objects, so ending it has nothing to undo.</summary>
+/// <summary>A steel transaction. The callers only read steel objects, so ending it has nothing to commit or undo.</summary>
 public sealed class Transaction
 {
-    bool _done;
     internal Transaction() { }
-
-    public void Commit()
-    {
-        if (_done) throw new InvalidOperationException("eNoActiveTransactions");
-        _done = true;
-        TransactionManager.Open.Remove(this);
-    }
-
-    public void Abort()
-    {
-        if (_done) return;
-        _done = true;
-        TransactionManager.Open.Remove(this);
-    }
+    public void Commit() { }
+    public void Abort() { }
 }
 
 public sealed class ClassTypeFilter

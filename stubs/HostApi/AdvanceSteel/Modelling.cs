@@ -63,7 +63,7 @@ internal sealed class Plate : PlateBase { }
 
 public sealed class Grating : PlateBase
 {
-    public enum eGratingType { kStandard, kVariable, kBar }
+    public enum eGratingType { kStandard, kBar }
 
     public string GratingSize { get; internal set; } = "";
     public string GratingClass { get; internal set; } = "";
@@ -91,7 +91,7 @@ public class ScrewBoltPattern : AtomicElement
 
 public sealed class AnchorPattern : ScrewBoltPattern
 {
-    public enum eAnchorType { kCastInPlace, kPostInstalled, kUnknown }
+    public enum eAnchorType { kCastInPlace }
 
     public string AnchorPartName { get; internal set; } = "";
     public eAnchorType AnchorType { get; internal set; }

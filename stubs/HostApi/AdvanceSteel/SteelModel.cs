@@ -33,10 +33,6 @@ internal static class SteelModel
 
     internal static Database? ActiveDatabase => Application.DocumentManager.MdiActiveDocument?.Database;
 
-    /// <summary>Adds the object to the active drawing's steel model (see the other overload).</summary>
-    internal static T Add<T>(T obj) where T : FilerObject
-        => Add(ActiveDatabase ?? throw new InvalidOperationException("No active drawing."), obj);
-
     /// <summary>
     /// Registers the object in the drawing's steel model and creates the entity that represents it in model space:
     /// a Solid3d with extents Min..Max on the object's layer (a ProxyEntity for a connection).

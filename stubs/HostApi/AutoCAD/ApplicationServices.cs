@@ -12,17 +12,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static DocumentCollection DocumentManager => DocumentCollection.Instance;
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static event EventHandler? Idle { add => Core.Application.IdleHandlers += value; remove => Core.Application.IdleHandlers -= value; }
-        public static event EventHandler<SystemVariableChangedEventArgs>? SystemVariableChanged
-        {
-            add => Core.Application.SysVarHandlers += value;
-            remove => Core.Application.SysVarHandlers -= value;
-        }
+        /// <summary>No system variable the plug-in watches (WSCURRENT) changes in the stand-in: never raised.</summary>
+        public static event EventHandler<SystemVariableChangedEventArgs>? SystemVariableChanged { add { } remove { } }
     }
 
     public class SystemVariableChangedEventArgs : EventArgs
     {
-        internal SystemVariableChangedEventArgs(string name) { Name = name; }
-        public string Name { get; }
+        internal SystemVariableChangedEventArgs() { }
+        public string Name { get; } = "";
     }
 
     public sealed class DocumentCollection
@@ -46,7 +43,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Open(string fileName, bool forReadOnly)
         {
             var db = Persistence.Load(fileName);
-            var doc = new Document(db, forReadOnly);
+            var doc = new Document(db);
             MdiActiveDocument = doc;
             return doc;
         }
@@ -56,7 +53,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var db = Database.CreateEmpty();
             db.Filename = string.IsNullOrEmpty(fileName) ? "" : Path.GetFullPath(fileName);
-            var doc = new Document(db, false);
+            var doc = new Document(db);
             MdiActiveDocument = doc;
             return doc;
         }
@@ -73,15 +70,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class Document
     {
-        internal Document(Database db, bool readOnly)
+        internal Document(Database db)
         {
             Database = db;
-            ReadOnly = readOnly;
             Editor = new Editor(this);
         }
 
-        internal bool ReadOnly { get; }
-        internal int LockCount;
         public Database Database { get; }
         public Editor Editor { get; }
 
@@ -91,15 +85,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
             => SentStrings.Add(command);
 
-        public DocumentLock LockDocument() => new(this);
+        /// <summary>The stand-in runs on one thread: a lock has nothing to guard.</summary>
+        public DocumentLock LockDocument() => new();
     }
 
     public sealed class DocumentLock : IDisposable
     {
-        internal DocumentLock(Document doc) { Document = doc; doc.LockCount++; }
-        internal Document Document { get; }
-        bool _disposed;
-        public void Dispose() { if (!_disposed) { _disposed = true; Document.LockCount--; } }
+        internal DocumentLock() { }
+        public void Dispose() { }
     }
 }
 
@@ -108,11 +101,10 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     public static class Application
     {
         internal static EventHandler? IdleHandlers;
-        internal static EventHandler<SystemVariableChangedEventArgs>? SysVarHandlers;
 
         public static DocumentCollection DocumentManager => DocumentCollection.Instance;
 
-        /// <summary>Answers from the active document's state: DBMOD, CVPORT, TILEMODE (shorts), CTAB, DWGNAME, DWGPREFIX.</summary>
+        /// <summary>Answers from the active document's state: DBMOD and CVPORT (shorts), the ones the plug-in reads.</summary>
         public static object GetSystemVariable(string name)
         {
             var db = DocumentCollection.Instance.MdiActiveDocument?.Database;
@@ -121,22 +113,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             {
                 "DBMOD" => db.Dbmod,
                 "CVPORT" => db.Cvport,
-                "TILEMODE" => (short)(db.TileMode ? 1 : 0),
-                "CTAB" => db.CurrentLayoutName,
-                "DWGNAME" => Path.GetFileName(db.Filename),
-                "DWGPREFIX" => Path.GetDirectoryName(db.Filename) + Path.DirectorySeparatorChar,
                 _ => null!,
             };
         }
 
-        /// <summary>Writes the alert to the console (no dialog in the stand-in) and keeps it in <see cref="Alerts"/>.</summary>
-        public static void ShowAlertDialog(string message)
-        {
-            Alerts.Add(message);
-            Console.Out.WriteLine("[alert] " + message);
-        }
-
-        internal static readonly List<string> Alerts = new();
+        /// <summary>Writes the alert to the console (no dialog in the stand-in).</summary>
+        public static void ShowAlertDialog(string message) => Console.Out.WriteLine("[alert] " + message);
 
         public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
 
@@ -144,7 +126,5 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         /// <summary>The host's idle event (the example host raises it after each command).</summary>
         internal static void RaiseIdle() => IdleHandlers?.Invoke(null, EventArgs.Empty);
-
-        internal static void RaiseSystemVariableChanged(string name) => SysVarHandlers?.Invoke(null, new SystemVariableChangedEventArgs(name));
     }
 }

@@ -3,7 +3,6 @@
 using System.IO;
 using System.Collections;
 using System.Globalization;
-using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -134,9 +133,6 @@ public sealed class Editor
 
     /// <summary>Every string written with WriteMessage, in order.</summary>
     internal List<string> Messages { get; } = new();
-    /// <summary>The ids last given to SetImpliedSelection.</summary>
-    internal ObjectId[] ImpliedSelection { get; private set; } = Array.Empty<ObjectId>();
-    internal int RegenCount { get; private set; }
 
     /// <summary>The whole message log as one string.</summary>
     internal string MessageLog => string.Concat(Messages);
@@ -147,9 +143,10 @@ public sealed class Editor
         Console.Out.Write(message);
     }
 
-    public void Regen() => RegenCount++;
+    /// <summary>Nothing is drawn and no command reads the pickfirst set in the stand-in: both do nothing.</summary>
+    public void Regen() { }
 
-    public void SetImpliedSelection(ObjectId[] selectedObjects) => ImpliedSelection = selectedObjects ?? Array.Empty<ObjectId>();
+    public void SetImpliedSelection(ObjectId[] selectedObjects) { }
 
     // ---- scripted prompts ----
 
@@ -286,7 +283,7 @@ public sealed class Editor
         return new(PromptStatus.OK, line);
     }
 
-    /// <summary>Every entity of model space and the layouts that passes the filter (DXF name 0, layer 8; wildcards * ?).</summary>
+    /// <summary>Every entity of model space and the layouts whose DXF name (code 0) is the filter's.</summary>
     public PromptSelectionResult SelectAll(SelectionFilter filter)
     {
         var db = _doc.Database;
@@ -294,16 +291,8 @@ public sealed class Editor
             .Select(l => l.BlockTableRecordId.Resolve()).OfType<BlockTableRecord>()
             .SelectMany(b => b.Entities).Select(i => i.Resolve()).OfType<Entity>().Where(e => !e.Erased);
         foreach (var tv in filter.Values)
-        {
-            var pattern = tv.Value?.ToString() ?? "";
-            if (tv.TypeCode == (short)DxfCode.Start) ents = ents.Where(e => Matches(e.DxfName, pattern));
-            else if (tv.TypeCode == 8) ents = ents.Where(e => Matches(e.Layer, pattern));
-        }
+            if (tv.TypeCode == (short)DxfCode.Start) ents = ents.Where(e => string.Equals(e.DxfName, tv.Value?.ToString(), StringComparison.OrdinalIgnoreCase));
         var ids = ents.Select(e => e.Id).ToList();
         return ids.Count == 0 ? new(PromptStatus.Error, null) : new(PromptStatus.OK, new SelectionSet(ids));
     }
-
-    static bool Matches(string value, string patterns)
-        => patterns.Split(',').Any(p => Regex.IsMatch(value,
-               "^" + Regex.Escape(p.Trim()).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase));
 }

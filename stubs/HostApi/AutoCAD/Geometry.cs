@@ -81,19 +81,10 @@ public sealed class LineSegment3d : Curve3d
     public override Point3d EvaluatePoint(double param) => StartPoint.Add((EndPoint - StartPoint) * param);
 }
 
-/// <summary>Circular arc; the parameter is the angle in radians from the reference vector.</summary>
-public sealed class CircularArc3d : Curve3d
+/// <summary>Circular arc. The stand-in's solids are boxes, whose edges are all straight: none is ever made.</summary>
+public abstract class CircularArc3d : Curve3d
 {
-    readonly Point3d _center; readonly Vector3d _ref, _perp; readonly double _radius, _start, _end;
-    internal CircularArc3d(Point3d center, Vector3d normal, Vector3d refVector, double radius, double startAngle, double endAngle)
-    {
-        _center = center; _radius = radius; _start = startAngle; _end = endAngle;
-        _ref = refVector * (1 / refVector.Length);
-        var p = normal.CrossProduct(_ref); _perp = p * (1 / p.Length);
-    }
-    public override Interval GetInterval() => new(_start, _end);
-    public override Point3d EvaluatePoint(double param)
-        => _center.Add(_ref * (_radius * Math.Cos(param))).Add(_perp * (_radius * Math.Sin(param)));
+    CircularArc3d() { }
 }
 
 /// <summary>A curve that wraps a native one.</summary>

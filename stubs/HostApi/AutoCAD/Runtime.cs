@@ -11,10 +11,9 @@ public enum CommandFlags
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public sealed class CommandMethodAttribute : Attribute
 {
-    public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
-    public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+    public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
+    public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) { }
     internal string GlobalName { get; }
-    internal CommandFlags Flags { get; }
 }
 
 public interface IExtensionApplication
@@ -31,14 +30,12 @@ public sealed class RXClass
     public string DxfName { get; }
 }
 
-/// <summary>Progress meter of the status bar; here it writes its caption and progress to the console.</summary>
+/// <summary>Progress meter of the status bar; here it writes its caption to the console and shows no bar.</summary>
 public sealed class ProgressMeter : IDisposable
 {
-    int _limit, _pos;
-    internal string? Caption { get; private set; }
-    public void Start(string displayString) { Caption = displayString; _pos = 0; Console.Out.WriteLine(displayString); }
-    public void SetLimit(int max) => _limit = max;
-    public void MeterProgress() => _pos = Math.Min(_pos + 1, Math.Max(_limit, _pos + 1));
-    public void Stop() => Caption = null;
-    public void Dispose() => Stop();
+    public void Start(string displayString) => Console.Out.WriteLine(displayString);
+    public void SetLimit(int max) { }
+    public void MeterProgress() { }
+    public void Stop() { }
+    public void Dispose() { }
 }

@@ -9,18 +9,15 @@ namespace Autodesk.Windows;
 public static class ComponentManager
 {
     /// <summary>The host's ribbon (present from the start in the stand-in).</summary>
-    public static RibbonControl? Ribbon { get; internal set; } = new RibbonControl();
+    public static RibbonControl? Ribbon { get; } = new RibbonControl();
 
-    public static event EventHandler<RibbonItemEventArgs>? ItemInitialized;
-
-    /// <summary>Raises ItemInitialized, as the host does when its ribbon items are built.</summary>
-    internal static void RaiseItemInitialized(RibbonItem? item) => ItemInitialized?.Invoke(null, new RibbonItemEventArgs(item));
+    /// <summary>The stand-in's ribbon is there from the start and builds no items later: never raised.</summary>
+    public static event EventHandler<RibbonItemEventArgs>? ItemInitialized { add { } remove { } }
 }
 
 public class RibbonItemEventArgs : EventArgs
 {
-    internal RibbonItemEventArgs(RibbonItem? item) { Item = item; }
-    internal RibbonItem? Item { get; }
+    internal RibbonItemEventArgs() { }
 }
 
 public class RibbonControl

@@ -42,7 +42,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
 }
 
 /// <summary>A named table of records (layers, blocks, text styles); names compare case-insensitively.</summary>
-public abstract class SymbolTable : DBObject, IEnumerable
+public abstract class SymbolTable : DBObject
 {
     internal readonly List<ObjectId> Records = new();
 
@@ -58,8 +58,6 @@ public abstract class SymbolTable : DBObject, IEnumerable
         Records.Add(id);
         return id;
     }
-
-    public IEnumerator GetEnumerator() => Records.Where(r => !r.IsErased).ToList().GetEnumerator();
 
     internal SymbolTableRecord? Find(string key)
         => Records.Select(r => r.Resolve()).OfType<SymbolTableRecord>()
@@ -209,8 +207,8 @@ public sealed class Xrecord : DBObject
 public sealed class Layout : DBObject
 {
     internal override string DxfName => "LAYOUT";
-    public string LayoutName { get; set; } = "";
-    public int TabOrder { get; set; }
+    public string LayoutName { get; internal set; } = "";
+    public int TabOrder { get; internal set; }
     public bool ModelType { get; internal set; }
     public ObjectId BlockTableRecordId { get; internal set; }
 

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public abstract class DBObject : IDisposable
+public abstract class DBObject
 {
     internal Database? Db;
     internal long HandleValue;
@@ -81,8 +81,6 @@ public abstract class DBObject : IDisposable
 
     public ObjectIdCollection GetPersistentReactorIds() => new(Reactors);
 
-    public void Dispose() { }
-
     internal virtual string DxfName => GetType().Name.ToUpperInvariant();
 
     /// <summary>Drops a child (an entry, an entity, a record) when its addition is undone.</summary>
@@ -113,16 +111,15 @@ public abstract class Entity : DBObject
     public string Layer
     {
         get => _layer;
-        set => _layer = value;
+        internal set => _layer = value;
     }
 
     public ObjectId LayerId
     {
-        get => (Db ?? HostApplicationServices.WorkingDatabase)?.LayerIdOf(_layer) ?? default;
         set { if (value.Resolve() is LayerTableRecord r) _layer = r.Name; }
     }
 
-    public bool Visible { get; set; } = true;
+    public bool Visible { get; internal set; } = true;
 
     public Color Color { get; internal set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
 

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public sealed class Database : IDisposable
+public sealed class Database
 {
     /// <summary>Steel side's hooks (assigned by the steel stand-in): write/read the top-level "steel" property.</summary>
     internal static Func<Database, JsonNode?>? SaveSteel;
@@ -32,21 +32,13 @@ public sealed class Database : IDisposable
     internal ObjectId BlockTableId;
     internal ObjectId TextStyleTableId;
     internal ObjectId TableStyleDictionaryId;
-    public ObjectId Tablestyle { get; set; }
-    public ObjectId Textstyle { get; set; }
+    public ObjectId Tablestyle { get; internal set; }
+    public ObjectId Textstyle { get; internal set; }
     public Handle Handseed => new(NextHandle);
     public DatabaseSummaryInfo SummaryInfo => new(CustomProperties);
 
     /// <summary>Model space in the Model tab; the current layout's paper space otherwise.</summary>
-    public bool TileMode
-    {
-        get => CurrentLayoutName.Equals("Model", StringComparison.OrdinalIgnoreCase);
-        set
-        {
-            if (value) CurrentLayoutName = "Model";
-            else if (TileMode) CurrentLayoutName = LayoutsByTab().FirstOrDefault(l => !l.ModelType)?.LayoutName ?? CurrentLayoutName;
-        }
-    }
+    public bool TileMode => CurrentLayoutName.Equals("Model", StringComparison.OrdinalIgnoreCase);
 
     public ObjectId CurrentSpaceId
         => LayoutsByTab().FirstOrDefault(l => l.LayoutName.Equals(CurrentLayoutName, StringComparison.OrdinalIgnoreCase))?.BlockTableRecordId
@@ -63,8 +55,6 @@ public sealed class Database : IDisposable
         Dbmod = 0;
     }
 
-    public void Dispose() { }
-
     // ---- plumbing ----
 
     internal ObjectId ModelSpaceId
@@ -74,9 +64,6 @@ public sealed class Database : IDisposable
         => LayoutDictionaryId.Resolve() is DBDictionary d
             ? d.Entries.Select(e => e.Value.Resolve()).OfType<Layout>().Where(l => !l.Erased).OrderBy(l => l.TabOrder)
             : Enumerable.Empty<Layout>();
-
-    internal ObjectId LayerIdOf(string name)
-        => (LayerTableId.Resolve() as SymbolTable)?.Find(name)?.Id ?? default;
 
     /// <summary>Adds an object under a new handle, owned by <paramref name="owner"/>; an open transaction can undo it.</summary>
     internal ObjectId AddObject(DBObject obj, ObjectId owner)

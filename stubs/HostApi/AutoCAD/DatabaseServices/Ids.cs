@@ -22,8 +22,6 @@ public struct ObjectId : IEquatable<ObjectId>
     public bool Equals(ObjectId other) => _id == other._id;
     public override bool Equals(object? obj) => obj is ObjectId o && o._id == _id;
     public override int GetHashCode() => _id.GetHashCode();
-    public static bool operator ==(ObjectId a, ObjectId b) => a._id == b._id;
-    public static bool operator !=(ObjectId a, ObjectId b) => a._id != b._id;
     public override string ToString() => $"({_id})";
 }
 
@@ -54,13 +52,12 @@ public struct TypedValue
     public override string ToString() => $"({TypeCode},{Value})";
 }
 
-public sealed class ResultBuffer : IEnumerable, IDisposable
+public sealed class ResultBuffer : IEnumerable
 {
     internal readonly List<TypedValue> Values = new();
     public ResultBuffer(params TypedValue[] values) { Values.AddRange(values); }
     internal TypedValue[] AsArray() => Values.ToArray();
     public IEnumerator GetEnumerator() => Values.GetEnumerator();
-    public void Dispose() { }
 }
 
 public sealed class ObjectIdCollection : IEnumerable

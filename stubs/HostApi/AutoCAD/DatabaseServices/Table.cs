@@ -38,7 +38,6 @@ public sealed class Table : Entity
 
     internal const double DefaultRowHeight = 9.0, DefaultColumnWidth = 63.5;
     internal State S = new();
-    internal ObjectId TextStyleDefault;
 
     public Table() { Rows = new RowsCollection(this); Columns = new ColumnsCollection(this); }
 
@@ -52,11 +51,10 @@ public sealed class Table : Entity
     public double Height => S.RowHeights.Sum();
     internal double Width => S.ColumnWidths.Sum();
 
-    /// <summary>Takes layer, style and text style from the database.</summary>
+    /// <summary>Takes layer and table style from the database.</summary>
     public void SetDatabaseDefaults(Database db)
     {
         TableStyle = db.Tablestyle;
-        TextStyleDefault = db.Textstyle;
         Layer = "0";
     }
 
