@@ -23,9 +23,9 @@ public class CotarCommand
         if (doc == null || ed == null) return;
 
         var db = doc.Database;
-        // In a layout, dimensioning needs an active model-space viewport; CVPORT 1 is the
-        // paper-space viewport itself.
-        if (!db.TileMode && (short)Application.GetSystemVariable("CVPORT") != 1)
+        // Dimensioning needs paper space with the paper-space viewport itself active (CVPORT 1);
+        // model space and a model-space viewport in a layout are refused.
+        if (db.TileMode || (short)Application.GetSystemVariable("CVPORT") != 1)
         { ed.WriteMessage($"\n{LocalizationManager.Get("Cmd_CotarPaperSpace")}"); return; }
 
         // 1 — detail selection (ESC cancels the whole command)

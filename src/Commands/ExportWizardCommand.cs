@@ -26,8 +26,8 @@ namespace RalviLia.Commands
             List<ElementRecord> elements;
             try
             {
-                // Positives are included here, unlike the direct export, though the wizard is told
-                // none are available.
+                // Parts with negative marks are included here, unlike the direct export; the wizard
+                // gets the whole model (not a selection) and filters them with its own checkboxes.
                 elements = ModelDataService.CollectElements(includeNegatives: true);
                 DrawingListService.EnrichWithDrawingData(elements, doc?.Database.Filename);
             }

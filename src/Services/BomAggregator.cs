@@ -277,7 +277,8 @@ public static class BomAggregator
             {
                 var first = pg.First();
                 int qty = (int)Math.Max(1.0, Math.Round((double)Qty(pg) / assemblyCount));
-                double unit = Math.Round(Weight(first), 3);
+                // Um registro de parafuso pesa o padrão inteiro: a unidade é o peso de um parafuso.
+                double unit = Math.Round(Weight(first) / (first.Category == "Parafuso" ? Math.Max(1, first.BoltCount) : 1), 3);
                 double rowTotal = Math.Round(unit * qty, 2);
                 total += rowTotal;
                 t.Rows.Add(new[]

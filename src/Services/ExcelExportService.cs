@@ -310,9 +310,10 @@ namespace RalviLia.Services
 					// which becomes 2. Math.Round defaults to round-half-to-even, so 2.5 becomes
 					// 2. The row therefore need not multiply back to the group total.
 					int qtyPerAssmebly = (int)Math.Max(1.0, Math.Round((double)groupTotalQty / (double)assemblyCount));
-					double unitWeight = Math.Round(first.WeightKg, 3);
+					double unitWeight = Math.Round(isBolt ? (first.WeightKg / (double)Math.Max(1, first.BoltCount)) : first.WeightKg, 3);
 					// Uses the first record's weight as the unit weight for every part in the mark
-					// group. This row is then summed into "TOTAL EM UM CONJUNTO".
+					// group; a bolt record weighs its whole pattern, so its unit is one bolt's share.
+					// This row is then summed into "TOTAL EM UM CONJUNTO".
 					double totalWeight = Math.Round(unitWeight * (double)qtyPerAssmebly, 2);
 					// Only beams show a length, rounded to whole mm.
 					string lengthMm = ((!isBeam) ? "" : Math.Round(first.LengthNet, 0).ToString("0"));

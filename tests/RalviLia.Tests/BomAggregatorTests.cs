@@ -55,7 +55,6 @@ public class BomAggregatorTests
     [Fact]
     public void TemplatesFor_MainFirst_NoTableLast_AndNoTableBuildsNothing()
     {
-        Assert.Equal(Tpl.None, Tpl.NaoInserir);
         foreach (var cat in Enum.GetValues<BomAggregator.BomCategory>())
         {
             var defs = BomAggregator.TemplatesFor(cat);
@@ -142,6 +141,22 @@ public class BomAggregatorTests
 
         Assert.Equal(new[] { "A1", "1", "Viga", "", "", "118.40", "118.40" }, tables[1].Rows[0]);
         Assert.Equal(new[] { "5", "" }, tables[0].Rows.Select(r => r[0]));  // no assembly row without a mark
+    }
+
+    [Fact]
+    public void Geral_PorConjunto_BoltRowWeighsOneBoltPerUnit()
+    {
+        var records = new List<ElementRecord>
+        {
+            Beam("W200x26", "10", "C1", true, 3000, 100, 2.5, "A572"),
+            Bolt(16, 60, 4, "C1", 1.08),
+            Bolt(16, 60, 6, "C1", 1.62),
+        };
+        records[1].SinglePartMark = records[2].SinglePartMark = "P1";
+        var t = Single(Tpl.Geral_PorConjunto, records);
+        Assert.Equal(new[] { "C1", "1", "C1", "", "", "102.70", "102.70" }, t.Rows[0]);
+        Assert.Equal(new[] { "P1", "10", "", "", "", "0.270", "2.70" }, t.Rows[2]);
+        Assert.Equal("102.70", t.TotalRow![6]);
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public class IfcExportTests
     /// Column P1 + base plate C1 + shop bolts (assembly A1), beam B2, and two parts with negative
     /// marks: a beam "-5" and a plate "-7".
     /// </summary>
-    private static (string Text, Dictionary<int, Ent> Ents) ExportModel(IfcExportOptions options)
+    private static (string Text, Dictionary<int, Ent> Ents) ExportModel(IfcExportOptions options, string basePlateMaterial = "S275")
     {
         using var roles = new SettingsFilesAside(IfcRoleMapping.ConfigPath);   // the default role mapping
         var dir = Directory.CreateTempSubdirectory("ralvilia-ifc");
@@ -30,7 +30,7 @@ public class IfcExportTests
             var col = SteelModel.Add(db, new StraightBeam { ProfSectionName = "HEA200", Material = "S355", PureRole = "Column",
                 SinglePartMark = "P1", MainPartMark = "A1", IsMainPart = true, Length = 3000, Weights = new[] { 127_500.0 },
                 Min = new Point3d(0, 0, 0), Max = new Point3d(200, 200, 3000) });
-            var bp = SteelModel.Add(db, new Plate { Material = "S275", Thickness = 20, Width = 300,
+            var bp = SteelModel.Add(db, new Plate { Material = basePlateMaterial, Thickness = 20, Width = 300,
                 SinglePartMark = "C1", MainPartMark = "A1", Min = new Point3d(-50, -50, -20), Max = new Point3d(250, 250, 0) });
             var conn = SteelModel.Connect(db, col, bp);
             SteelModel.Add(db, new ScrewBoltPattern { Standard = "ISO 4017", Grade = "8.8", ScrewDiameter = 16, ScrewLength = 60,
@@ -187,6 +187,16 @@ public class IfcExportTests
         Assert.Equal(aggregated.Count, aggregated.Distinct().Count());
         Assert.All(products.Values, p => Assert.True(aggregated.Contains(p.Id) ^ contained.Contains(p.Id)));
         Assert.All(OfType(e, "IFCELEMENTASSEMBLY"), a => Assert.Contains(a.Id, contained));
+    }
+
+    [Fact]
+    public void ExportModel_AssemblyMode_ConcretePartHasOnlyItsAssemblyAsParent()
+    {
+        var (_, e) = ExportModel(new IfcExportOptions { GroupByAssembly = true, IncludeRealGeometry = false }, "Concreto C30");
+        int slab = ProductsByName(e)["C1"].Id;
+        var parents = OfType(e, "IFCRELCONTAINEDINSPATIALSTRUCTURE").Where(x => Refs(x.A[4]).Contains(slab)).Select(x => x.A[2])
+            .Concat(OfType(e, "IFCRELAGGREGATES").Where(x => Refs(x.A[5]).Contains(slab)).Select(x => e[R(x.A[4])].A[2]));
+        Assert.Equal(new[] { "'A1'" }, parents);
     }
 
     [Theory]

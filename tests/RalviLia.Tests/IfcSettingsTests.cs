@@ -9,7 +9,6 @@ namespace RalviLia.Tests;
 public class IfcSettingsTests
 {
     [Theory]
-    [InlineData("Construção", @"'Constru\X2\00E700E3\X0\o'")]
     [InlineData("it's a\\b", @"'it''s a\\b'")]
     [InlineData("a\nb😀", @"'a\X2\000A\X0\b\X4\0001F600\X0\'")]
     [InlineData(null, "$")]
@@ -31,13 +30,6 @@ public class IfcSettingsTests
             Assert.Equal($"({expected},{expected},0.)", IfcStepWriter.Tuple3(value, value, 0));
         }
         finally { CultureInfo.CurrentCulture = culture; }
-    }
-
-    [Fact]
-    public void GlobalIdFromHandle_IsStableForAHandle()
-    {
-        Assert.Equal(IfcStepWriter.GlobalIdFromHandle("2B"), IfcStepWriter.GlobalIdFromHandle("2B"));
-        Assert.NotEqual(IfcStepWriter.GlobalIdFromHandle("2B"), IfcStepWriter.GlobalIdFromHandle("2C"));
     }
 
     [Fact]

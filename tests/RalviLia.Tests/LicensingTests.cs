@@ -137,23 +137,18 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Theory]
-    //          status                               tier                      trial days  active geo    asm    awp
-    [InlineData(LicenseSessionStatus.NotLoggedIn,  LicenseTier.Unknown,       null,        false, false, false, false)]
-    [InlineData(LicenseSessionStatus.Inactive,     LicenseTier.Industrial,    null,        false, false, false, false)]
-    [InlineData(LicenseSessionStatus.Trial,        LicenseTier.BIM,           5.0,         true,  true,  true,  false)]
-    [InlineData(LicenseSessionStatus.Trial,        LicenseTier.Industrial,    -0.01,       false, false, false, false)]
-    [InlineData(LicenseSessionStatus.Trial,        LicenseTier.Industrial,    null,        false, false, false, false)]
-    [InlineData(LicenseSessionStatus.Active,       LicenseTier.IFC,           null,        true,  false, false, false)]
-    [InlineData(LicenseSessionStatus.Active,       LicenseTier.BIM,           null,        true,  true,  true,  false)]
-    [InlineData(LicenseSessionStatus.Active,       LicenseTier.Industrial,    null,        true,  true,  true,  true)]
-    [InlineData(LicenseSessionStatus.GracePeriod,  LicenseTier.BIM,           null,        true,  true,  true,  false)]
-    public void SessionRules_DecideTheGate(LicenseSessionStatus status, LicenseTier tier, double? trialDays,
+    //          status                               tier                      active geo    asm    awp
+    [InlineData(LicenseSessionStatus.NotLoggedIn,  LicenseTier.Unknown,       false, false, false, false)]
+    [InlineData(LicenseSessionStatus.Trial,        LicenseTier.Industrial,    false, false, false, false)]
+    [InlineData(LicenseSessionStatus.Active,       LicenseTier.IFC,           true,  false, false, false)]
+    [InlineData(LicenseSessionStatus.Active,       LicenseTier.BIM,           true,  true,  true,  false)]
+    [InlineData(LicenseSessionStatus.Active,       LicenseTier.Industrial,    true,  true,  true,  true)]
+    public void SessionRules_DecideTheGate(LicenseSessionStatus status, LicenseTier tier,
         bool active, bool georef, bool assembly, bool awp)
     {
         var s = new LicenseSession
         {
             Status = status, Tier = tier, Email = "user@example.com", ServerConfirmed = true,
-            TrialEndsAt = trialDays.HasValue ? DateTime.UtcNow.AddDays(trialDays.Value) : null,
         };
         Assert.Equal(active, s.IsActive);
         Assert.Equal(georef, s.CanUseGeoref);

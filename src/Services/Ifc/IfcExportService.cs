@@ -117,8 +117,10 @@ namespace RalviLia.Services.Ifc
             // 1. Containment dedicado
             WriteNamedContainment(writer, hierarchy, "Conjunto", structElements);
             // Each helper returns early on an empty list, so a model without concrete or loose
-            // fasteners writes no empty containment or group.
-            WriteNamedContainment(writer, hierarchy, "Elementos Concreto", concreteIds);
+            // fasteners writes no empty containment or group. A concrete part that went into an
+            // assembly is contained through its assembly, so it is left out here.
+            var containedIds = new HashSet<int>(mapper.ElementIds);
+            WriteNamedContainment(writer, hierarchy, "Elementos Concreto", concreteIds.Where(containedIds.Contains).ToList());
             if (looseFixIds != null)
                 WriteNamedContainment(writer, hierarchy, "Fixadores de Montagem", looseFixIds);
 
