@@ -75,7 +75,8 @@ namespace RalviLia.Commands
             {
                 window = new BomListWindow(records.Count, drawings, records, revision);
 
-                IntPtr hwnd = Process.GetCurrentProcess().MainWindowHandle;
+                using var self = Process.GetCurrentProcess();
+                IntPtr hwnd = self.MainWindowHandle;
                 new WindowInteropHelper(window).Owner = hwnd;
 
                 window.ShowDialog();
@@ -223,7 +224,8 @@ namespace RalviLia.Commands
                     if (grupos.Count > 1)
                     {
                         var pick = new AssemblyPickWindow(grupos.Select(g => new KeyValuePair<string, int>(g.Key, g.Count())));
-                        new WindowInteropHelper(pick).Owner = Process.GetCurrentProcess().MainWindowHandle;
+                        using (var self = Process.GetCurrentProcess())
+                            new WindowInteropHelper(pick).Owner = self.MainWindowHandle;
                         pick.ShowDialog();
                         if (!pick.Confirmed)
                         {

@@ -65,8 +65,8 @@ namespace RalviLia.Commands
                 var items = new List<string>();
                 foreach (var item in e2)
                 {
-                    items.Add(item?.ToString() ?? "(null)");
                     if (items.Count >= 5) { items.Add("..."); break; }
+                    items.Add(item?.ToString() ?? "(null)");
                 }
                 return $"[{string.Join(", ", items)}]";
             }

@@ -187,7 +187,7 @@ namespace RalviLia.Commands
                 var items = new List<string>();
                 // Lists are cut at 10 items plus "..." so long collections keep report lines
                 // short.
-                foreach (var item in ie) { items.Add(item?.ToString() ?? "(null)"); if (items.Count >= 10) { items.Add("..."); break; } }
+                foreach (var item in ie) { if (items.Count >= 10) { items.Add("..."); break; } items.Add(item?.ToString() ?? "(null)"); }
                 return $"[{string.Join(", ", items)}]";
             }
             return v.ToString() ?? "(null)";

@@ -398,7 +398,7 @@ namespace RalviLia.Commands
             if (val is IEnumerable enumerable && val is not string)
             {
                 var items = new List<string>();
-                foreach (var item in enumerable) { items.Add(item?.ToString() ?? "(null)"); if (items.Count >= 10) { items.Add("..."); break; } }
+                foreach (var item in enumerable) { if (items.Count >= 10) { items.Add("..."); break; } items.Add(item?.ToString() ?? "(null)"); }
                 // The count shown includes the "..." entry, so a truncated list reports 11 items.
                 return $"[{items.Count} items]: {string.Join(", ", items)}";
             }

@@ -66,7 +66,7 @@ namespace RalviLia.Commands
                 var items = new List<string>();
                 // Collections are cut at 5 items, shorter than the 10 used by the other
                 // formatters; float is formatted here too, with G6 like double.
-                foreach (var item in ie) { items.Add(item?.ToString() ?? "(null)"); if (items.Count >= 5) { items.Add("..."); break; } }
+                foreach (var item in ie) { if (items.Count >= 5) { items.Add("..."); break; } items.Add(item?.ToString() ?? "(null)"); }
                 return $"[{string.Join(", ", items)}]";
             }
             return v.ToString() ?? "(null)";

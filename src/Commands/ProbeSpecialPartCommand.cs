@@ -233,8 +233,8 @@ namespace RalviLia.Commands
                 {
                     while (en.MoveNext())
                     {
-                        parts.Add(en.Current?.ToString() ?? "(null)");
                         if (parts.Count >= 10) { parts.Add("..."); break; }
+                        parts.Add(en.Current?.ToString() ?? "(null)");
                     }
                 }
                 finally

@@ -111,7 +111,8 @@ public static class AwpDataService
     // ------------------------------------------------------------------ //
 
     /// <summary>
-    /// Writes AwpData to the given entity IDs inside their ExtensionDictionaries.
+    /// Writes AwpData to the given entity IDs inside their ExtensionDictionaries. Throws when the
+    /// transactions cannot be started or committed, so nothing is reported as stored.
     /// </summary>
     public static void Write(IEnumerable<Autodesk.AdvanceSteel.CADLink.Database.ObjectId> asIds, AwpData data)
     {
@@ -213,6 +214,7 @@ public static class AwpDataService
         catch
         {
             try { asTr.Abort(); } catch { }
+            throw;
         }
         finally
         {

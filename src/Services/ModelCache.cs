@@ -19,6 +19,7 @@ namespace RalviLia.Services
         private static short _cachedDbmod = -1;
         private static long  _cachedHandleSeed = -1;
         private static int   _cachedRemovedNeg = 0;
+        private static DateTime _cachedSaved;
 
         /// <summary>Returns element list + how many have negative marks.</summary>
         public static List<ElementRecord> GetOrCollect(Document doc, out bool fromCache, out int negCount)
@@ -45,12 +46,20 @@ namespace RalviLia.Services
             long hs = 0;
             try { hs = db.Handseed.Value; } catch { }
 
-            // A hit needs all three keys to match the last collection; any edit bumps DBMOD or the
-            // handle seed, and opening another drawing changes the filename.
+            // Every save rewrites the drawing file, so its time tells one save from the next.
+            DateTime saved = DateTime.MinValue;
+            try { saved = System.IO.File.GetLastWriteTimeUtc(fname); } catch { }
+
+            // A hit needs the objects unmodified since the last save (DBMOD bit 1 clear) and all
+            // four keys to match the last collection. DBMOD is only a flag: once set, further
+            // edits of existing parts leave it and the handle seed as they were, so a modified
+            // drawing is collected afresh; an edit that was saved changes the file time.
             if (_cached != null &&
+                (dbmod & 1) == 0 &&
                 _cachedFilename   == fname &&
                 _cachedDbmod      == dbmod &&
-                _cachedHandleSeed == hs)
+                _cachedHandleSeed == hs &&
+                _cachedSaved      == saved)
             {
                 fromCache = true;
                 negCount  = _cachedRemovedNeg;
@@ -64,6 +73,7 @@ namespace RalviLia.Services
             _cachedFilename  = fname;
             _cachedDbmod     = dbmod;
             _cachedHandleSeed= hs;
+            _cachedSaved     = saved;
             // The negative count is stored with the list so a cache hit can report it without
             // scanning again.
             _cachedRemovedNeg= CountNegatives(fresh);

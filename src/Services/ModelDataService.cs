@@ -258,8 +258,8 @@ namespace RalviLia.Services
                             bool colOk = false;
                             // Resolvemos índice ACI → RGB via tabela estática (mais confiável que
                             // col.Red/Green/Blue, que em alguns contextos retornam 0 para índices ACI).
+                            // Uma cor RGB (ByColor) só tem o índice mais próximo, então é lida direto abaixo.
                             if (col.ColorMethod == ColorMethod.ByAci
-                                || col.ColorMethod == ColorMethod.ByColor
                                 || col.ColorMethod == ColorMethod.ByLayer)
                             {
                                 try
@@ -733,7 +733,6 @@ namespace RalviLia.Services
                             byte red = 0, green = 0, blue = 0;
                             bool colOk = false;
                             if (col.ColorMethod == ColorMethod.ByAci
-                                || col.ColorMethod == ColorMethod.ByColor
                                 || col.ColorMethod == ColorMethod.ByLayer)
                             {
                                 try

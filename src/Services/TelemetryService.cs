@@ -145,10 +145,10 @@ namespace RalviLia.Services
                 req.Content = new StringContent(sb.ToString(), Encoding.UTF8, "application/json");
 
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
-                // A timeout, a cancellation or a network error moves to the catch block. An HTTP
-                // error status does not, because the response code is never checked, so those
-                // events are dropped.
-                await Http.SendAsync(req, cts.Token).ConfigureAwait(false);
+                // A timeout, a cancellation, a network error or an HTTP error status moves to the
+                // catch block, which puts the events back in the queue.
+                using var resp = await Http.SendAsync(req, cts.Token).ConfigureAwait(false);
+                resp.EnsureSuccessStatusCode();
             }
             catch
             {

@@ -19,6 +19,9 @@ namespace RalviLia.UI;
 public partial class AwpAssignWindow : Window
 {
     private readonly List<ObjectId> _selectedIds;
+    /// <summary>Each part's stored values, and which fields (CWA, CWP, IWP, Info 1–10) differed between the parts.</summary>
+    private readonly Dictionary<ObjectId, AwpData> _stored = new();
+    private readonly bool[] _mixed;
 
     public AwpAssignWindow(List<ObjectId> selectedIds)
     {
@@ -58,6 +61,7 @@ public partial class AwpAssignWindow : Window
                     if (obj != null)
                     {
                         var awp = AwpDataService.Read(obj, tr);
+                        _stored[oid] = awp;
                         if (!string.IsNullOrEmpty(awp.Cwa) || !string.IsNullOrEmpty(awp.Cwp) ||
                             !string.IsNullOrEmpty(awp.Iwp))
                             withAwp++;
@@ -113,6 +117,7 @@ public partial class AwpAssignWindow : Window
                                ChkInfo6, ChkInfo7, ChkInfo8, ChkInfo9, ChkInfo10 };
         for (int k = 0; k < 10; k++)
             infoTxts[k].Text = infoValueSets[k].Count == 1 ? infoValueSets[k].First() : "";
+        _mixed = new[] { cwaValues, cwpValues, iwpValues }.Concat(infoValueSets).Select(s => s.Count > 1).ToArray();
 
         // Majority: check box se maioria das peças já tem esse campo incluído
         int divisor = Math.Max(1, countTotal);
@@ -161,7 +166,31 @@ public partial class AwpAssignWindow : Window
             IncludeInfo10 = ChkInfo10.IsChecked == true,
         };
 
-        AwpDataService.Write(_selectedIds, data);
+        // A field whose parts held differing values opens empty; left empty with its box ticked,
+        // it keeps each part's own value, so the parts are then written one by one.
+        var boxes = new[] { TxtCwa, TxtCwp, TxtIwp, TxtInfo1, TxtInfo2, TxtInfo3, TxtInfo4, TxtInfo5,
+                            TxtInfo6, TxtInfo7, TxtInfo8, TxtInfo9, TxtInfo10 };
+        var chks = new[] { ChkCwa, ChkCwp, ChkIwp, ChkInfo1, ChkInfo2, ChkInfo3, ChkInfo4, ChkInfo5,
+                           ChkInfo6, ChkInfo7, ChkInfo8, ChkInfo9, ChkInfo10 };
+        var kept = Enumerable.Range(0, boxes.Length)
+            .Where(k => _mixed[k] && chks[k].IsChecked == true && boxes[k].Text.Trim().Length == 0)
+            .Select(k => typeof(AwpData).GetProperty(boxes[k].Name.Substring(3))!)   // TxtCwa → Cwa
+            .ToList();
+        try
+        {
+            if (kept.Count == 0) AwpDataService.Write(_selectedIds, data);
+            else
+                foreach (var id in _selectedIds)
+                {
+                    foreach (var p in kept) p.SetValue(data, _stored.TryGetValue(id, out var old) ? p.GetValue(old) : "");
+                    AwpDataService.Write(new[] { id }, data);
+                }
+        }
+        catch (Exception ex)
+        {
+            MsgBox.Show($"{LocalizationManager.Get("Common_Error")}: {ex.Message}", "RalviLia", MsgBoxBtn.OK, MsgBoxIcon.Error);
+            return;
+        }
         MsgBox.Show(
             string.Format(LocalizationManager.Get("Awp_Applied"), _selectedIds.Count), "RalviLia",
             MsgBoxBtn.OK, MsgBoxIcon.Information);
@@ -205,7 +234,8 @@ public partial class AwpAssignWindow : Window
         sb.AppendLine($"  \"cwp\": {J(TxtCwp.Text.Trim())},");
         sb.AppendLine($"  \"iwp\": {J(TxtIwp.Text.Trim())}");
         sb.Append("}");
-        File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+        try { File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8); }
+        catch { Warn("Não foi possível salvar o arquivo."); return; }
         MsgBox.Show(LocalizationManager.Get("Awp_TemplateSaved"), "RalviLia", MsgBoxBtn.OK, MsgBoxIcon.Information);
     }
 
@@ -261,7 +291,8 @@ public partial class AwpAssignWindow : Window
             sb.AppendLine($"  \"info{k + 1}\": {J(txts[k].Text.Trim())}{sep}");
         }
         sb.Append("}");
-        File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+        try { File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8); }
+        catch { Warn("Não foi possível salvar o arquivo."); return; }
         MsgBox.Show(LocalizationManager.Get("Awp_InfoTemplateSaved"), "RalviLia", MsgBoxBtn.OK, MsgBoxIcon.Information);
     }
 

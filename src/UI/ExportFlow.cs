@@ -50,14 +50,15 @@ internal static class ExportFlow
                 "RalviLia", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             // Runs only after the success dialog is closed, so the file opens once the user has
             // seen where it was saved; UseShellExecute lets the system open the file with its
-            // associated spreadsheet program.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(saved) { UseShellExecute = true });
+            // associated spreadsheet program. The file is written either way, so a failure to
+            // open it (no associated program) is passed over.
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(saved) { UseShellExecute = true }); }
+            catch { }
             return true;
         }
         catch (Exception ex)
         {
-            // Failures from the export or from opening the file end up here; the method then
-            // returns false, even when the file had already been written.
+            // Failures from the export end up here; the method then returns false.
             System.Windows.MessageBox.Show(
                 string.Format(LocalizationManager.Get("Export_Error"), ex.Message).Replace("\\n", "\n"),
                 "RalviLia", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);

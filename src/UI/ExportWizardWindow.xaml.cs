@@ -72,7 +72,8 @@ namespace RalviLia.UI
                 _gridScrollViewer = FindVisualChild<ScrollViewer>(PreviewGrid);
             };
 
-            BtnExport.IsEnabled = true;
+            // RefreshGrid has set both buttons from the preview; an empty one keeps export off.
+            BtnExport.IsEnabled = PreviewGrid.ItemsSource is List<ElementRecord> { Count: > 0 };
 
             Closed += (_, _) =>
             {

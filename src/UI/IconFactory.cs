@@ -175,7 +175,7 @@ namespace RalviLia.UI
             System.Windows.Point upRight = new System.Windows.Point(22 * u, 7.5 * u);
             System.Windows.Point downRight = new System.Windows.Point(12 * u, 13 * u);
             System.Windows.Point downLeft = new System.Windows.Point(2 * u, 7.5 * u);
-            System.Windows.Point bottom = new System.Windows.Point(12 * u, 22 * u);
+            System.Windows.Point bottom = new System.Windows.Point(12 * u, 23 * u);
             System.Windows.Point lowerLeft = new System.Windows.Point(2 * u, 17.5 * u);
             System.Windows.Point lowerRight = new System.Windows.Point(22 * u, 17.5 * u);
 
@@ -293,8 +293,8 @@ namespace RalviLia.UI
 
         /// <summary>
         /// Angles are in degrees, counter-clockwise from the positive x axis. Y is subtracted
-        /// because screen y grows downward. The segment is always built clockwise, whatever the
-        /// sign of sweepDeg.
+        /// because screen y grows downward, so a positive sweepDeg turns counter-clockwise on
+        /// screen and a negative one clockwise.
         /// </summary>
         private static void DrawArc(DrawingContext dc, System.Windows.Media.Pen pen,
             double cx, double cy, double r, double startDeg, double sweepDeg)
@@ -312,7 +312,7 @@ namespace RalviLia.UI
             var arcSeg = new ArcSegment(
                 new System.Windows.Point(endX, endY),
                 new System.Windows.Size(r, r), 0, isLargeArc,
-                SweepDirection.Clockwise, true);
+                sweepDeg >= 0 ? SweepDirection.Counterclockwise : SweepDirection.Clockwise, true);
 
             // The figure is left open (false), so no chord is drawn back from the end point to the
             // start.

@@ -465,10 +465,6 @@ namespace RalviLia.UI
             ChkRealGeometry.IsChecked       = prefs.IncludeRealGeometry;
             ChkColors.IsChecked             = prefs.IncludeColors;
             CmbUnit.SelectedIndex           = prefs.CoordinateUnit == IfcCoordinateUnit.Millimeter ? 1 : 0;
-            // Only keys that exist in _categoryChecks are applied. Unknown saved keys are ignored,
-            // and categories missing from prefs keep their current state.
-            foreach (var kv in prefs.Categories)
-                if (_categoryChecks.TryGetValue(kv.Key, out var cb)) cb.IsChecked = kv.Value;
             // Restaura mapping (se persistido)
             if (!string.IsNullOrEmpty(prefs.PropertyMappingJson))
             {
@@ -481,6 +477,11 @@ namespace RalviLia.UI
             // may have changed.
             BuildQ2Panel();
             BuildQ3Panel();
+            // The categories are applied after BuildQ2Panel, which recreates their checkboxes
+            // ticked. Only keys that exist in _categoryChecks are applied. Unknown saved keys are
+            // ignored, and categories missing from prefs stay ticked.
+            foreach (var kv in prefs.Categories)
+                if (_categoryChecks.TryGetValue(kv.Key, out var cb)) cb.IsChecked = kv.Value;
         }
 
         private void SavePrefs() => SnapshotPrefs().Save();

@@ -1,9 +1,12 @@
+using System.Globalization;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.ConstructionTypes;
 using Autodesk.AdvanceSteel.Modelling;
 using Autodesk.AutoCAD.Geometry;
 using RalviLia.Models;
+using RalviLia.Services;
 using RalviLia.Services.Ifc;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -210,5 +213,109 @@ public class IfcExportTests
             FilterNegativeComposite = composite, FilterNegativeGeneral = general, ExportPlates = plates, IncludeRealGeometry = false,
         });
         Assert.Equal(expected, string.Join(",", ProductsByName(e).Keys.OrderBy(k => k, StringComparer.Ordinal)));
+    }
+
+    [Fact]
+    public void Export_RecordsWithoutAHandle_GetGlobalIdsOfTheirOwn()
+    {
+        var dir = Directory.CreateTempSubdirectory("ralvilia-ifc");
+        var path = Path.Combine(dir.FullName, "no-handle.ifc");
+        IfcExportService.Export(path, new IfcExportOptions { IncludeRealGeometry = false },
+            new List<ElementRecord> { new() { Category = "Chapa", SinglePartMark = "C1" }, new() { Category = "Chapa", SinglePartMark = "C2" } }, null);
+        var plates = Regex.Matches(File.ReadAllText(path), @"=IFCPLATE\(('[^']*')").Select(m => m.Groups[1].Value).ToList();
+        dir.Delete(true);
+        Assert.Equal(2, plates.Distinct().Count());
+    }
+
+    [Fact]
+    public void Header_TimestampKeepsColonsWhateverTheCulture()
+    {
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.TimeSeparator = ".";
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = culture;
+        try { Assert.Matches(@"FILE_NAME\('RalviLia Export','\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d'", IfcHeaderBuilder.Build(new IfcExportOptions())); }
+        finally { CultureInfo.CurrentCulture = before; }
+    }
+
+    [Fact]
+    public void SolidBrep_FacesFollowTheirLoops_ThoughLoopsRunSharedEdgesBackwards()
+    {
+        var solid = new Autodesk.AutoCAD.DatabaseServices.Solid3d
+        {
+            GeometricExtents = new Extents3d(new Point3d(0, 0, 0), new Point3d(200, 100, 50)),
+        };
+        var mesh = new IfcGeometryExtractor.BrepMesh();
+        typeof(IfcGeometryExtractor).GetMethod("ExtractSolidGeometry", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { solid, mesh });
+
+        Assert.Equal((8, 6), (mesh.Vertices.Count, mesh.Faces.Count));
+        var center = new Point3d(100, 50, 25);
+        Assert.All(mesh.Faces, f =>
+        {
+            Assert.Equal(4, f.Distinct().Count());
+            var (a, b, c) = (mesh.Vertices[f[0]], mesh.Vertices[f[1]], mesh.Vertices[f[2]]);
+            Assert.True((b - a).CrossProduct(c - a).DotProduct(a - center) > 0);   // counter-clockwise seen from outside
+        });
+    }
+
+    /// <summary>
+    /// One face on z = 0 in SAT records that open with an integer field: a disc of radius 20 without its
+    /// lower-right quarter, its loop given clockwise with the 270° arc walked against its curve, and a
+    /// square hole as its second loop.
+    /// </summary>
+    private const string SatFaceWithArcAndHole = """
+        face $-1 -1 $-1 $-1 $1 $-1 $-1 $31 forward single #
+        loop $-1 -1 $-1 $2 $3 $0 #
+        loop $-1 -1 $-1 $-1 $6 $0 #
+        coedge $-1 -1 $-1 $4 $5 $-1 $10 forward $1 $-1 #
+        coedge $-1 -1 $-1 $5 $3 $-1 $11 reversed $1 $-1 #
+        coedge $-1 -1 $-1 $3 $4 $-1 $12 forward $1 $-1 #
+        coedge $-1 -1 $-1 $7 $9 $-1 $13 forward $2 $-1 #
+        coedge $-1 -1 $-1 $8 $6 $-1 $14 forward $2 $-1 #
+        coedge $-1 -1 $-1 $9 $7 $-1 $15 forward $2 $-1 #
+        coedge $-1 -1 $-1 $6 $8 $-1 $16 forward $2 $-1 #
+        edge $-1 -1 $-1 $17 0 $18 20 $3 $-1 forward @7 unknown #
+        edge $-1 -1 $-1 $19 0 $18 4.71238898 $4 $32 forward @7 unknown #
+        edge $-1 -1 $-1 $19 0 $17 20 $5 $-1 forward @7 unknown #
+        edge $-1 -1 $-1 $20 0 $21 4 $6 $-1 forward @7 unknown #
+        edge $-1 -1 $-1 $21 0 $22 4 $7 $-1 forward @7 unknown #
+        edge $-1 -1 $-1 $22 0 $23 4 $8 $-1 forward @7 unknown #
+        edge $-1 -1 $-1 $23 0 $20 4 $9 $-1 forward @7 unknown #
+        vertex $-1 -1 $-1 $10 $24 #
+        vertex $-1 -1 $-1 $10 $25 #
+        vertex $-1 -1 $-1 $10 $26 #
+        vertex $-1 -1 $-1 $13 $27 #
+        vertex $-1 -1 $-1 $14 $28 #
+        vertex $-1 -1 $-1 $15 $29 #
+        vertex $-1 -1 $-1 $16 $30 #
+        point $-1 -1 $-1 0 0 0 #
+        point $-1 -1 $-1 0 -20 0 #
+        point $-1 -1 $-1 20 0 0 #
+        point $-1 -1 $-1 -12 4 0 #
+        point $-1 -1 $-1 -8 4 0 #
+        point $-1 -1 $-1 -8 8 0 #
+        point $-1 -1 $-1 -12 8 0 #
+        plane-surface $-1 -1 $-1 5 5 0 0 0 1 1 0 0 forward_v I I I I #
+        ellipse-curve $-1 -1 $-1 0 0 0 0 0 1 20 0 0 1 I I #
+        End-of-ACIS-data
+        """;
+
+    [Fact]
+    public void SatParser_RecordsWithAnIntegerField_GiveTheArcTheWindingAndTheHole()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"ralvilia-{Guid.NewGuid():N}.sat");
+        File.WriteAllText(path, SatFaceWithArcAndHole);
+        var mesh = IfcGeometryExtractor.SatParser.ParseFile(path)!;
+        File.Delete(path);
+
+        var face = mesh.Faces.Single().Select(i => mesh.Vertices[i]).ToList();
+        // the arc is tessellated, the long way round through (-20, 0) and not across the missing quarter
+        Assert.Contains(face, p => p.X < -19.9);
+        Assert.DoesNotContain(face, p => p.X > 1 && p.Y < -1);
+        // the plane's normal (0,0,1) turns the clockwise loop counter-clockwise
+        double twiceArea = face.Select((p, i) => p.X * face[(i + 1) % face.Count].Y - face[(i + 1) % face.Count].X * p.Y).Sum();
+        Assert.True(twiceArea > 0);
+        Assert.Equal(4, Assert.Single(mesh.FaceHoles.Single()).Length);
     }
 }

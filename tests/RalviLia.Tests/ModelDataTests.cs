@@ -192,14 +192,14 @@ public class ModelDataTests
     }
 
     [Fact]
-    public void ModelCache_HitsUntilDbmodOrHandseedChanges()
+    public void ModelCache_HitsOnlyWhileTheDrawingIsUnmodifiedSinceTheLastCollection()
     {
         ModelCache.Invalidate();
         var doc = AcApp.DocumentManager.New("cache-test.dwg");
         var db = doc.Database;
         SteelModel.Add(db, new Plate { SinglePartMark = "-1" });
         SteelModel.Add(db, new Plate { SinglePartMark = "C2", MainPartMark = "-2" });
-        SteelModel.Add(db, new Plate { SinglePartMark = "C3" });
+        var c3 = SteelModel.Add(db, new Plate { SinglePartMark = "C3" });
         db.Dbmod = 0;
 
         var first = ModelCache.GetOrCollect(doc, out bool hit, out int neg);
@@ -213,12 +213,27 @@ public class ModelDataTests
         db.Dbmod = 1;                                    // an edit
         Assert.NotSame(first, ModelCache.GetOrCollect(doc, out hit, out _));
         Assert.False(hit);
-        ModelCache.GetOrCollect(doc, out hit, out _);
-        Assert.True(hit);                                // the new key is kept
+        c3.SinglePartMark = "C4";                        // another edit: DBMOD and the handle seed stay as they were
+        var second = ModelCache.GetOrCollect(doc, out hit, out _);
+        Assert.Equal((false, "C4"), (hit, second.Single(r => r.Handle == c3.Handle).SinglePartMark));
 
-        SteelModel.Add(db, new Plate());                 // a new handle, DBMOD still 1
+        var dir = Directory.CreateTempSubdirectory("ralvilia-cache");
+        var path = Path.Combine(dir.FullName, "cache-test.dwg");
+        db.SaveAs(path, DwgVersion.Current);
+        ModelCache.GetOrCollect(doc, out _, out _);
+        ModelCache.GetOrCollect(doc, out hit, out _);
+        Assert.True(hit);                                // saved and unmodified
+        Thread.Sleep(50);
+        c3.SinglePartMark = "C5";                        // an edit that is saved before the next collection
+        db.SaveAs(path, DwgVersion.Current);
+        var saved = ModelCache.GetOrCollect(doc, out hit, out _);
+        Assert.Equal((false, "C5"), (hit, saved.Single(r => r.Handle == c3.Handle).SinglePartMark));
+
+        SteelModel.Add(db, new Plate());                 // a new handle alone
+        db.Dbmod = 0;
         var third = ModelCache.GetOrCollect(doc, out hit, out _);
         Assert.Equal((false, 4), (hit, third.Count));
+        dir.Delete(true);
 
         ModelCache.ResetDrawingFields(first);
         Assert.Equal(("", 0), (first[0].DrawingNumber, first[0].SpDrawingNumbers.Count));

@@ -46,9 +46,10 @@ internal class IfcElementMapper
         // exported.
         rec.IfcType = ifcType;
 
-        // GlobalId comes from the handle, so the same element keeps its ID across exports; records
-        // without a handle share one derived value.
-        string gid = IfcStepWriter.Str(IfcStepWriter.GlobalIdFromHandle(rec.Handle));
+        // GlobalId comes from the handle, so the same element keeps its ID across exports; a record
+        // without a handle gets a random one, as a value derived from "" would be shared.
+        string gid = IfcStepWriter.Str(string.IsNullOrEmpty(rec.Handle)
+            ? IfcStepWriter.GlobalIdRandom() : IfcStepWriter.GlobalIdFromHandle(rec.Handle));
 
         // LocalPlacement
         int localPlacementId = _hier.BuildLocalPlacement(_w, 0);

@@ -391,11 +391,26 @@ namespace RalviLia.Services.Ifc
             {
                 // Coletar pontos das arestas do laço
                 var loopPts = new List<Point3d>();
+                var edgeSamples = new List<List<Point3d>>();
                 foreach (var edge in loop.Edges)
                 {
                     var curve = edge.Curve;
                     if (curve is null) continue;
-                    var edgePts = SampleCurve(curve, 1.0);
+                    var samples = SampleCurve(curve, 1.0);
+                    if (samples.Count > 0) edgeSamples.Add(samples);
+                }
+                for (int k = 0; k < edgeSamples.Count; k++)
+                {
+                    var edgePts = edgeSamples[k];
+                    // A loop may run an edge against its curve (each edge of a closed solid is
+                    // walked one way by each of its two faces), so the samples are turned round
+                    // when their end, not their start, meets the previous edge; the first edge is
+                    // matched against either end of the next one.
+                    var next = edgeSamples[(k + 1) % edgeSamples.Count];
+                    double Gap(Point3d p) => k > 0 ? p.DistanceTo(edgeSamples[k - 1][^1])
+                        : Math.Min(p.DistanceTo(next[0]), p.DistanceTo(next[^1]));
+                    if (k > 0 ? Gap(edgePts[^1]) < Gap(edgePts[0]) : Gap(edgePts[0]) < Gap(edgePts[^1]))
+                        edgePts.Reverse();
                     // The last sample of each edge is dropped, because it coincides with the next
                     // edge's first sample.
                     for (int i = 0; i < edgePts.Count - 1; i++)
@@ -998,11 +1013,12 @@ namespace RalviLia.Services.Ifc
                 // Processar laços internos (holes) — ligados ao loop externo por next/prev
                 int loopIdx = -1;
 
-                // Pegar o segundo loop (externo #next)
+                // Pegar o segundo loop (externo #next): a primeira ref a um loop, que vem antes da
+                // coedge e da face também quando um campo inteiro abre o record
                 if (entities[firstLoop].Tokens.Count > 2)
-                    loopIdx = SatEntity.ParseRef(entities[firstLoop].Tokens[2]);
+                    loopIdx = FindRefToType(entities[firstLoop], entities, "loop");
 
-                // Follows each loop's next reference (token 2) until it reaches a non-loop entity
+                // Follows each loop's next reference until it reaches a non-loop entity
                 // or an invalid reference. Only a self-reference is treated as the end; a cycle
                 // back to the first loop would not stop here.
                 while (loopIdx >= 0 && loopIdx < entities.Count && MatchesType(entities[loopIdx].Type, "loop"))
@@ -1022,7 +1038,7 @@ namespace RalviLia.Services.Ifc
                     // Próximo loop (via ref #next do loop atual)
                     int nextLoop = -1;
                     if (entities[loopIdx].Tokens.Count > 2)
-                        nextLoop = SatEntity.ParseRef(entities[loopIdx].Tokens[2]);
+                        nextLoop = FindRefToType(entities[loopIdx], entities, "loop");
 
                     // Se o próximo loop é o mesmo que o atual, parar
                     if (nextLoop == loopIdx) break;
@@ -1172,17 +1188,19 @@ namespace RalviLia.Services.Ifc
 
                 var tokens = surface.Tokens;
                 int dblStart = -1;
-                for (int i = 1; i < tokens.Count; i++)
+                // The origin is the first run of three numbers, as in ExtractPointCoords, so an
+                // integer field before it is skipped.
+                for (int i = 1; i + 2 < tokens.Count; i++)
                 {
-                    if (TryParseDouble(tokens[i], out _))
+                    if (TryParseDouble(tokens[i], out _) && TryParseDouble(tokens[i + 1], out _) && TryParseDouble(tokens[i + 2], out _))
                     {
                         dblStart = i;
                         break;
                     }
                 }
 
-                // The normal is taken as doubles 4–6 after the first numeric token, after the
-                // three origin coordinates.
+                // The normal is taken as doubles 4–6 of that run, after the three origin
+                // coordinates.
                 return dblStart >= 0 && dblStart + 5 < tokens.Count &&
                     TryParseDouble(tokens[dblStart + 3], out nx) &&
                     TryParseDouble(tokens[dblStart + 4], out ny) &&
@@ -1238,7 +1256,10 @@ namespace RalviLia.Services.Ifc
                 // Se a curva é uma ellipse, tessellar como arco
                 if (curveIdx >= 0 && endPt != null && entities[curveIdx].Type.Contains("ellipse"))
                 {
-                    var arcPts = TessellateEllipseArc(entities[curveIdx], startPt.Value, endPt.Value);
+                    // The edge's own sense says whether it runs along its curve; a reversed coedge
+                    // walks the edge the other way.
+                    bool edgeForward = !edge.Tokens.Contains("reversed");
+                    var arcPts = TessellateEllipseArc(entities[curveIdx], startPt.Value, endPt.Value, coedgeForward == edgeForward);
                     if (arcPts != null && arcPts.Count > 0)
                     {
                         result.AddRange(arcPts);
@@ -1268,28 +1289,31 @@ namespace RalviLia.Services.Ifc
             /// Tessella um arco de elipse SAT.
             ///
             /// SAT ellipse: "ellipse-curve ... centro.xyz normal.xyz major.xyz ratio"
-            ///   os 10 primeiros doubles: cx, cy, cz, nx, ny, nz, majX, majY, majZ, ratio
+            ///   os 10 doubles a partir do centro: cx, cy, cz, nx, ny, nz, majX, majY, majZ, ratio.
+            /// alongCurve: a aresta é percorrida no sentido da curva (anti-horário em torno da normal).
             /// </summary>
             private static List<Point3d>? TessellateEllipseArc(
                 SatEntity ellipseEntity,
                 Point3d startPt,
-                Point3d endPt)
+                Point3d endPt,
+                bool alongCurve)
             {
                 var tokens = ellipseEntity.Tokens;
 
-                // Procurar o primeiro token double
+                // Procurar o primeiro token double que abre três números seguidos (o centro), como em
+                // ExtractPointCoords, pulando um campo inteiro antes dele
                 int dblStart = -1;
-                for (int i = 1; i < tokens.Count; i++)
+                for (int i = 1; i + 2 < tokens.Count; i++)
                 {
-                    if (TryParseDouble(tokens[i], out _))
+                    if (TryParseDouble(tokens[i], out _) && TryParseDouble(tokens[i + 1], out _) && TryParseDouble(tokens[i + 2], out _))
                     {
                         dblStart = i;
                         break;
                     }
                 }
                 if (dblStart < 0) return null;
-                // Ten consecutive doubles (center, normal, major axis, ratio) must follow the
-                // first numeric token, or the arc is not tessellated.
+                // Ten consecutive doubles (center, normal, major axis, ratio) must start at the
+                // center, or the arc is not tessellated.
                 if (dblStart + 9 >= tokens.Count) return null;
 
                 // Centro do ellipse
@@ -1345,18 +1369,18 @@ namespace RalviLia.Services.Ifc
                 // Matching start and end points (within 0.01) are treated as a closed ellipse, so
                 // a single-vertex circular edge gets a full 2π sweep instead of zero.
                 if (startPt.DistanceTo(endPt) < 0.01)
-                    sweep = 2 * Math.PI;
+                    sweep = (alongCurve ? 2 : -2) * Math.PI;
                 else
                 {
                     double sweepPos = thetaEnd - thetaStart;
                     while (sweepPos < 0) sweepPos += 2 * Math.PI;
                     double sweepNeg = thetaStart - thetaEnd;
                     while (sweepNeg < 0) sweepNeg += 2 * Math.PI;
-                    // The shorter of the two angular directions is taken, since the coedge
-                    // direction alone does not fix the turning sense here. Example: thetaStart = 0
-                    // and thetaEnd = 3π/2 give sweepPos = 3π/2 and sweepNeg = π/2, so sweep =
-                    // -π/2.
-                    sweep = sweepPos <= sweepNeg ? sweepPos : -sweepNeg;
+                    // The curve turns counter-clockwise about its normal (minor = normal × major),
+                    // so an edge walked along it sweeps forward and one walked against it
+                    // backward. Example: thetaStart = 0 and thetaEnd = 3π/2 give sweep = 3π/2
+                    // along the curve and -π/2 against it.
+                    sweep = alongCurve ? sweepPos : -sweepNeg;
                 }
 
                 // Estimativa de segmentos: chord tolerance = 1mm

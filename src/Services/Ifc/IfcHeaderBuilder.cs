@@ -10,8 +10,9 @@ internal static class IfcHeaderBuilder
     {
         // Any version other than IFC4 falls back to IFC2X3.
         string schema = options.Version == IfcVersion.IFC4 ? "IFC4" : "IFC2X3";
-        // Local time with no offset, used in FILE_NAME.
-        string now = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+        // Local time with no offset, used in FILE_NAME. The invariant culture keeps ':' as the time
+        // separator whatever the machine's culture.
+        string now = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         // A missing author name is replaced with a fixed default, and a missing organization
         // becomes an empty string.
         string author = IfcStepWriter.Str(string.IsNullOrEmpty(options.AuthorName) ? "RalviLia User" : options.AuthorName);

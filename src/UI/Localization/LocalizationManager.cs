@@ -23,6 +23,8 @@ namespace RalviLia.UI.Localization
         /// OnWindowLoaded twice per window.
         /// </summary>
         private static bool _hookRegistered = false;
+        /// <summary>Windows the hook merged the dictionary into, so a language switch reaches them.</summary>
+        private static readonly List<WeakReference<Window>> _hookedWindows = new();
         private static readonly string LogPath = Path.Combine(Path.GetTempPath(), "RalviLia_init.log");
 
         /// <summary>Idioma atualmente ativo: "pt-BR" ou "en".</summary>
@@ -74,9 +76,11 @@ namespace RalviLia.UI.Localization
             if (sender is Window w && _activeDictionary != null &&
                 !w.Resources.MergedDictionaries.Contains(_activeDictionary))
             {
-                // The dictionary is merged into the window's own resources, so a window that
-                // loaded before a language switch keeps the older dictionary it already merged.
+                // The dictionary is merged into the window's own resources; the window is
+                // remembered so that Apply swaps it there on a language switch.
                 w.Resources.MergedDictionaries.Add(_activeDictionary);
+                _hookedWindows.RemoveAll(r => !r.TryGetTarget(out _));
+                _hookedWindows.Add(new WeakReference<Window>(w));
             }
         }
 
@@ -135,6 +139,11 @@ namespace RalviLia.UI.Localization
                 // _activeDictionary is replaced even when there is no Application, so Get and
                 // later EnsureMerged calls use the new language.
                 _activeDictionary = dict;
+                // Open windows that merged the previous dictionary take the new one in its place,
+                // or theirs would shadow the application's.
+                foreach (var r in _hookedWindows)
+                    if (prev != null && r.TryGetTarget(out var w) && w.Resources.MergedDictionaries.Remove(prev))
+                        w.Resources.MergedDictionaries.Add(dict);
 
                 var app = Application.Current;
                 if (app != null)

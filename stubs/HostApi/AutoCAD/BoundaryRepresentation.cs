@@ -1,5 +1,7 @@
 // Stand-in for the CAD host's API: Autodesk.AutoCAD.BoundaryRepresentation (walking a solid's faces, loops and
 // edges). A solid is taken as the box of its extents: one complex, one shell, six faces of one exterior loop.
+// Each of the twelve edges runs from its lower-numbered corner to the higher one, so, as on any closed solid, the
+// loops of its two faces walk it in opposite senses and some loops run an edge against its curve.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -34,7 +36,7 @@ public sealed class Brep : IDisposable
         return quads.Select(q => new Face(new[]
         {
             new BoundaryLoop(LoopType.LoopExterior, q.Select((v, i) =>
-                new Edge(new ExternalCurve3d(new LineSegment3d(P(v), P(q[(i + 1) % 4]))))).ToArray()),
+                new Edge(new ExternalCurve3d(new LineSegment3d(P(Math.Min(v, q[(i + 1) % 4])), P(Math.Max(v, q[(i + 1) % 4])))))).ToArray()),
         })).ToArray();
     }
 }
