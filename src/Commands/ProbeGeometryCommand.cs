@@ -310,9 +310,9 @@ namespace RalviLia.Commands
             var keywords = new[] { "Point", "Contour", "Polygon", "Outline", "Coord",
                                    "Matrix", "Profile", "Section", "Axis", "Solid", "Geom" };
 
-            // Despite its name, this list holds every matching public method, with or without
+            // This list holds every matching public method, with or without
             // parameters; IsSpecialName drops property accessors and operators.
-            var noArgMethods = type.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+            var methods = type.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
                 .Where(m => !m.IsSpecialName &&
                             keywords.Any(k => m.Name.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0))
                 .OrderBy(m => m.Name)
@@ -325,7 +325,7 @@ namespace RalviLia.Commands
                 .OrderBy(p => p.Name)
                 .ToList();
 
-            if (props.Count == 0 && noArgMethods.Count == 0)
+            if (props.Count == 0 && methods.Count == 0)
             {
                 sw.WriteLine("  (nenhum método/propriedade de geometria encontrado)");
                 return;
@@ -353,7 +353,7 @@ namespace RalviLia.Commands
                 }
             }
 
-            foreach (var m in noArgMethods)
+            foreach (var m in methods)
             {
                 var pars = m.GetParameters();
                 string pStr = string.Join(", ", pars.Select(p => $"{p.ParameterType.Name} {p.Name}"));
