@@ -60,10 +60,10 @@ namespace RalviLia.Commands
             if (v is float f) return f.ToString("G6");
             // Strings are enumerable, so they are caught earlier. Only the first five items are
             // printed, then "..." is appended.
-            if (v is System.Collections.IEnumerable e2 && !(v is string))
+            if (v is System.Collections.IEnumerable ie && !(v is string))
             {
                 var items = new List<string>();
-                foreach (var item in e2)
+                foreach (var item in ie)
                 {
                     if (items.Count >= 5) { items.Add("..."); break; }
                     items.Add(item?.ToString() ?? "(null)");

@@ -314,7 +314,7 @@ namespace RalviLia.Commands
                     {
                         object v = p.GetValue(obj);
                         if (v == null) val = "(null)";
-                        else if (v is string s2) val = $"\"{s2}\"";
+                        else if (v is string s) val = $"\"{s}\"";
                         else if (v is byte[] bytes) val = BitConverter.ToString(bytes).Replace("-","");
                         else val = v.ToString();
                     }

@@ -114,12 +114,12 @@ namespace RalviLia.Commands
                     {
                         DBDictionary extDict = (DBDictionary)tr.GetObject(extDictId, OpenMode.ForRead);
                         ed.WriteMessage($"\n  Entries: {extDict.Count}");
-                        foreach (DBDictionaryEntry qe in extDict)
+                        foreach (DBDictionaryEntry entry in extDict)
                         {
-                            ed.WriteMessage($"\n  Key: \"{qe.Key}\"  ObjectId: {qe.Value}");
+                            ed.WriteMessage($"\n  Key: \"{entry.Key}\"  ObjectId: {entry.Value}");
                             try
                             {
-                                DBObject subObj = tr.GetObject(qe.Value, OpenMode.ForRead);
+                                DBObject subObj = tr.GetObject(entry.Value, OpenMode.ForRead);
                                 ed.WriteMessage($"    Type: {subObj.GetType().Name}");
                                 if (subObj is Xrecord xr)
                                 {

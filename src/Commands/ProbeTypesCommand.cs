@@ -119,24 +119,24 @@ namespace RalviLia.Commands
                     }
                     else
                     {
-                        string key2 = "(Part) " + typeName;
+                        string key = "(Part) " + typeName;
                         bool hasWeight = true, hasArea = true;
                         double w0 = 0, w1 = 0, area = 0;
                         // Non-SpecialPart types are called through reflection, so a missing method
                         // shows up as a MissingMethodException message.
                         try { w0 = InvokeDouble(fo, "GetWeight", 0); }
-                        catch (System.Exception e0) { hasWeight = false; sw.WriteLine($"  {key2} GetWeight(0) → {e0.Message}"); }
+                        catch (System.Exception e0) { hasWeight = false; sw.WriteLine($"  {key} GetWeight(0) → {e0.Message}"); }
                         try { w1 = InvokeDouble(fo, "GetWeight", 1); }
-                        catch (System.Exception e1) { hasWeight = false; sw.WriteLine($"  {key2} GetWeight(1) → {e1.Message}"); }
+                        catch (System.Exception e1) { hasWeight = false; sw.WriteLine($"  {key} GetWeight(1) → {e1.Message}"); }
                         try { area = InvokeDouble(fo, "GetArea"); }
-                        catch (System.Exception ea) { hasArea = false; sw.WriteLine($"  {key2} GetArea() → {ea.Message}"); }
+                        catch (System.Exception ea) { hasArea = false; sw.WriteLine($"  {key} GetArea() → {ea.Message}"); }
 
-                        if (hasWeight) { if (!withWeight.ContainsKey(key2)) withWeight[key2] = 0; withWeight[key2]++; }
-                        if (hasArea) { if (!withArea.ContainsKey(key2)) withArea[key2] = 0; withArea[key2]++; }
-                        if (!hasWeight && !hasArea) { if (!withoutWeight.ContainsKey(key2)) withoutWeight[key2] = 0; withoutWeight[key2]++; }
+                        if (hasWeight) { if (!withWeight.ContainsKey(key)) withWeight[key] = 0; withWeight[key]++; }
+                        if (hasArea) { if (!withArea.ContainsKey(key)) withArea[key] = 0; withArea[key]++; }
+                        if (!hasWeight && !hasArea) { if (!withoutWeight.ContainsKey(key)) withoutWeight[key] = 0; withoutWeight[key]++; }
 
                         if (hasWeight || hasArea)
-                            sw.WriteLine($"  {key2} → w0={w0/1000:F4}kg  w1={w1/1000:F4}kg  area={area:F2}mm²");
+                            sw.WriteLine($"  {key} → w0={w0/1000:F4}kg  w1={w1/1000:F4}kg  area={area:F2}mm²");
                     }
                 }
 
