@@ -224,7 +224,7 @@ namespace RalviLia.Commands
                 // The Advance Steel id is turned into an AutoCAD ObjectId through its old id value
                 // so the AutoCAD transaction can open it.
                 var oId = new AcadObjectId(reprId.AsOldId());
-                var dbObj = (AcadDBObject)tr.GetObject(oId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var dbObj = tr.GetObject(oId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
 
                 sw.WriteLine($"  ACAD DBObject type: {dbObj.GetType().FullName}");
                 sw.WriteLine($"  ACAD Handle       : {dbObj.Handle}");
