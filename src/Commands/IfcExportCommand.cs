@@ -4,7 +4,7 @@ using RalviLia.Services;
 using RalviLia.UI;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AdDocument = Autodesk.AdvanceSteel.DocumentManagement.Document;
-using Document   = Autodesk.AdvanceSteel.DocumentManagement.DocumentManager;
+using DocumentManager = Autodesk.AdvanceSteel.DocumentManagement.DocumentManager;
 
 using Autodesk.AutoCAD.ApplicationServices;
 namespace RalviLia.Commands
@@ -16,7 +16,7 @@ namespace RalviLia.Commands
         {
             try
             {
-                AdDocument? advDoc = Document.GetCurrentDocument();
+                AdDocument? advDoc = DocumentManager.GetCurrentDocument();
                 var editor         = Application.DocumentManager.MdiActiveDocument?.Editor;
 
                 if (advDoc == null)
