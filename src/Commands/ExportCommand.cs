@@ -55,7 +55,7 @@ namespace RalviLia.Commands
                 // Conta positivas descartadas (para informar ao usuario) sem gerar path.
                 var allCount   = ModelDataService.CollectElements(includeNegatives: true).Count;
                 var keptCount  = elements.Count;
-                var positivesHidden = allCount - keptCount;
+                var negativesHidden = allCount - keptCount;
 
                 // Colunas da exportacao: todas do catalogo, sem filtro por arquivo.
                 var columns = ColumnCatalog.All.Select(c => c.PropertyName).ToList();
@@ -64,10 +64,10 @@ namespace RalviLia.Commands
 
                 ed.WriteMessage("\n" + string.Format(LocalizationManager.Get("Cmd_ExportSuccess"), resultPath));
 
-                if (positivesHidden > 0)
+                if (negativesHidden > 0)
                 {
                     System.Windows.MessageBox.Show(
-                        string.Format(LocalizationManager.Get("Export_NegativeNotExported"), positivesHidden),
+                        string.Format(LocalizationManager.Get("Export_NegativeNotExported"), negativesHidden),
                         LocalizationManager.Get("Export_NegativeTitle"),
                         System.Windows.MessageBoxButton.OK,
                         System.Windows.MessageBoxImage.Information);
