@@ -118,10 +118,10 @@ namespace RalviLia.Commands
                     // separate columns, so both sets matter for the grid).
                     var spCount = TagSpDrawingNumbers(records, drawings);
                     var mpCount = TagMpDrawingNumbers(records, drawings);
-                    var chosenTotal = drawings.Count(d => string.Equals(d.Type, "SP", StringComparison.OrdinalIgnoreCase));
-                    var chosenMp = drawings.Count(d => string.Equals(d.Type, "MP", StringComparison.OrdinalIgnoreCase));
+                    var spDrawingCount = drawings.Count(d => string.Equals(d.Type, "SP", StringComparison.OrdinalIgnoreCase));
+                    var mpDrawingCount = drawings.Count(d => string.Equals(d.Type, "MP", StringComparison.OrdinalIgnoreCase));
                     ed.WriteMessage("\n" + string.Format(LocalizationManager.Get("Cmd_DrawingListStats"),
-                        chosenTotal, chosenMp, spCount, mpCount));
+                        spDrawingCount, mpDrawingCount, spCount, mpCount));
                 }
 
                 if (geralDrawingsSingle)
