@@ -149,10 +149,10 @@ public class CotarCommand
 
             // Dimension line position
             string dirLabel = isHorizontal ? LocalizationManager.Get("Cmd_CotarHorizontal") : LocalizationManager.Get("Cmd_CotarVertical");
-            var posReq = ed.GetPoint($"\n{string.Format(LocalizationManager.Get("Cmd_CotarPosition"), dirLabel)}");
-            if (posReq.Status == PromptStatus.Cancel) break;
-            if (posReq.Status != PromptStatus.OK) continue;
-            var dimLinePt = posReq.Value;
+            var posRes = ed.GetPoint($"\n{string.Format(LocalizationManager.Get("Cmd_CotarPosition"), dirLabel)}");
+            if (posRes.Status == PromptStatus.Cancel) break;
+            if (posRes.Status != PromptStatus.OK) continue;
+            var dimLinePt = posRes.Value;
 
             // Compute chain of points
             var pts = ComputePoints(extents, mode, isHorizontal, dimLinePt);
