@@ -110,36 +110,21 @@ namespace RalviLia.Services
         public string AwpInfo9 { get; set; } = "";
         public string AwpInfo10 { get; set; } = "";
 
-        // Paint area and plate area (m²); Double_0/PaintAreaM2 and Double_1/PlateAreaM2 are other
-        // names of the same values.
-        public double PaintArea { get; set; }
-        public double Area { get; set; }
-        public double Double_0 { get => PaintArea; set => PaintArea = value; }
-        public double PaintAreaM2 { get => PaintArea; set => PaintArea = value; }
-        public double Double_1 { get => Area; set => Area = value; }
-        public double PlateAreaM2 { get => Area; set => Area = value; }
+        // Paint area and plate area (m²)
+        public double PaintAreaM2 { get; set; }
+        public double PlateAreaM2 { get; set; }
 
-        // User attributes 1–10; UserAttr01..UserAttr10 are other names of the same values.
-        public string String_1 { get; set; } = "";
-        public string String_2 { get; set; } = "";
-        public string String_3 { get; set; } = "";
-        public string String_4 { get; set; } = "";
-        public string String_5 { get; set; } = "";
-        public string String_6 { get; set; } = "";
-        public string String_7 { get; set; } = "";
-        public string String_8 { get; set; } = "";
-        public string String_9 { get; set; } = "";
-        public string String_10 { get; set; } = "";
-        public string UserAttr01 { get => String_1; set => String_1 = value; }
-        public string UserAttr02 { get => String_2; set => String_2 = value; }
-        public string UserAttr03 { get => String_3; set => String_3 = value; }
-        public string UserAttr04 { get => String_4; set => String_4 = value; }
-        public string UserAttr05 { get => String_5; set => String_5 = value; }
-        public string UserAttr06 { get => String_6; set => String_6 = value; }
-        public string UserAttr07 { get => String_7; set => String_7 = value; }
-        public string UserAttr08 { get => String_8; set => String_8 = value; }
-        public string UserAttr09 { get => String_9; set => String_9 = value; }
-        public string UserAttr10 { get => String_10; set => String_10 = value; }
+        // User attributes 1–10
+        public string UserAttr01 { get; set; } = "";
+        public string UserAttr02 { get; set; } = "";
+        public string UserAttr03 { get; set; } = "";
+        public string UserAttr04 { get; set; } = "";
+        public string UserAttr05 { get; set; } = "";
+        public string UserAttr06 { get; set; } = "";
+        public string UserAttr07 { get; set; } = "";
+        public string UserAttr08 { get; set; } = "";
+        public string UserAttr09 { get; set; } = "";
+        public string UserAttr10 { get; set; } = "";
 
         // Additional text fields
         public string ExtraText0 { get; set; } = "";

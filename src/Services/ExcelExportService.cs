@@ -75,7 +75,7 @@ namespace RalviLia.Services
 					// LengthNet is summed in mm and divided by 1000 to show metres.
 					ws.Cell(r, 3).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.LengthNet) / 1000.0, 3);
 					ws.Cell(r, 4).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.WeightKgGross), 2);
-					ws.Cell(r, 5).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.Double_0), 3);
+					ws.Cell(r, 5).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.PaintAreaM2), 3);
 					ApplyDataRow(ws, r, 5);
 					r++;
 				}
@@ -95,8 +95,8 @@ namespace RalviLia.Services
 				ws.Cell(r, 2).Value = item.Count();
 				ws.Cell(r, 3).Value = Math.Round(item.Sum((ElementRecord x) => x.WeightKg), 2);
 				ws.Cell(r, 4).Value = Math.Round(item.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 5).Value = Math.Round(item.Sum((ElementRecord x) => x.Double_1), 3);
-				ws.Cell(r, 6).Value = Math.Round(item.Sum((ElementRecord x) => x.Double_0), 3);
+				ws.Cell(r, 5).Value = Math.Round(item.Sum((ElementRecord x) => x.PlateAreaM2), 3);
+				ws.Cell(r, 6).Value = Math.Round(item.Sum((ElementRecord x) => x.PaintAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -113,8 +113,8 @@ namespace RalviLia.Services
 				ws.Cell(r, 2).Value = item2.Count();
 				ws.Cell(r, 3).Value = Math.Round(item2.Sum((ElementRecord x) => x.WeightKg), 2);
 				ws.Cell(r, 4).Value = Math.Round(item2.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 5).Value = Math.Round(item2.Sum((ElementRecord x) => x.Double_1), 3);
-				ws.Cell(r, 6).Value = Math.Round(item2.Sum((ElementRecord x) => x.Double_0), 3);
+				ws.Cell(r, 5).Value = Math.Round(item2.Sum((ElementRecord x) => x.PlateAreaM2), 3);
+				ws.Cell(r, 6).Value = Math.Round(item2.Sum((ElementRecord x) => x.PaintAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -180,7 +180,7 @@ namespace RalviLia.Services
 				ws.Cell(r, 3).Value = item5.Key.GratingType;
 				ws.Cell(r, 4).Value = item5.Count();
 				ws.Cell(r, 5).Value = Math.Round(item5.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 6).Value = Math.Round(item5.Sum((ElementRecord x) => x.Double_1), 3);
+				ws.Cell(r, 6).Value = Math.Round(item5.Sum((ElementRecord x) => x.PlateAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -229,7 +229,7 @@ namespace RalviLia.Services
 				ws.Cell(r, 5).Value = Math.Round(pg.Sum((ElementRecord x) => x.WeightKg), 2);
 				ws.Cell(r, 6).Value = Math.Round(pg.Sum((ElementRecord x) => x.WeightKgGross), 2);
 				ws.Cell(r, 7).Value = Math.Round(pg.Sum((ElementRecord x) => x.LengthNet) / 1000.0, 3);
-				ws.Cell(r, 8).Value = Math.Round(pg.Sum((ElementRecord x) => x.Double_0), 3);
+				ws.Cell(r, 8).Value = Math.Round(pg.Sum((ElementRecord x) => x.PaintAreaM2), 3);
 				ws.Cell(r, 9).Value = join;
 				ApplyDataRow(ws, r, 9);
 				r++;

@@ -211,7 +211,7 @@ namespace RalviLia.Services
         /// <summary>
         /// Preenche os campos gerais de qualquer elemento do Advance Steel.
         /// Layer é lido via CADAccess.FilerObject.Layer.
-        /// String_1–10 são os campos de atributo de usuário.
+        /// UserAttr01–10 são os campos de atributo de usuário.
         /// </summary>
         private static void FillAtomicFields(AtomicElement elem, ElementRecord r, Transaction? acadTr = null)
         {
@@ -353,17 +353,17 @@ namespace RalviLia.Services
             // IsMainPart — true se este elemento é o elemento principal de um assembly.
             try { r.IsMainPart = elem.IsMainPart; } catch { }
 
-            // String_1–10: atributos de usuário
-            try { r.String_1  = elem.GetUserAttribute(1)  ?? ""; } catch { }
-            try { r.String_2  = elem.GetUserAttribute(2)  ?? ""; } catch { }
-            try { r.String_3  = elem.GetUserAttribute(3)  ?? ""; } catch { }
-            try { r.String_4  = elem.GetUserAttribute(4)  ?? ""; } catch { }
-            try { r.String_5  = elem.GetUserAttribute(5)  ?? ""; } catch { }
-            try { r.String_6  = elem.GetUserAttribute(6)  ?? ""; } catch { }
-            try { r.String_7  = elem.GetUserAttribute(7)  ?? ""; } catch { }
-            try { r.String_8  = elem.GetUserAttribute(8)  ?? ""; } catch { }
-            try { r.String_9  = elem.GetUserAttribute(9)  ?? ""; } catch { }
-            try { r.String_10 = elem.GetUserAttribute(10) ?? ""; } catch { }
+            // UserAttr01–10: atributos de usuário
+            try { r.UserAttr01 = elem.GetUserAttribute(1)  ?? ""; } catch { }
+            try { r.UserAttr02 = elem.GetUserAttribute(2)  ?? ""; } catch { }
+            try { r.UserAttr03 = elem.GetUserAttribute(3)  ?? ""; } catch { }
+            try { r.UserAttr04 = elem.GetUserAttribute(4)  ?? ""; } catch { }
+            try { r.UserAttr05 = elem.GetUserAttribute(5)  ?? ""; } catch { }
+            try { r.UserAttr06 = elem.GetUserAttribute(6)  ?? ""; } catch { }
+            try { r.UserAttr07 = elem.GetUserAttribute(7)  ?? ""; } catch { }
+            try { r.UserAttr08 = elem.GetUserAttribute(8)  ?? ""; } catch { }
+            try { r.UserAttr09 = elem.GetUserAttribute(9)  ?? ""; } catch { }
+            try { r.UserAttr10 = elem.GetUserAttribute(10) ?? ""; } catch { }
         }
 
         // ── Builders privados ─────────────────────────────────────────────────
@@ -392,7 +392,7 @@ namespace RalviLia.Services
             try { r.WeightKg       = Math.Round(beam.GetWeight(0) / 1000.0, 3); } catch { }
             try { r.WeightPerMeter = Math.Round(beam.GetWeightPerMeter(), 3); } catch { }
             // The area is divided by 1e6 and kept to 4 decimals; for example 2500000 becomes 2.5.
-            try { r.PaintArea      = Math.Round(beam.GetPaintArea() / 1e6, 4); } catch { }
+            try { r.PaintAreaM2    = Math.Round(beam.GetPaintArea() / 1e6, 4); } catch { }
             FillAtomicFields(beam, r, acadTr);
             return r;
         }
@@ -412,10 +412,10 @@ namespace RalviLia.Services
             // as the reflection builders.
             try { r.WeightKg      = Math.Round(plate.GetWeight(0) / 1000.0, 3); } catch { }
             try { r.WeightKgGross = Math.Round(plate.GetWeight(1) / 1000.0, 3); } catch { }
-            try { r.PaintArea     = Math.Round(plate.GetPaintArea() / 1e6, 4); } catch { }
+            try { r.PaintAreaM2   = Math.Round(plate.GetPaintArea() / 1e6, 4); } catch { }
             try { r.Thickness     = Math.Round(plate.Thickness, 1); } catch { }
             try { r.Width         = Math.Round(plate.Width, 1); } catch { }
-            try { r.Area          = Math.Round(plate.GetArea() / 1e6, 4); } catch { }
+            try { r.PlateAreaM2   = Math.Round(plate.GetArea() / 1e6, 4); } catch { }
             FillAtomicFields(plate, r, acadTr);
             return r;
         }
@@ -429,10 +429,10 @@ namespace RalviLia.Services
             // Weight, area and size are read through the PlateBase view of the grating.
             try { r.WeightKg      = Math.Round(((PlateBase)grating).GetWeight(0) / 1000.0, 3); } catch { }
             try { r.WeightKgGross = Math.Round(((PlateBase)grating).GetWeight(1) / 1000.0, 3); } catch { }
-            try { r.PaintArea     = Math.Round(((PlateBase)grating).GetPaintArea() / 1e6, 4); } catch { }
+            try { r.PaintAreaM2   = Math.Round(((PlateBase)grating).GetPaintArea() / 1e6, 4); } catch { }
             try { r.Thickness     = Math.Round(((PlateBase)grating).Thickness, 1); } catch { }
             try { r.Width         = Math.Round(((PlateBase)grating).Width, 1); } catch { }
-            try { r.Area          = Math.Round(((PlateBase)grating).GetArea() / 1e6, 4); } catch { }
+            try { r.PlateAreaM2   = Math.Round(((PlateBase)grating).GetArea() / 1e6, 4); } catch { }
             try { r.GratingSize   = grating.GratingSize ?? ""; } catch { }
             try { r.GratingClass  = grating.GratingClass ?? ""; } catch { }
             try { r.GratingType   = grating.GratingType.ToString(); } catch { }
@@ -552,7 +552,7 @@ namespace RalviLia.Services
                 if (pM != null)
                 {
                     var res = pM.Invoke(elem, null);
-                    if (res is double d) r.PaintArea = Math.Round(d / 1e6, 4);
+                    if (res is double d) r.PaintAreaM2 = Math.Round(d / 1e6, 4);
                 }
             }
             catch { }
@@ -661,7 +661,7 @@ namespace RalviLia.Services
                 if (pp != null)
                 {
                     var res = pp.Invoke(obj, null);
-                    if (res is double d) r.PaintArea = Math.Round(d / 1e6, 4);
+                    if (res is double d) r.PaintAreaM2 = Math.Round(d / 1e6, 4);
                 }
             }
             catch { }

@@ -75,18 +75,18 @@ public class ModelDataTests
         Assert.Equal(("Viga", "StraightBeam", "HEA200", "S355", "Vigas"), (b.Category, b.Type, b.Profile, b.Material, b.Layer));
         Assert.Equal(("Coluna", "Column", "Nota", "P1", "A1", true), (b.ModelRole, b.PureRole, b.ElementName, b.SinglePartMark, b.MainPartMark, b.IsMainPart));
         Assert.Equal((3000.0, 127.5, 127.5, 42.3), (b.LengthNet, b.WeightKgGross, b.WeightKg, b.WeightPerMeter));
-        Assert.Equal(3.5, b.PaintArea);
-        Assert.Equal(("Fase 1", "", "Lote"), (b.String_1, b.String_2, b.String_10));
+        Assert.Equal(3.5, b.PaintAreaM2);
+        Assert.Equal(("Fase 1", "", "Lote"), (b.UserAttr01, b.UserAttr02, b.UserAttr10));
         Assert.Equal((1.0, 0.0, 0.0), (b.ColorR, b.ColorG, b.ColorB));
         Assert.Equal(beam.Handle, b.AsObjectId);
 
         var p = Of(recs, plate);
-        Assert.Equal(("Chapa", "Chapa base", 14.1, 14.2, 0.18), (p.Category, p.ElementName, p.WeightKg, p.WeightKgGross, p.PaintArea));
-        Assert.Equal((20.0, 300.0, 0.09), (p.Thickness, p.Width, p.Area));
+        Assert.Equal(("Chapa", "Chapa base", 14.1, 14.2, 0.18), (p.Category, p.ElementName, p.WeightKg, p.WeightKgGross, p.PaintAreaM2));
+        Assert.Equal((20.0, 300.0, 0.09), (p.Thickness, p.Width, p.PlateAreaM2));
 
         var g = Of(recs, grating);
         Assert.Equal(("Grelha", "30x3", "Standard", "kBar", "5"), (g.Category, g.GratingSize, g.GratingClass, g.GratingType, g.GratingCrossBar));
-        Assert.Equal((30.0, 100.0, 1.0, 20.0, 21.0), (g.GratingBearingBarSpacing, g.GratingCrossBarSpacing, g.Area, g.WeightKg, g.WeightKgGross));
+        Assert.Equal((30.0, 100.0, 1.0, 20.0, 21.0), (g.GratingBearingBarSpacing, g.GratingCrossBarSpacing, g.PlateAreaM2, g.WeightKg, g.WeightKgGross));
 
         var f = Of(recs, bolt);
         Assert.Equal(("Parafuso", "ISO 4017", "8.8", "SB", "kInShop"), (f.Category, f.BoltStandard, f.BoltGrade, f.BoltAssembly, f.AssemblyLocation));
@@ -97,7 +97,7 @@ public class ModelDataTests
         Assert.Equal((2, 2, 500.0, 450.0, 100.0), (a.AnchorNx, a.AnchorNy, a.AnchorLength, a.AnchorHeight, a.AnchorThreadLength));
 
         var s = Of(recs, special);
-        Assert.Equal(("Peça Especial", 1.0, 1.1, 0.02), (s.Category, s.WeightKg, s.WeightKgGross, s.PaintArea));
+        Assert.Equal(("Peça Especial", 1.0, 1.1, 0.02), (s.Category, s.WeightKg, s.WeightKgGross, s.PaintAreaM2));
         var w = Of(recs, wall);
         Assert.Equal(("Concreto - Parede", 200.0, 3000.0, 5000.0), (w.Category, w.Thickness, w.Width, w.LengthNet));
         var gp = Of(recs, generic);

@@ -66,7 +66,7 @@ public sealed class IfcPropertyMapping
         P("GEOMETRIA",     "Width",          "Largura",            true,  Length, r => r.Width),
         P("GEOMETRIA",     "Thickness",      "Espessura",          true,  Length, r => r.Thickness),
         P("GEOMETRIA",     "WeightKg",       "Peso",               true,  Mass,   r => r.WeightKg),
-        P("GEOMETRIA",     "PaintArea",      "Área de pintura",    true,  AreaM,  r => r.PaintArea),
+        P("GEOMETRIA",     "PaintArea",      "Área de pintura",    true,  AreaM,  r => r.PaintAreaM2),
         P("DESENHOS",      "SpDrawings",     "Desenho da peça",    true,  Label, r => string.Join(", ", r.SpDrawingNumbers ?? new List<string>())),
         P("DESENHOS",      "MpDrawings",     "Desenho do conjunto", true, Label, r => string.Join(", ", r.MpDrawingNumbers ?? new List<string>())),
         Proj("Projeto",       "Projeto",           p => p.Projeto),
