@@ -89,14 +89,14 @@ namespace RalviLia.Services
 			List<IGrouping<double, ElementRecord>> chapaTGroups = allRows.Where((ElementRecord x) => x.Category == "Chapa").GroupBy(x => x.Thickness).OrderBy(g => g.Key)
 				.ToList();
 			int chapaTStart = r;
-			foreach (IGrouping<double, ElementRecord> item in chapaTGroups)
+			foreach (IGrouping<double, ElementRecord> chapaTGroup in chapaTGroups)
 			{
-				ws.Cell(r, 1).Value = item.Key;
-				ws.Cell(r, 2).Value = item.Count();
-				ws.Cell(r, 3).Value = Math.Round(item.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 4).Value = Math.Round(item.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 5).Value = Math.Round(item.Sum((ElementRecord x) => x.PlateAreaM2), 3);
-				ws.Cell(r, 6).Value = Math.Round(item.Sum((ElementRecord x) => x.PaintAreaM2), 3);
+				ws.Cell(r, 1).Value = chapaTGroup.Key;
+				ws.Cell(r, 2).Value = chapaTGroup.Count();
+				ws.Cell(r, 3).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.WeightKg), 2);
+				ws.Cell(r, 4).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.WeightKgGross), 2);
+				ws.Cell(r, 5).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.PlateAreaM2), 3);
+				ws.Cell(r, 6).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.PaintAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -107,14 +107,14 @@ namespace RalviLia.Services
 			List<IGrouping<string, ElementRecord>> chapaNGroups = allRows.Where((ElementRecord x) => x.Category == "Chapa").GroupBy(x => x.ElementName).OrderBy(g => g.Key)
 				.ToList();
 			int chapaNStart = r;
-			foreach (IGrouping<string, ElementRecord> item2 in chapaNGroups)
+			foreach (IGrouping<string, ElementRecord> chapaNGroup in chapaNGroups)
 			{
-				ws.Cell(r, 1).Value = item2.Key;
-				ws.Cell(r, 2).Value = item2.Count();
-				ws.Cell(r, 3).Value = Math.Round(item2.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 4).Value = Math.Round(item2.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 5).Value = Math.Round(item2.Sum((ElementRecord x) => x.PlateAreaM2), 3);
-				ws.Cell(r, 6).Value = Math.Round(item2.Sum((ElementRecord x) => x.PaintAreaM2), 3);
+				ws.Cell(r, 1).Value = chapaNGroup.Key;
+				ws.Cell(r, 2).Value = chapaNGroup.Count();
+				ws.Cell(r, 3).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.WeightKg), 2);
+				ws.Cell(r, 4).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.WeightKgGross), 2);
+				ws.Cell(r, 5).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.PlateAreaM2), 3);
+				ws.Cell(r, 6).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.PaintAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -129,15 +129,15 @@ namespace RalviLia.Services
 				.ThenBy(g => g.Key.BoltLength)
 				.ToList();
 			int boltStart = r;
-			foreach (IGrouping<(string BoltStandard, double BoltDiameter, double BoltLength, string BoltGrade), ElementRecord> item3 in boltGroups)
+			foreach (IGrouping<(string BoltStandard, double BoltDiameter, double BoltLength, string BoltGrade), ElementRecord> boltGroup in boltGroups)
 			{
-				ws.Cell(r, 1).Value = item3.Key.BoltStandard;
-				ws.Cell(r, 2).Value = item3.Key.BoltDiameter;
-				ws.Cell(r, 3).Value = ToInch(item3.Key.BoltDiameter);
-				ws.Cell(r, 4).Value = item3.Key.BoltLength;
-				ws.Cell(r, 5).Value = ToInch(item3.Key.BoltLength);
-				ws.Cell(r, 6).Value = item3.Key.BoltGrade;
-				ws.Cell(r, 7).Value = item3.Sum((ElementRecord x) => x.BoltCount);
+				ws.Cell(r, 1).Value = boltGroup.Key.BoltStandard;
+				ws.Cell(r, 2).Value = boltGroup.Key.BoltDiameter;
+				ws.Cell(r, 3).Value = ToInch(boltGroup.Key.BoltDiameter);
+				ws.Cell(r, 4).Value = boltGroup.Key.BoltLength;
+				ws.Cell(r, 5).Value = ToInch(boltGroup.Key.BoltLength);
+				ws.Cell(r, 6).Value = boltGroup.Key.BoltGrade;
+				ws.Cell(r, 7).Value = boltGroup.Sum((ElementRecord x) => x.BoltCount);
 				ApplyDataRow(ws, r, 7);
 				r++;
 			}
@@ -151,17 +151,17 @@ namespace RalviLia.Services
 				.ThenBy(g => g.Key.BoltDiameter)
 				.ToList();
 			int anchorStart = r;
-			foreach (IGrouping<(string AnchorPartName, string BoltStandard, double BoltDiameter, double BoltLength, int AnchorNx, int AnchorNy), ElementRecord> item4 in anchorGroups)
+			foreach (IGrouping<(string AnchorPartName, string BoltStandard, double BoltDiameter, double BoltLength, int AnchorNx, int AnchorNy), ElementRecord> anchorGroup in anchorGroups)
 			{
-				ws.Cell(r, 1).Value = item4.Key.AnchorPartName;
-				ws.Cell(r, 2).Value = item4.Key.BoltStandard;
-				ws.Cell(r, 3).Value = item4.Key.BoltDiameter;
-				ws.Cell(r, 4).Value = ToInch(item4.Key.BoltDiameter);
-				ws.Cell(r, 5).Value = item4.Key.BoltLength;
-				ws.Cell(r, 6).Value = ToInch(item4.Key.BoltLength);
-				ws.Cell(r, 7).Value = item4.Key.AnchorNx;
-				ws.Cell(r, 8).Value = item4.Key.AnchorNy;
-				ws.Cell(r, 9).Value = item4.Sum((ElementRecord x) => x.BoltCount);
+				ws.Cell(r, 1).Value = anchorGroup.Key.AnchorPartName;
+				ws.Cell(r, 2).Value = anchorGroup.Key.BoltStandard;
+				ws.Cell(r, 3).Value = anchorGroup.Key.BoltDiameter;
+				ws.Cell(r, 4).Value = ToInch(anchorGroup.Key.BoltDiameter);
+				ws.Cell(r, 5).Value = anchorGroup.Key.BoltLength;
+				ws.Cell(r, 6).Value = ToInch(anchorGroup.Key.BoltLength);
+				ws.Cell(r, 7).Value = anchorGroup.Key.AnchorNx;
+				ws.Cell(r, 8).Value = anchorGroup.Key.AnchorNy;
+				ws.Cell(r, 9).Value = anchorGroup.Sum((ElementRecord x) => x.BoltCount);
 				ApplyDataRow(ws, r, 9);
 				r++;
 			}
@@ -173,14 +173,14 @@ namespace RalviLia.Services
 				.ThenBy(g => g.Key.GratingClass)
 				.ToList();
 			int gratingStart = r;
-			foreach (IGrouping<(string GratingSize, string GratingClass, string GratingType), ElementRecord> item5 in gratingGroups)
+			foreach (IGrouping<(string GratingSize, string GratingClass, string GratingType), ElementRecord> gratingGroup in gratingGroups)
 			{
-				ws.Cell(r, 1).Value = item5.Key.GratingSize;
-				ws.Cell(r, 2).Value = item5.Key.GratingClass;
-				ws.Cell(r, 3).Value = item5.Key.GratingType;
-				ws.Cell(r, 4).Value = item5.Count();
-				ws.Cell(r, 5).Value = Math.Round(item5.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 6).Value = Math.Round(item5.Sum((ElementRecord x) => x.PlateAreaM2), 3);
+				ws.Cell(r, 1).Value = gratingGroup.Key.GratingSize;
+				ws.Cell(r, 2).Value = gratingGroup.Key.GratingClass;
+				ws.Cell(r, 3).Value = gratingGroup.Key.GratingType;
+				ws.Cell(r, 4).Value = gratingGroup.Count();
+				ws.Cell(r, 5).Value = Math.Round(gratingGroup.Sum((ElementRecord x) => x.WeightKg), 2);
+				ws.Cell(r, 6).Value = Math.Round(gratingGroup.Sum((ElementRecord x) => x.PlateAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -217,7 +217,7 @@ namespace RalviLia.Services
 			{
 				ElementRecord first = pg.First();
 				bool isBolt = first.Category == "Parafuso";
-				string join = string.Join(", ", from x in pg.Select(g => g.MainPartMark).Where((string m) => !string.IsNullOrWhiteSpace(m)).Distinct()
+				string mainMarks = string.Join(", ", from x in pg.Select(g => g.MainPartMark).Where((string m) => !string.IsNullOrWhiteSpace(m)).Distinct()
 					orderby x
 					select x);
 				ws.Cell(r, 1).Value = pg.Key;
@@ -230,7 +230,7 @@ namespace RalviLia.Services
 				ws.Cell(r, 6).Value = Math.Round(pg.Sum((ElementRecord x) => x.WeightKgGross), 2);
 				ws.Cell(r, 7).Value = Math.Round(pg.Sum((ElementRecord x) => x.LengthNet) / 1000.0, 3);
 				ws.Cell(r, 8).Value = Math.Round(pg.Sum((ElementRecord x) => x.PaintAreaM2), 3);
-				ws.Cell(r, 9).Value = join;
+				ws.Cell(r, 9).Value = mainMarks;
 				ApplyDataRow(ws, r, 9);
 				r++;
 			}
@@ -394,10 +394,10 @@ namespace RalviLia.Services
 			ws.Cell(row, 1).Style.Font.Bold = true;
 			foreach (int col in sumCols)
 			{
-				string range = ColumnLetter(col);
+				string colLetter = ColumnLetter(col);
 				// Sums the data rows above the total row. For example, dataStart 5, row 9 and
 				// column 2 give =SUM(B5:B8).
-				ws.Cell(row, col).FormulaA1 = $"=SUM({range}{dataStart}:{range}{row - 1})";
+				ws.Cell(row, col).FormulaA1 = $"=SUM({colLetter}{dataStart}:{colLetter}{row - 1})";
 				ws.Cell(row, col).Style.Font.Bold = true;
 			}
 			IXLRange totalRange = ws.Range(row, 1, row, colCount);
