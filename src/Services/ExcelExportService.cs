@@ -31,7 +31,7 @@ namespace RalviLia.Services
 		{
 			List<ElementRecord> allRows = ModelDataService.CollectElements(false);
 			// Default export writes every catalog column.
-			var keys = ColumnCatalog.All.Select((ColumnMeta c) => c.PropertyName).ToList();
+			var keys = ColumnCatalog.All.Select(c => c.PropertyName).ToList();
 			return Export(outputPath, allRows, keys);
 		}
 
@@ -40,7 +40,7 @@ namespace RalviLia.Services
 			// Unknown property names are dropped without error. The remaining columns keep the
 			// caller's order.
 			List<ColumnMeta> metas = (from n in columnPropertyNames
-				select Array.Find(ColumnCatalog.All, (ColumnMeta c) => c.PropertyName == n) into c
+				select Array.Find(ColumnCatalog.All, c => c.PropertyName == n) into c
 				where c != null
 				select c).ToList();
 			using XLWorkbook wb = new XLWorkbook();
@@ -62,7 +62,7 @@ namespace RalviLia.Services
 			int r = 1;
 			r = WriteSectionTitle(ws, r, "PERFIS / VIGAS  (por Nome)", XLColor.FromArgb(31, 73, 125), 6);
 			r = WriteRowHeaders(ws, r, XLColor.SteelBlue, "Nome", "Qtd", "Comp. Total (m)", "Peso Bruto Total (kg)", "Área Pintura (m²)");
-			List<IGrouping<string, ElementRecord>> vigaGroups = allRows.Where((ElementRecord x) => x.Category == "Viga").GroupBy(x => x.ElementName).OrderBy(g => g.Key)
+			List<IGrouping<string, ElementRecord>> vigaGroups = allRows.Where(x => x.Category == "Viga").GroupBy(x => x.ElementName).OrderBy(g => g.Key)
 				.ToList();
 			int vigaStart = r;
 			using (List<IGrouping<string, ElementRecord>>.Enumerator enumerator = vigaGroups.GetEnumerator())
@@ -73,9 +73,9 @@ namespace RalviLia.Services
 					ws.Cell(r, 1).Value = vigaGroup.Key;
 					ws.Cell(r, 2).Value = vigaGroup.Count();
 					// LengthNet is summed in mm and divided by 1000 to show metres.
-					ws.Cell(r, 3).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.LengthNet) / 1000.0, 3);
-					ws.Cell(r, 4).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.WeightKgGross), 2);
-					ws.Cell(r, 5).Value = Math.Round(vigaGroup.Sum((ElementRecord x) => x.PaintAreaM2), 3);
+					ws.Cell(r, 3).Value = Math.Round(vigaGroup.Sum(x => x.LengthNet) / 1000.0, 3);
+					ws.Cell(r, 4).Value = Math.Round(vigaGroup.Sum(x => x.WeightKgGross), 2);
+					ws.Cell(r, 5).Value = Math.Round(vigaGroup.Sum(x => x.PaintAreaM2), 3);
 					ApplyDataRow(ws, r, 5);
 					r++;
 				}
@@ -86,17 +86,17 @@ namespace RalviLia.Services
 			r += 2;
 			r = WriteSectionTitle(ws, r, "CHAPAS  (por Espessura)", XLColor.FromArgb(68, 84, 106), 6);
 			r = WriteRowHeaders(ws, r, XLColor.FromArgb(112, 128, 144), "Espessura (mm)", "Qtd", "Peso c/ Processamentos (kg)", "Peso Bruto (kg)", "Área Chapa (m²)", "Área Pintura (m²)");
-			List<IGrouping<double, ElementRecord>> chapaTGroups = allRows.Where((ElementRecord x) => x.Category == "Chapa").GroupBy(x => x.Thickness).OrderBy(g => g.Key)
+			List<IGrouping<double, ElementRecord>> chapaTGroups = allRows.Where(x => x.Category == "Chapa").GroupBy(x => x.Thickness).OrderBy(g => g.Key)
 				.ToList();
 			int chapaTStart = r;
 			foreach (IGrouping<double, ElementRecord> chapaTGroup in chapaTGroups)
 			{
 				ws.Cell(r, 1).Value = chapaTGroup.Key;
 				ws.Cell(r, 2).Value = chapaTGroup.Count();
-				ws.Cell(r, 3).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 4).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 5).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.PlateAreaM2), 3);
-				ws.Cell(r, 6).Value = Math.Round(chapaTGroup.Sum((ElementRecord x) => x.PaintAreaM2), 3);
+				ws.Cell(r, 3).Value = Math.Round(chapaTGroup.Sum(x => x.WeightKg), 2);
+				ws.Cell(r, 4).Value = Math.Round(chapaTGroup.Sum(x => x.WeightKgGross), 2);
+				ws.Cell(r, 5).Value = Math.Round(chapaTGroup.Sum(x => x.PlateAreaM2), 3);
+				ws.Cell(r, 6).Value = Math.Round(chapaTGroup.Sum(x => x.PaintAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -104,17 +104,17 @@ namespace RalviLia.Services
 			r += 2;
 			r = WriteSectionTitle(ws, r, "CHAPAS  (por Nome)", XLColor.FromArgb(68, 84, 106), 6);
 			r = WriteRowHeaders(ws, r, XLColor.FromArgb(112, 128, 144), "Nome", "Qtd", "Peso c/ Processamentos (kg)", "Peso Bruto (kg)", "Área Chapa (m²)", "Área Pintura (m²)");
-			List<IGrouping<string, ElementRecord>> chapaNGroups = allRows.Where((ElementRecord x) => x.Category == "Chapa").GroupBy(x => x.ElementName).OrderBy(g => g.Key)
+			List<IGrouping<string, ElementRecord>> chapaNGroups = allRows.Where(x => x.Category == "Chapa").GroupBy(x => x.ElementName).OrderBy(g => g.Key)
 				.ToList();
 			int chapaNStart = r;
 			foreach (IGrouping<string, ElementRecord> chapaNGroup in chapaNGroups)
 			{
 				ws.Cell(r, 1).Value = chapaNGroup.Key;
 				ws.Cell(r, 2).Value = chapaNGroup.Count();
-				ws.Cell(r, 3).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 4).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 5).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.PlateAreaM2), 3);
-				ws.Cell(r, 6).Value = Math.Round(chapaNGroup.Sum((ElementRecord x) => x.PaintAreaM2), 3);
+				ws.Cell(r, 3).Value = Math.Round(chapaNGroup.Sum(x => x.WeightKg), 2);
+				ws.Cell(r, 4).Value = Math.Round(chapaNGroup.Sum(x => x.WeightKgGross), 2);
+				ws.Cell(r, 5).Value = Math.Round(chapaNGroup.Sum(x => x.PlateAreaM2), 3);
+				ws.Cell(r, 6).Value = Math.Round(chapaNGroup.Sum(x => x.PaintAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -124,7 +124,7 @@ namespace RalviLia.Services
 			r = WriteRowHeaders(ws, r, XLColor.FromArgb(176, 58, 58), "Norma", "Diâm. (mm)", "Diâm. (pol)", "Compr. (mm)", "Compr. (pol)", "Grau", "Qtd Total");
 			// Bolts with the same standard, diameter, length and grade share one row. Grade is
 			// part of the key but not of the sort.
-			List<IGrouping<(string BoltStandard, double BoltDiameter, double BoltLength, string BoltGrade), ElementRecord>> boltGroups = allRows.Where((ElementRecord x) => x.Category == "Parafuso").GroupBy(x => (x.BoltStandard, x.BoltDiameter, x.BoltLength, x.BoltGrade)).OrderBy(g => g.Key.BoltStandard)
+			List<IGrouping<(string BoltStandard, double BoltDiameter, double BoltLength, string BoltGrade), ElementRecord>> boltGroups = allRows.Where(x => x.Category == "Parafuso").GroupBy(x => (x.BoltStandard, x.BoltDiameter, x.BoltLength, x.BoltGrade)).OrderBy(g => g.Key.BoltStandard)
 				.ThenBy(g => g.Key.BoltDiameter)
 				.ThenBy(g => g.Key.BoltLength)
 				.ToList();
@@ -137,7 +137,7 @@ namespace RalviLia.Services
 				ws.Cell(r, 4).Value = boltGroup.Key.BoltLength;
 				ws.Cell(r, 5).Value = ToInch(boltGroup.Key.BoltLength);
 				ws.Cell(r, 6).Value = boltGroup.Key.BoltGrade;
-				ws.Cell(r, 7).Value = boltGroup.Sum((ElementRecord x) => x.BoltCount);
+				ws.Cell(r, 7).Value = boltGroup.Sum(x => x.BoltCount);
 				ApplyDataRow(ws, r, 7);
 				r++;
 			}
@@ -147,7 +147,7 @@ namespace RalviLia.Services
 			r = WriteRowHeaders(ws, r, XLColor.FromArgb(160, 100, 50), "Nome da Peça", "Norma", "Diâm. (mm)", "Diâm. (pol)", "Compr. (mm)", "Compr. (pol)", "Nx", "Ny", "Qtd Total");
 			// Anchors group by part name, bolt size and Nx/Ny layout, so identical anchors in
 			// different layouts stay separate.
-			List<IGrouping<(string AnchorPartName, string BoltStandard, double BoltDiameter, double BoltLength, int AnchorNx, int AnchorNy), ElementRecord>> anchorGroups = allRows.Where((ElementRecord x) => x.Category == "Chumbador").GroupBy(x => (x.AnchorPartName, x.BoltStandard, x.BoltDiameter, x.BoltLength, x.AnchorNx, x.AnchorNy)).OrderBy(g => g.Key.AnchorPartName)
+			List<IGrouping<(string AnchorPartName, string BoltStandard, double BoltDiameter, double BoltLength, int AnchorNx, int AnchorNy), ElementRecord>> anchorGroups = allRows.Where(x => x.Category == "Chumbador").GroupBy(x => (x.AnchorPartName, x.BoltStandard, x.BoltDiameter, x.BoltLength, x.AnchorNx, x.AnchorNy)).OrderBy(g => g.Key.AnchorPartName)
 				.ThenBy(g => g.Key.BoltDiameter)
 				.ToList();
 			int anchorStart = r;
@@ -161,7 +161,7 @@ namespace RalviLia.Services
 				ws.Cell(r, 6).Value = ToInch(anchorGroup.Key.BoltLength);
 				ws.Cell(r, 7).Value = anchorGroup.Key.AnchorNx;
 				ws.Cell(r, 8).Value = anchorGroup.Key.AnchorNy;
-				ws.Cell(r, 9).Value = anchorGroup.Sum((ElementRecord x) => x.BoltCount);
+				ws.Cell(r, 9).Value = anchorGroup.Sum(x => x.BoltCount);
 				ApplyDataRow(ws, r, 9);
 				r++;
 			}
@@ -169,7 +169,7 @@ namespace RalviLia.Services
 			r += 2;
 			r = WriteSectionTitle(ws, r, "GRELHA", XLColor.FromArgb(20, 80, 60), 6);
 			r = WriteRowHeaders(ws, r, XLColor.FromArgb(40, 130, 100), "Tamanho", "Classe", "Tipo", "Qtd", "Peso Total (kg)", "Área (m²)");
-			List<IGrouping<(string GratingSize, string GratingClass, string GratingType), ElementRecord>> gratingGroups = allRows.Where((ElementRecord x) => x.Category == "Grelha").GroupBy(x => (x.GratingSize, x.GratingClass, x.GratingType)).OrderBy(g => g.Key.GratingSize)
+			List<IGrouping<(string GratingSize, string GratingClass, string GratingType), ElementRecord>> gratingGroups = allRows.Where(x => x.Category == "Grelha").GroupBy(x => (x.GratingSize, x.GratingClass, x.GratingType)).OrderBy(g => g.Key.GratingSize)
 				.ThenBy(g => g.Key.GratingClass)
 				.ToList();
 			int gratingStart = r;
@@ -179,8 +179,8 @@ namespace RalviLia.Services
 				ws.Cell(r, 2).Value = gratingGroup.Key.GratingClass;
 				ws.Cell(r, 3).Value = gratingGroup.Key.GratingType;
 				ws.Cell(r, 4).Value = gratingGroup.Count();
-				ws.Cell(r, 5).Value = Math.Round(gratingGroup.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 6).Value = Math.Round(gratingGroup.Sum((ElementRecord x) => x.PlateAreaM2), 3);
+				ws.Cell(r, 5).Value = Math.Round(gratingGroup.Sum(x => x.WeightKg), 2);
+				ws.Cell(r, 6).Value = Math.Round(gratingGroup.Sum(x => x.PlateAreaM2), 3);
 				ApplyDataRow(ws, r, 6);
 				r++;
 			}
@@ -195,12 +195,12 @@ namespace RalviLia.Services
 		{
 			IXLWorksheet ws = wb.Worksheets.Add("Por Posição");
 			int r = 1;
-			r = WritePositionBlock(ws, 1, "VIGAS — por Posição da Peça", XLColor.FromArgb(31, 73, 125), XLColor.SteelBlue, allRows.Where((ElementRecord x) => x.Category == "Viga"));
+			r = WritePositionBlock(ws, 1, "VIGAS — por Posição da Peça", XLColor.FromArgb(31, 73, 125), XLColor.SteelBlue, allRows.Where(x => x.Category == "Viga"));
 			// Leaves a second blank row between blocks.
 			r++;
-			r = WritePositionBlock(ws, r, "CHAPAS — por Posição da Peça", XLColor.FromArgb(68, 84, 106), XLColor.FromArgb(112, 128, 144), allRows.Where((ElementRecord x) => x.Category == "Chapa"));
+			r = WritePositionBlock(ws, r, "CHAPAS — por Posição da Peça", XLColor.FromArgb(68, 84, 106), XLColor.FromArgb(112, 128, 144), allRows.Where(x => x.Category == "Chapa"));
 			r++;
-			WritePositionBlock(ws, r, "PARAFUSOS — por Posição da Peça", XLColor.FromArgb(123, 31, 31), XLColor.FromArgb(176, 58, 58), allRows.Where((ElementRecord x) => x.Category == "Parafuso"));
+			WritePositionBlock(ws, r, "PARAFUSOS — por Posição da Peça", XLColor.FromArgb(123, 31, 31), XLColor.FromArgb(176, 58, 58), allRows.Where(x => x.Category == "Parafuso"));
 			ws.Columns().AdjustToContents();
 			ws.Column(2).Width = Math.Max(ws.Column(2).Width, 24.0);
 		}
@@ -209,7 +209,7 @@ namespace RalviLia.Services
 		{
 			r = WriteSectionTitle(ws, r, title, titleColor, 10);
 			r = WriteRowHeaders(ws, r, headerColor, "Pos. Peça", "Nome", "Material", "Qtd", "Peso c/ Proc. Total (kg)", "Peso Bruto Total (kg)", "Comp. Total (m)", "Área Pintura Total (m²)", "Subconjuntos");
-			List<IGrouping<string, ElementRecord>> byMark = rows.GroupBy((ElementRecord x) => x.SinglePartMark).OrderBy(g => MarkSort(g.Key))
+			List<IGrouping<string, ElementRecord>> byMark = rows.GroupBy(x => x.SinglePartMark).OrderBy(g => MarkSort(g.Key))
 				.ThenBy(g => g.Key)
 				.ToList();
 			int dataStart = r;
@@ -217,7 +217,7 @@ namespace RalviLia.Services
 			{
 				ElementRecord first = pg.First();
 				bool isBolt = first.Category == "Parafuso";
-				string mainMarks = string.Join(", ", from x in pg.Select(g => g.MainPartMark).Where((string m) => !string.IsNullOrWhiteSpace(m)).Distinct()
+				string mainMarks = string.Join(", ", from x in pg.Select(g => g.MainPartMark).Where(m => !string.IsNullOrWhiteSpace(m)).Distinct()
 					orderby x
 					select x);
 				ws.Cell(r, 1).Value = pg.Key;
@@ -225,11 +225,11 @@ namespace RalviLia.Services
 				ws.Cell(r, 3).Value = first.Material;
 				// A bolt record can stand for several bolts, so bolts are counted by BoltCount.
 				// Other categories count one per record.
-				ws.Cell(r, 4).Value = (isBolt ? pg.Sum((ElementRecord x) => x.BoltCount) : pg.Count());
-				ws.Cell(r, 5).Value = Math.Round(pg.Sum((ElementRecord x) => x.WeightKg), 2);
-				ws.Cell(r, 6).Value = Math.Round(pg.Sum((ElementRecord x) => x.WeightKgGross), 2);
-				ws.Cell(r, 7).Value = Math.Round(pg.Sum((ElementRecord x) => x.LengthNet) / 1000.0, 3);
-				ws.Cell(r, 8).Value = Math.Round(pg.Sum((ElementRecord x) => x.PaintAreaM2), 3);
+				ws.Cell(r, 4).Value = (isBolt ? pg.Sum(x => x.BoltCount) : pg.Count());
+				ws.Cell(r, 5).Value = Math.Round(pg.Sum(x => x.WeightKg), 2);
+				ws.Cell(r, 6).Value = Math.Round(pg.Sum(x => x.WeightKgGross), 2);
+				ws.Cell(r, 7).Value = Math.Round(pg.Sum(x => x.LengthNet) / 1000.0, 3);
+				ws.Cell(r, 8).Value = Math.Round(pg.Sum(x => x.PaintAreaM2), 3);
 				ws.Cell(r, 9).Value = mainMarks;
 				ApplyDataRow(ws, r, 9);
 				r++;
@@ -246,7 +246,7 @@ namespace RalviLia.Services
 			int r = 1;
 			// Only these four categories appear. Records with no main mark are pooled under one
 			// placeholder key.
-			List<IGrouping<string, ElementRecord>> subGroups = allRows.Where((ElementRecord x) => x.Category == "Viga" || x.Category == "Chapa" || x.Category == "Parafuso" || x.Category == "Grelha").GroupBy(x => string.IsNullOrWhiteSpace(x.MainPartMark) ? "(sem subconjunto)" : x.MainPartMark).OrderBy(g => MarkSort(g.Key))
+			List<IGrouping<string, ElementRecord>> subGroups = allRows.Where(x => x.Category == "Viga" || x.Category == "Chapa" || x.Category == "Parafuso" || x.Category == "Grelha").GroupBy(x => string.IsNullOrWhiteSpace(x.MainPartMark) ? "(sem subconjunto)" : x.MainPartMark).OrderBy(g => MarkSort(g.Key))
 				.ThenBy(g => g.Key)
 				.ToList();
 			foreach (IGrouping<string, ElementRecord> mg in subGroups)
@@ -258,10 +258,10 @@ namespace RalviLia.Services
 				// Each main-part record in a group counts as one assembly, with a floor of 1. A
 				// group with 4 records flagged IsMainPart yields 4, and a group with none yields
 				// 1. Rows without a main mark always use 1.
-				int assemblyCount = ((!noMainMark) ? Math.Max(1, mainRows.Count((ElementRecord x) => x.IsMainPart)) : 1);
+				int assemblyCount = ((!noMainMark) ? Math.Max(1, mainRows.Count(x => x.IsMainPart)) : 1);
 				// The description comes from the first main part's ModelRole. When that is blank,
 				// it falls back to the mark itself.
-				string ctxRole = noMainMark ? "" : (mainRows.FirstOrDefault((ElementRecord x) => x.IsMainPart)?.ModelRole ?? "");
+				string ctxRole = noMainMark ? "" : (mainRows.FirstOrDefault(x => x.IsMainPart)?.ModelRole ?? "");
 				List<IGrouping<string, ElementRecord>> posGroups = (from x in mainRows
 					group x by x.SinglePartMark into g
 					orderby MarkSort(g.Key), g.Key
@@ -269,7 +269,7 @@ namespace RalviLia.Services
 				// Per-assembly weight is the group's total WeightKg spread over the assemblies.
 				// For example, 300 kg across 3 assemblies gives 100 kg. The rounding happens here,
 				// so the total below is rebuilt from the rounded value.
-				double singleAssemblyWeight = Math.Round(posGroups.Sum((IGrouping<string, ElementRecord> pg2) => pg2.Sum((ElementRecord x) => x.WeightKg) / (double)assemblyCount), 2);
+				double singleAssemblyWeight = Math.Round(posGroups.Sum(pg2 => pg2.Sum(x => x.WeightKg) / (double)assemblyCount), 2);
 				// Rebuilt from the rounded single weight, so it can differ by cents from the raw
 				// group sum.
 				double totalWeightMain = Math.Round(singleAssemblyWeight * (double)assemblyCount, 2);
@@ -304,7 +304,7 @@ namespace RalviLia.Services
 					bool isBeam = first.Category == "Viga";
 					// A bolt record can stand for several bolts, so bolts are counted by BoltCount
 					// rather than by record.
-					int groupTotalQty = (isBolt ? pg.Sum((ElementRecord x) => x.BoltCount) : pg.Count());
+					int groupTotalQty = (isBolt ? pg.Sum(x => x.BoltCount) : pg.Count());
 					// Quantity per assembly is the group total divided by the assembly count,
 					// rounded and floored at 1. For example, 7 parts over 3 assemblies gives 2.33,
 					// which becomes 2. Math.Round defaults to round-half-to-even, so 2.5 becomes
@@ -437,7 +437,7 @@ namespace RalviLia.Services
 				c.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 			}
 			Type type = typeof(ElementRecord);
-			List<System.Reflection.PropertyInfo> props = metas.Select((ColumnMeta m) => type.GetProperty(m.PropertyName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)).ToList();
+			List<System.Reflection.PropertyInfo> props = metas.Select(m => type.GetProperty(m.PropertyName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)).ToList();
 			int r = 2;
 			foreach (ElementRecord rec in rows)
 			{
