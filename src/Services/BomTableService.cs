@@ -161,7 +161,7 @@ internal static class BomTableService
                 TableStylePreset p = preset ?? TableStylePreset.Default();
                 // The sheet is made the working database while the tables are built,
                 // and the previous one is restored afterward.
-                Database foreign = HostApplicationServices.WorkingDatabase;
+                Database previousDb = HostApplicationServices.WorkingDatabase;
                 try
                 {
                     // BuildTable and SetDatabaseDefaults run while the sheet database is the
@@ -188,7 +188,7 @@ internal static class BomTableService
                 }
                 finally
                 {
-                    HostApplicationServices.WorkingDatabase = foreign;
+                    HostApplicationServices.WorkingDatabase = previousDb;
                 }
                 tr.Commit();
             }
