@@ -166,7 +166,7 @@ namespace RalviLia.Services
         public static System.Collections.Generic.HashSet<string> HandlesFor(
             System.Collections.Generic.IEnumerable<DrawingDbEntry> drawings)
         {
-            var list = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var handles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // The SQLite native provider is set on every call, before any connection is opened.
             SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
             foreach (var d in drawings)
@@ -186,13 +186,13 @@ namespace RalviLia.Services
                     {
                         // Values are read as text whatever the column type, so numeric handles
                         // still compare by their string form, ignoring case.
-                        var w = r.IsDBNull(0) ? "" : r.GetValue(0)?.ToString() ?? "";
-                        if (w.Length > 0) list.Add(w);
+                        var handle = r.IsDBNull(0) ? "" : r.GetValue(0)?.ToString() ?? "";
+                        if (handle.Length > 0) handles.Add(handle);
                     }
                 }
                 catch { /* db inacessível: ignora */ }
             }
-            return list;
+            return handles;
         }
     }
 }
