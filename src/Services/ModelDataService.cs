@@ -958,20 +958,20 @@ namespace RalviLia.Services
             Type t = conn.GetType();
 
             // Número de objetos "driven" na conexão
-            int num = 0;
+            int drivenCount = 0;
             try
             {
                 // The property may be declared on a base class of the runtime connection type, so
                 // the hierarchy search is used instead of a plain lookup.
                 PropertyInfo? pNum = FindPropertyInHierarchy(t, "NumberOfDrivenConObj");
                 if (pNum != null)
-                    num = Convert.ToInt32(pNum.GetValue(conn));
+                    drivenCount = Convert.ToInt32(pNum.GetValue(conn));
             }
             catch { return result; }
 
             // A connection reporting no driven objects, or a missing count property, produces no
             // handles and therefore no edges.
-            if (num <= 0) return result;
+            if (drivenCount <= 0) return result;
 
             // GetDrivenConObj aceita int ou uint conforme a versão.
             MethodInfo? getDriven = t.GetMethod("GetDrivenConObj",
@@ -983,7 +983,7 @@ namespace RalviLia.Services
 
             if (getDriven == null) return result;
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < drivenCount; i++)
             {
                 try
                 {
