@@ -40,7 +40,7 @@ public class WizardConfig
         try
         {
             var xs = new XmlSerializer(typeof(WizardConfig));
-            // SEC-2: DTD processing prohibited — prevents XXE attacks.
+            // DTD processing prohibited — prevents XXE attacks.
             var readerSettings = new XmlReaderSettings
             {
                 DtdProcessing = System.Xml.DtdProcessing.Prohibit
