@@ -289,9 +289,9 @@ namespace RalviLia.Services.Ifc
             // Enriquece SP / MP com números do desenho.
             try
             {
-                var doc2 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                if (doc2 != null)
-                    DrawingScopeService.EnrichSpMpNumbers(allElements, doc2.Database.Filename);
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                if (doc != null)
+                    DrawingScopeService.EnrichSpMpNumbers(allElements, doc.Database.Filename);
             }
             catch { /* enrichment é opcional */ }
 
@@ -438,16 +438,16 @@ namespace RalviLia.Services.Ifc
             // Enriquece SP/MP (mesmo fluxo do export do modelo) — antes do Export.
             try
             {
-                var doc3 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                if (doc3 != null)
-                    DrawingScopeService.EnrichSpMpNumbers(elements, doc3.Database.Filename);
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                if (doc != null)
+                    DrawingScopeService.EnrichSpMpNumbers(elements, doc.Database.Filename);
             }
             catch { /* enrichment é opcional */ }
 
             // O Export filtra por ExportBeams/Plates/etc conforme opções do usuario
             Export(outputPath, options, elements, meshes);
 
-            string geoMsg2 = options.IncludeRealGeometry
+            string geoMsg = options.IncludeRealGeometry
                 ? $"\nGeometria: {IfcGeometryExtractor.DiagExtracted}/{IfcGeometryExtractor.DiagTotal} extraídos " +
                   $"(SAT={IfcGeometryExtractor.DiagSatOk}, ACIS={IfcGeometryExtractor.DiagAcisOk}, " +
                   $"falhas={IfcGeometryExtractor.DiagFailed})" +
@@ -455,16 +455,16 @@ namespace RalviLia.Services.Ifc
                 : "\nGeometria: BoundingBox (geometria real desativada)";
 
             if (IfcGeometryExtractor.DiagFailed > 0)
-                geoMsg2 += $"\nÚltimo erro: {IfcGeometryExtractor.DiagLastError}";
+                geoMsg += $"\nÚltimo erro: {IfcGeometryExtractor.DiagLastError}";
             sw.Stop();
-            string perfMsg2 = $"\nTempo: {sw.Elapsed.TotalSeconds:F1}s";
+            string perfMsg = $"\nTempo: {sw.Elapsed.TotalSeconds:F1}s";
 
-            string conflictMsg2 = "";
+            string conflictMsg = "";
             if (!string.IsNullOrEmpty(ModelDataService.LastConflictLogPath))
-                conflictMsg2 = $"\n\n⚠ AVISO: assemblies com 2+ main parts detectados." +
-                               $"\nLog: {ModelDataService.LastConflictLogPath}";
+                conflictMsg = $"\n\n⚠ AVISO: assemblies com 2+ main parts detectados." +
+                              $"\nLog: {ModelDataService.LastConflictLogPath}";
 
-            return $"{elements.Count} elementos exportados para:\n{outputPath}{geoMsg2}{perfMsg2}{conflictMsg2}";
+            return $"{elements.Count} elementos exportados para:\n{outputPath}{geoMsg}{perfMsg}{conflictMsg}";
         }
 
         /// <summary>Cria um IfcRelContainedInSpatialStructure nomeado que relaciona os elementos ao Storey.</summary>
