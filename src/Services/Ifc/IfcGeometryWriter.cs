@@ -100,14 +100,14 @@ internal class IfcGeometryWriter
         int singleBrepId = WriteSingleBrep(mesh);
         allBrepIds.Add(singleBrepId);
         brepItemId = singleBrepId;
-        int shapeRepId2 = _w.NextId();
-        _w.AddEntity(shapeRepId2, "IFCSHAPEREPRESENTATION",
+        int singleShapeRepId = _w.NextId();
+        _w.AddEntity(singleShapeRepId, "IFCSHAPEREPRESENTATION",
             $"{IfcStepWriter.Ref(_contextId)},{IfcStepWriter.Str("Body")},{IfcStepWriter.Str("Brep")},({IfcStepWriter.Ref(singleBrepId)})");
 
-        int pdsId2 = _w.NextId();
-        _w.AddEntity(pdsId2, "IFCPRODUCTDEFINITIONSHAPE",
-            $"{"$"},{"$"},({IfcStepWriter.Ref(shapeRepId2)})");
-        return pdsId2;
+        int singlePdsId = _w.NextId();
+        _w.AddEntity(singlePdsId, "IFCPRODUCTDEFINITIONSHAPE",
+            $"{"$"},{"$"},({IfcStepWriter.Ref(singleShapeRepId)})");
+        return singlePdsId;
     }
 
     /// <summary>Write one IfcFacetedBrep from a mesh.</summary>
