@@ -368,7 +368,7 @@ namespace RalviLia.Services.Ifc
         {
             // Only complexes → shells → faces are walked; each face is appended to the mesh passed
             // in.
-            using var brep = new Brep((Entity)solid);
+            using var brep = new Brep(solid);
 
             foreach (var complex in brep.Complexes)
             {
