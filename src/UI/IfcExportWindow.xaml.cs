@@ -155,24 +155,24 @@ namespace RalviLia.UI
             Q2Panel.Children.Add(Q2Sep());
 
             Q2Panel.Children.Add(Q2SectionLbl("STEELXDATA — DADOS DO ELEMENTO"));
-            var exSL = Q2NewExpander("RalviLiaData");
-            var psetSL = new StackPanel { Margin = new System.Windows.Thickness(10,0,0,0) };
+            var dataExpander = Q2NewExpander("RalviLiaData");
+            var dataPanel = new StackPanel { Margin = new System.Windows.Thickness(10,0,0,0) };
             var allowAwp = LicenseService.Current.CanSeeAwpInProps;
             foreach (var g in IfcPropertyMapping.Catalog.Where(d => d.PsetId == "RalviLiaData").GroupBy(d => d.Group))
             {
                 // AWP and INFO stay visible but locked below the Industrial tier. Every other
                 // group in RalviLiaData is always editable.
                 bool groupLocked = (g.Key == "AWP" || g.Key == "INFO") && !allowAwp;
-                psetSL.Children.Add(new TextBlock {
+                dataPanel.Children.Add(new TextBlock {
                     Text = g.Key + (groupLocked ? "  [Industrial]" : ""), FontSize = 10, FontWeight = System.Windows.FontWeights.SemiBold,
                     Foreground = Brush(groupLocked ? "TextMute" : "TextMute"),
                     Margin = new System.Windows.Thickness(0,8,0,2)
                 });
                 foreach (var def in g)
-                    psetSL.Children.Add(Q2PropRow("RalviLiaData", def.PropId, def.DefaultName, def.IsAuto, lockedOut: groupLocked));
+                    dataPanel.Children.Add(Q2PropRow("RalviLiaData", def.PropId, def.DefaultName, def.IsAuto, lockedOut: groupLocked));
             }
-            exSL.Content = psetSL;
-            Q2Panel.Children.Add(exSL);
+            dataExpander.Content = dataPanel;
+            Q2Panel.Children.Add(dataExpander);
 
         }
 
