@@ -343,10 +343,10 @@ namespace RalviLia.UI
             int nNeg        = _allRecords.Count(r => IsNegativeMark(r.SinglePartMark));
             // Number of negative-mark records hidden by the filters. For example, 10 negatives of
             // which 4 survive gives 10 − 4 = 6 hidden.
-            int nNegVis     = nNeg - ApplyNegativeFilter(_allRecords).Count(r => IsNegativeMark(r.SinglePartMark));
+            int nNegHidden  = nNeg - ApplyNegativeFilter(_allRecords).Count(r => IsNegativeMark(r.SinglePartMark));
             if (nNeg > 0)
-                NegCountText.Text = nNegVis > 0
-                    ? string.Format(LocalizationManager.Get("Wizard_NegFiltered"), nNegVis, nNeg)
+                NegCountText.Text = nNegHidden > 0
+                    ? string.Format(LocalizationManager.Get("Wizard_NegFiltered"), nNegHidden, nNeg)
                     : string.Format(LocalizationManager.Get("Wizard_NegInModel"), nNeg);
             else
                 NegCountText.Text = LocalizationManager.Get("Wizard_NegNone");
