@@ -280,7 +280,7 @@ public partial class BomListWindow : Window
       Grid.SetColumn(ico, 0);
       row.Children.Add(ico);
 
-      var num = new TextBlock {
+      var number = new TextBlock {
         Text = d.Number,
         FontFamily = (FontFamily)FindResource("FontMono"),
         FontSize = 11, FontWeight = FontWeights.Medium,
@@ -288,8 +288,8 @@ public partial class BomListWindow : Window
         VerticalAlignment = VerticalAlignment.Center,
         Margin = new Thickness(2, 0, 0, 0)
       };
-      Grid.SetColumn(num, 1);
-      row.Children.Add(num);
+      Grid.SetColumn(number, 1);
+      row.Children.Add(number);
 
       var badge = new Border {
         Background = (Brush)FindResource("BgPanel"),
