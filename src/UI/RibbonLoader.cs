@@ -1,7 +1,7 @@
 using Autodesk.Windows;
 using System;
 using System.Windows.Input;
-using PluginApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace RalviLia.UI
 {
@@ -399,7 +399,7 @@ namespace RalviLia.UI
         {
             // If there is no document manager or no active document, doc is null. The click is
             // then only logged and no command is sent.
-            var doc = PluginApp.DocumentManager?.MdiActiveDocument;
+            var doc = AcApp.DocumentManager?.MdiActiveDocument;
             try
             {
                 // This path must match RibbonLoader.LogPath so that button commands and ribbon
