@@ -12,7 +12,7 @@ namespace RalviLia.UI
         /// one colour passed in.
         /// </summary>
         public static BitmapSource RibbonWand(int size, Color color)
-            => Render(size, (DrawingContext dc, double s) => DrawRibbonWand(dc, s, color));
+            => Render(size, (dc, s) => DrawRibbonWand(dc, s, color));
 
         public static BitmapSource RibbonFileSpreadsheet(int size, Color color)
             => Render(size, (dc, s) => DrawRibbonFileSpreadsheet(dc, s, color));
