@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using AcadDatabase = Autodesk.AutoCAD.DatabaseServices.Database;
 using AcadObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
-using AcadDBObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
 using AcadEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using AcadSolid3d = Autodesk.AutoCAD.DatabaseServices.Solid3d;
 
