@@ -87,7 +87,7 @@ public partial class BomListWindow : Window
       ? "Preset carregado do arquivo salvo."
       : "Usando preset padrão (nenhum salvo ainda).";
 
-    // restaura as escolhas da última execução (persistência — exigência #6)
+    // restaura as escolhas da última execução (persistência)
     ApplyConfig(BomListConfig.Load());
     // ao fechar a janela por QUALQUER caminho (X da titlebar, Esc, botão),
     // grava preset + config: o back precisa reutilizar as opções da última vez
@@ -688,8 +688,8 @@ public partial class BomListWindow : Window
     }
 
     SyncStyleFromUI();
-    Style.Save();                 // (exigência #6) o preset vale da próxima vez
-    SnapshotConfig().Save();      // grava as escolhas (exigencia back)
+    Style.Save();                 // o preset vale da próxima vez
+    SnapshotConfig().Save();      // grava as escolhas
     // Confirmed is only set after both checks pass and the choices are saved; every other way of
     // closing leaves it false.
     Confirmed = true;
