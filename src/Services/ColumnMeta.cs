@@ -3,11 +3,11 @@ using RalviLia.UI.Localization;
 namespace RalviLia.Services;
 
 /// <summary>
-/// Metadata for a column of the list/table, bound 1:1 to a property of <see cref="BomColumns"/>.
+/// Metadata for a column of the list/table, bound 1:1 to a property of <see cref="ElementRecord"/>.
 /// </summary>
 public class ColumnMeta
 {
-    /// <summary>Property name in <see cref="BomColumns"/> (= internal key in the selection dictionary).</summary>
+    /// <summary>Property name in <see cref="ElementRecord"/> (= internal key in the selection dictionary).</summary>
     public string PropertyName { get; }
 
     /// <summary>
