@@ -269,10 +269,10 @@ namespace RalviLia.Services
 				// Per-assembly weight is the group's total WeightKg spread over the assemblies.
 				// For example, 300 kg across 3 assemblies gives 100 kg. The rounding happens here,
 				// so the total below is rebuilt from the rounded value.
-				double singleAssemblyWeight = Math.Round(posGroups.Sum(pg2 => pg2.Sum(x => x.WeightKg) / (double)assemblyCount), 2);
+				double singleAssemblyWeight = Math.Round(posGroups.Sum(pg2 => pg2.Sum(x => x.WeightKg) / assemblyCount), 2);
 				// Rebuilt from the rounded single weight, so it can differ by cents from the raw
 				// group sum.
-				double totalWeightMain = Math.Round(singleAssemblyWeight * (double)assemblyCount, 2);
+				double totalWeightMain = Math.Round(singleAssemblyWeight * assemblyCount, 2);
 				ws.Range(r, 1, r, 7).Merge();
 				ws.Cell(r, 1).Value = (noMainMark ? "SEM SUBCONJUNTO" : key);
 				ws.Cell(r, 1).Style.Font.Bold = true;
@@ -309,12 +309,12 @@ namespace RalviLia.Services
 					// rounded and floored at 1. For example, 7 parts over 3 assemblies gives 2.33,
 					// which becomes 2. Math.Round defaults to round-half-to-even, so 2.5 becomes
 					// 2. The row therefore need not multiply back to the group total.
-					int qtyPerAssmebly = (int)Math.Max(1.0, Math.Round((double)groupTotalQty / (double)assemblyCount));
-					double unitWeight = Math.Round(isBolt ? (first.WeightKg / (double)Math.Max(1, first.BoltCount)) : first.WeightKg, 3);
+					int qtyPerAssmebly = (int)Math.Max(1.0, Math.Round((double)groupTotalQty / assemblyCount));
+					double unitWeight = Math.Round(isBolt ? (first.WeightKg / Math.Max(1, first.BoltCount)) : first.WeightKg, 3);
 					// Uses the first record's weight as the unit weight for every part in the mark
 					// group; a bolt record weighs its whole pattern, so its unit is one bolt's share.
 					// This row is then summed into "TOTAL EM UM CONJUNTO".
-					double totalWeight = Math.Round(unitWeight * (double)qtyPerAssmebly, 2);
+					double totalWeight = Math.Round(unitWeight * qtyPerAssmebly, 2);
 					// Only beams show a length, rounded to whole mm.
 					string lengthMm = ((!isBeam) ? "" : Math.Round(first.LengthNet, 0).ToString("0"));
 					ws.Cell(r, 1).Value = first.SinglePartMark;
